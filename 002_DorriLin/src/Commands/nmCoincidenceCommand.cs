@@ -133,12 +133,12 @@ namespace DorriLin.Commands
             // The coincidence name uses the same number as its id, for example "Coincidence 3"
             // with id "3".
             coincidence.name = "Coincidence " + coincidenceNum.ToString();
-            _ = csConnections.Coincidences.Add(coincidence);
+            csConnections.Coincidences.Add(coincidence);
             // The counter goes up only after a coincidence is stored, so a cancelled or failed run
             // leaves the next number unchanged.
             csConnections.CoincidenceNumber++;
 
-            _ = ucMain.AddToView();
+            ucMain.AddToView();
             return Result.Success;
         }
     }

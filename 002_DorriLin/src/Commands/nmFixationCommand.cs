@@ -1,5 +1,3 @@
-using Valvivel_Mechanisms;
-using Valvivel_Mechanisms.Extensions;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;

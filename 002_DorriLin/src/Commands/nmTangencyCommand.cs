@@ -1,8 +1,3 @@
-using MechsLicense.Services.UserManagement;
-using Valvivel_Mechanisms;
-using Valvivel_Mechanisms.Extensions;
-using DorriLin.Biblioteque.Cylinder;
-using DorriLin.Biblioteque.Engine;
 using DorriLin.Logic.Handlers;
 using DorriLin.Objects;
 using Rhino;

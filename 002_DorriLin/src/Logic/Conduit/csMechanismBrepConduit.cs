@@ -7,7 +7,6 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using DorriLin.Objects;
 using DorriLin.Logic.Handlers;
-using DorriLin.Logic.Functions;
 using System.Windows.Forms;
 using QLicense.Windows.Controls;
 using Rhino.Input;

@@ -1,5 +1,4 @@
 using DorriLin.Objects;
-using DorriLin.Objects.Lists;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
@@ -11,7 +10,6 @@ using System.IO;
 using System.Linq;
 using RhinoDoc = Rhino.RhinoDoc;
 using DorriLin.Logic.Conduit;
-using DorriLin.Objects.LocalObjects;
 
 
 namespace DorriLin.Logic.Handlers

@@ -4,7 +4,6 @@ using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DorriLin.Logic.Files;
 using DorriLin.Objects;
 using DorriLin.Logic.Conduit;
 
