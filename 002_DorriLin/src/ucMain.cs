@@ -509,6 +509,7 @@ namespace DorriLin
                     break;
 
                 case "fixation":
+                    firstObjId = csConnections.Fixations.FirstOrDefault(f => f.id == id)?.guid;
                     csDeleteHandler.RemoveFixationAndRelatedObjects(id, tvConstraints);
                     break;
 
@@ -534,8 +535,8 @@ namespace DorriLin
                     break;
 
                 case "fixation":
-                    // For a fixation, firstObjId and secondObjId are never assigned, so these
-                    // calls receive null ids.
+                    // For a fixation, firstObjId is the fixed part, which loses its "Fixation"
+                    // marker; secondObjId stays null.
                     csDeleteHandler.DeleteAttributeByGuid(firstObjId, "", true);
                     csDeleteHandler.DeleteAttributeByGuid(secondObjId, "", true);
                     break;

@@ -1444,10 +1444,9 @@ namespace DorriLin.Commands
                     ObjectAttributes updatedAttrs = newOb.Attributes.Duplicate();
                     updatedAttrs.SetUserString($"Concentricity {concentricityIndex}",
                         concentricityIndex.ToString());
-                    // Here the center is written as "x,y,z". The shared path below writes
-                    // Point3d.ToString() for objects in groups, so readers of "RotationCenter" may
-                    // meet either form.
-                    string strCenter = $"{finalCenter.X},{finalCenter.Y},{finalCenter.Z}";
+                    // Here and on the shared path below the center is written as "x,y,z" in the
+                    // invariant culture, the form ParseRotationCenter reads.
+                    string strCenter = FormattableString.Invariant($"{finalCenter.X},{finalCenter.Y},{finalCenter.Z}");
                     updatedAttrs.SetUserString("RotationCenter", strCenter);
                     updatedAttrs.SetUserString("FaceIndex", desiredFaceIndex.ToString());
                     RhinoDoc.ActiveDoc.Objects.ModifyAttributes(newOb.Id, updatedAttrs, true);
@@ -1467,7 +1466,7 @@ namespace DorriLin.Commands
 
             newOb.Attributes.SetUserString($"Concentricity {concentricityIndex}",
                 concentricityIndex.ToString());
-            string rotationCenterStr = $"{finalCenter}";
+            string rotationCenterStr = FormattableString.Invariant($"{finalCenter.X},{finalCenter.Y},{finalCenter.Z}");
             newOb.Attributes.SetUserString("RotationCenter", rotationCenterStr);
             newOb.Attributes.SetUserString("FaceIndex", desiredFaceIndex.ToString());
             // Every member of the moved part's groups is tagged with the joint's key, so a lookup
@@ -1501,7 +1500,7 @@ namespace DorriLin.Commands
                 newOb.Attributes.SetUserString($"Concentricity {concentricityIndex}",
                     concentricityIndex.ToString());
                 newOb.Attributes.SetUserString("RotationCenter",
-                    $"{finalCenter.X},{finalCenter.Y},{finalCenter.Z}");
+                    FormattableString.Invariant($"{finalCenter.X},{finalCenter.Y},{finalCenter.Z}"));
                 newOb.Attributes.SetUserString("FaceIndex", desiredFaceIndex.ToString());
                 secondObject.Attributes.SetUserString($"Concentricity {concentricityIndex}",
                     concentricityIndex.ToString());

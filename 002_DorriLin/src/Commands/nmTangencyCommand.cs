@@ -317,8 +317,8 @@ namespace DorriLin.Commands
 
                 // The new centres are written back so that later tangencies start from the moved
                 // positions; ModifyAttributes makes them persist.
-                secondaryspecial2.Attributes.SetUserString("RotationCenter", $"{myintersection.X},{myintersection.Y},{myintersection.Z}");
-                primaryspecial.Attributes.SetUserString("RotationCenter", $"{newGlobalCenter2.X},{newGlobalCenter2.Y},{newGlobalCenter2.Z}");
+                secondaryspecial2.Attributes.SetUserString("RotationCenter", FormattableString.Invariant($"{myintersection.X},{myintersection.Y},{myintersection.Z}"));
+                primaryspecial.Attributes.SetUserString("RotationCenter", FormattableString.Invariant($"{newGlobalCenter2.X},{newGlobalCenter2.Y},{newGlobalCenter2.Z}"));
 
                 RhinoDoc.ActiveDoc.Objects.ModifyAttributes(primaryspecial, primaryspecial.Attributes, true);
                 RhinoDoc.ActiveDoc.Objects.ModifyAttributes(secondaryspecial2, secondaryspecial2.Attributes, true);

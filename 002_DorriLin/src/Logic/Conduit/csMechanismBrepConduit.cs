@@ -444,11 +444,10 @@ namespace DorriLin.Logic.Conduit
                     var primaryObject = RhinoDoc.ActiveDoc.Objects.Find(concentricity.firstObjectGuid);
                     if (primaryObject != null)
                     {
-                        // The centre is stored as "X,Y,Z" on the first object using
-                        // current-culture formatting, so the decimal separator depends on the
-                        // culture.
+                        // The centre is stored as "X,Y,Z" on the first object in the invariant
+                        // culture, the form ParseRotationCenter reads.
                         primaryObject.Attributes.SetUserString("RotationCenter",
-                            $"{concentricity.RotationCenterPoint.X},{concentricity.RotationCenterPoint.Y},{concentricity.RotationCenterPoint.Z}");
+                            FormattableString.Invariant($"{concentricity.RotationCenterPoint.X},{concentricity.RotationCenterPoint.Y},{concentricity.RotationCenterPoint.Z}"));
                         primaryObject.CommitChanges();
                     }
                 }
@@ -514,7 +513,7 @@ namespace DorriLin.Logic.Conduit
                     if (primaryObject != null)
                     {
                         primaryObject.Attributes.SetUserString("RotationCenter",
-                            $"{concentricity.RotationCenterPoint.X},{concentricity.RotationCenterPoint.Y},{concentricity.RotationCenterPoint.Z}");
+                            FormattableString.Invariant($"{concentricity.RotationCenterPoint.X},{concentricity.RotationCenterPoint.Y},{concentricity.RotationCenterPoint.Z}"));
                         primaryObject.CommitChanges();
                     }
                 }

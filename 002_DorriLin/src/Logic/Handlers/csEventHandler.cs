@@ -112,7 +112,7 @@ namespace DorriLin.Logic.Handlers
 
             if (csFlags.undoFlag)
             {
-                csFlags.undoFlag = true;
+                csFlags.undoFlag = false;
                 return;
             }
 
@@ -202,6 +202,9 @@ namespace DorriLin.Logic.Handlers
 
         internal static void EndSaveDocument(object sender, DocumentSaveEventArgs e)
         {
+            // Saved under the file's name, as OnEndOpenDocument loads it: "Arm.3dm" gives "Arm".
+            if (!string.IsNullOrEmpty(e.FileName))
+                csConnections.safeFileName = Path.GetFileNameWithoutExtension(e.FileName);
             csConnectionsExtensions.SaveToFile(csConnections.safeFileName);
         }
 

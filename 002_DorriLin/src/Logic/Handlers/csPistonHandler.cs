@@ -141,10 +141,9 @@ namespace DorriLin.Logic.Handlers
                     var movedObject = RhinoDoc.ActiveDoc.Objects.Find(concentricity.firstObjectGuid);
                     if (movedObject != null)
                     {
-                        // The value is written as "X,Y,Z" using the current culture's number
-                        // format.
+                        // The value is written as "X,Y,Z" in the invariant culture.
                         movedObject.Attributes.SetUserString("RotationCenter",
-                            $"{concentricity.RotationCenterPoint.X},{concentricity.RotationCenterPoint.Y},{concentricity.RotationCenterPoint.Z}");
+                            FormattableString.Invariant($"{concentricity.RotationCenterPoint.X},{concentricity.RotationCenterPoint.Y},{concentricity.RotationCenterPoint.Z}"));
 
                         movedObject.CommitChanges();
                     }
@@ -424,17 +423,16 @@ namespace DorriLin.Logic.Handlers
                 return Point3d.Unset;
 
             string[] tokens = rotationCenterStr.Split(',');
-            // Six tokens are expected because each coordinate is read as an integer part and a
-            // fraction part joined with a dot, e.g. "1,5,2,25,3,0" gives (1.5, 2.25, 3.0). Any
-            // other count yields Point3d.Unset.
-            if (tokens.Length != 6) return Point3d.Unset;
+            // Three tokens are expected, one invariant-culture number per coordinate, e.g.
+            // "1.5,2.25,3" gives (1.5, 2.25, 3.0). Any other count yields Point3d.Unset.
+            if (tokens.Length != 3) return Point3d.Unset;
 
             try
             {
 
-                string xStr = tokens[0] + "." + tokens[1];
-                string yStr = tokens[2] + "." + tokens[3];
-                string zStr = tokens[4] + "." + tokens[5];
+                string xStr = tokens[0];
+                string yStr = tokens[1];
+                string zStr = tokens[2];
 
                 // InvariantCulture keeps the dot as the decimal separator whatever the machine's
                 // regional settings are.

@@ -85,7 +85,7 @@ namespace DorriLin.View.Forms
                 MyLicense license = (MyLicense)LicenseHandler.ParseLicenseFromBASE64String(
                     typeof(MyLicense), licText, Properties.Resources.MechsLicenseVerify, out LicenseStatus status, out string reason);
 
-                csDbConfig.generalBaseStr = license.ConnStr.Replace("ModelNCGeneral", "ModelMechsGeneral").Replace("persist security info=True;","");
+                csDbConfig.generalBaseStr = license.ConnStr.Replace("ModelNCGeneral", "ModelNPGeneral").Replace("persist security info=True;","");
                 DorriLinPlugin.licText = licText;
                 // Remaining days are whole days until CreateDateTime plus LicenseDays. For
                 // example, a 30-day license created 10.5 days ago gives 19.
