@@ -56,6 +56,8 @@ namespace DorriLin.Logic.Handlers
         }
         internal static void OnReplaceRhinoObject(object sender, RhinoReplaceObjectEventArgs e)
         {
+            // Rhino follows a replace with the delete of the old object; that delete is swallowed.
+            csFlags.onReplaceDeleteFlag = true;
             if (csFlags.selectedobject == null)
                 return;
 
