@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using DorriLin.Commands;
 using DorriLin.Logic.Conduit;
+using DorriLin.Logic.Handlers;
 using DorriLin.Objects;
 using DorriLin.Objects.Bolt;
 using Rhino;
@@ -37,6 +38,14 @@ namespace DorriLin.Tests
                 typeof(DorriLinPlugin).GetMethod("EventHandlers", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(plugin, null);
                 joined = true;
             }
+            // As after a fresh load: the handlers the plug-in detaches and reattaches, attached once.
+            for (int i = 0; i < 3; i++)
+            {
+                RhinoDoc.DeleteRhinoObject -= csEventHandler.DeleteRhinoObject;
+                RhinoDoc.ReplaceRhinoObject -= csEventHandler.OnReplaceRhinoObject;
+            }
+            RhinoDoc.DeleteRhinoObject += csEventHandler.DeleteRhinoObject;
+            RhinoDoc.ReplaceRhinoObject += csEventHandler.OnReplaceRhinoObject;
             Panels.ClosePanel(PanelId);
             RhinoDoc.New();
             csConnections.Fixations = new List<csFixation>();
@@ -63,6 +72,11 @@ namespace DorriLin.Tests
         internal static RhinoDoc Doc => RhinoDoc.ActiveDoc;
         internal static ucMain Panel => Panels.GetPanel(PanelId) as ucMain;
 
+        /// <summary>A control of the panel by its field name, e.g. "tvConstraints".</summary>
+        internal static T Part<T>(string name) => (T)typeof(ucMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Panel);
+
+        internal static TreeView Tree => Part<TreeView>("tvConstraints");
+
         /// <summary>Runs a script as typed on Rhino's command line and returns what was printed.</summary>
         internal static string Run(string script)
         {
@@ -74,6 +88,9 @@ namespace DorriLin.Tests
             if (RhinoApp.HostErrors.Count > 0) throw new AggregateException(RhinoApp.HostErrors);
             return output.ToString();
         }
+
+        internal static void Near(Point3d expected, Point3d actual) =>
+            Xunit.Assert.True(expected.DistanceTo(actual) < 1e-6, $"expected {expected}, got {actual}");
 
         /// <summary>A box from corner to corner, with optional vertical holes of radius 3.</summary>
         internal static Brep Bar(double x0, double y0, double x1, double y1, params double[] holesXY)
@@ -104,6 +121,15 @@ namespace DorriLin.Tests
                     return $"{id}/face/{i}";
             }
             throw new InvalidOperationException($"no hole at {x},{y}");
+        }
+
+        /// <summary>The pick "id/face/i" of the flat face whose centre is nearest to a point.</summary>
+        internal static string Face(Guid id, Point3d near)
+        {
+            var faces = ((Brep)Obj(id).Geometry).Faces;
+            var best = Enumerable.Range(0, faces.Count).Where(i => faces[i].TryGetPlane(out _, 0.001))
+                .OrderBy(i => faces[i].GetBoundingBox(true).Center.DistanceTo(near)).First();
+            return $"{id}/face/{best}";
         }
 
         /// <summary>

@@ -1,0 +1,143 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using Rhino.Geometry;
+using Xunit;
+using static DorriLin.Tests.Harness;
+
+namespace DorriLin.Tests
+{
+    public class ConstraintTests
+    {
+        /// <summary>A fixed plate with a hole at (20,20) and a free link with holes at (110,10) and (150,10).</summary>
+        internal static (Guid plate, Guid link) FixedPlateAndLink()
+        {
+            Reset();
+            var plate = Add(Bar(0, 0, 40, 40, 20, 20));
+            var link = Add(Bar(100, 0, 160, 20, 110, 10, 150, 10));
+            Run($"nmFixation {plate}");
+            return (plate, link);
+        }
+
+        [Fact]
+        public void J3_FixationMarksListsAndRefusesASecond()
+        {
+            Reset();
+            var plate = Add(Bar(0, 0, 40, 40, 20, 20));
+
+            Run($"nmFixation {plate}");
+
+            Assert.Equal("0", Obj(plate).Attributes.GetUserString("Fixation"));
+            var fixation = Assert.Single(csConnections.Fixations);
+            Assert.Equal(plate, fixation.guid);
+            Near(new Point3d(20, 20, 5), Assert.Single(fixation.points));
+            Assert.Equal("Fixation 0", Tree.Nodes.Cast<TreeNode>().Single().Text);
+
+            Assert.Contains("already has a Fixation", Run($"nmFixation {plate}"));
+            Assert.Single(csConnections.Fixations);
+            Assert.Equal(1, csConnections.FixationsNumber);
+        }
+
+        [Fact]
+        public void J4_ConcentricityMovesTheLinkOntoTheFixedHoleAndRecordsTheJoint()
+        {
+            var (plate, link) = FixedPlateAndLink();
+
+            Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
+
+            Near(new Point3d(40, 20, 5), Center(link));
+            var joint = Assert.Single(csConnections.Concentricities);
+            Assert.Equal((link, plate), (joint.firstObjectGuid, joint.secondObjectGuid));
+            Assert.Same(joint, csConnections.Fixations[0].leftNode);
+            Assert.Equal("0", Obj(link).Attributes.GetUserString("Concentricity 0"));
+            Assert.Equal("0", Obj(plate).Attributes.GetUserString("Concentricity 0"));
+            Near(new Point3d(20, 20, 5), Logic.Handlers.csPistonHandler.ParseRotationCenter(Obj(link).Attributes.GetUserString("RotationCenter")));
+            Assert.Equal("Concentricity 0", Tree.Nodes[0].Nodes[0].Text);
+        }
+
+        [Fact]
+        public void J5_CoincidenceLaysTheFirstFaceOnTheSecondPlaneAndListsIt()
+        {
+            var (plate, link) = FixedPlateAndLink();
+            Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
+            var cap = Add(new Box(Plane.WorldXY, new[] { new Point3d(30, 10, 30), new Point3d(50, 30, 40) }).ToBrep());
+
+            Run($"nmCoincidence {Face(cap, new Point3d(40, 20, 30))} {Face(link, new Point3d(40, 20, 10))}");
+
+            Near(new Point3d(40, 20, 15), Center(cap));
+            Assert.Equal(0, Assert.Single(csConnections.Coincidences).fixationId);
+            Assert.Equal(new[] { "Concentricity 0", "Coincidence 0" }, Tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+        }
+
+        /// <summary>
+        /// A crank jointed to a fixed frame, a rod jointed to the crank, a piston jointed to the
+        /// rod, and a separately fixed guide on the piston's line.
+        /// </summary>
+        internal static (Guid frame, Guid crank, Guid rod, Guid piston, Guid guide) PistonParts()
+        {
+            Reset();
+            var frame = Add(Bar(0, 0, 200, 40, 20, 20));
+            var crank = Add(Bar(0, 60, 60, 80, 10, 70, 50, 70));
+            var rod = Add(Bar(0, 100, 120, 120, 10, 110, 110, 110));
+            var piston = Add(Bar(0, 150, 30, 180, 15, 165));
+            var guide = Add(Bar(100, 10, 300, 30));
+            Run($"nmFixation {frame}");
+            Run($"nmFixation {guide}");
+            Run($"nmConcentricity {Hole(crank, 10, 70)} {Hole(frame, 20, 20)}");
+            Run($"nmConcentricity {Hole(rod, 10, 110)} {Hole(crank, 60, 20)}");
+            Run($"nmConcentricity {Hole(piston, 15, 165)} {Hole(rod, 160, 20)}");
+            return (frame, crank, rod, piston, guide);
+        }
+
+        [Fact]
+        public void J6_TangencyPutsThePistonOnTheGuideLineAndListsIt()
+        {
+            var (frame, crank, rod, piston, guide) = PistonParts();
+
+            Assert.Contains("Tangency Created", Run($"nmTangency {Face(piston, Center(piston))} {Face(guide, Center(guide))}"));
+
+            var pin = Logic.Handlers.csPistonHandler.ParseRotationCenter(Obj(rod).Attributes.GetUserString("RotationCenter"));
+            Near(new Point3d(100, 20, 5), Center(piston));
+            Assert.Equal(40, Center(piston).DistanceTo(pin), 6);
+            Assert.Equal(1, Assert.Single(csConnections.Tangencies).fixationId);
+            Assert.Equal("Tangency 0", Tree.Nodes[1].Nodes[0].Text);
+            Assert.Equal("0", Obj(guide).Attributes.GetUserString("Tangency"));
+            // The parts moved by the command keep their joints.
+            Assert.Equal("2", Obj(piston).Attributes.GetUserString("Concentricity 2"));
+            Assert.Equal(3, Tree.Nodes[0].Nodes.Count);
+        }
+
+        [Fact]
+        public void CommandsRefuseWhatTheirRulesForbid()
+        {
+            var (plate, link) = FixedPlateAndLink();
+            var free = Add(Bar(0, 100, 40, 140, 20, 120));
+            var other = Add(Bar(100, 100, 140, 140, 120, 120));
+
+            Assert.Contains("Please create a fixation before adding concentricity", Run($"nmConcentricity {Hole(free, 20, 120)} {Hole(other, 120, 120)}"));
+            Assert.Contains(" Missing RotationCenter or Fixation", Run($"nmTangency {Face(free, Center(free))} {Face(other, Center(other))}"));
+            Assert.Empty(csConnections.Tangencies);
+
+            Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
+            Assert.Contains("Concentricity already exists", Run($"nmConcentricity {Hole(link, 20, 20)} {Hole(plate, 20, 20)}"));
+
+            Run($"nmFixation {free}");
+            Assert.Contains("Both objects have a Fixation", Run($"nmConcentricity {Hole(free, 20, 120)} {Hole(plate, 20, 20)}"));
+            Assert.Single(csConnections.Concentricities);
+            Near(new Point3d(20, 120, 5), Center(free));
+
+            var definition = Doc.InstanceDefinitions.Add("Block", "", Point3d.Origin, new GeometryBase[] { Bar(0, 0, 1, 1) }, new[] { new Rhino.DocObjects.ObjectAttributes() });
+            var block = Doc.Objects.AddInstanceObject(definition, Transform.Translation(new Vector3d(0, 0, 0)));
+            Assert.Contains("Block instances are not allowed", Run($"nmFixation {block}"));
+            Assert.Equal(2, csConnections.Fixations.Count);
+        }
+
+        [Fact]
+        public void J7_DebugCommandPrintsThePickedId()
+        {
+            Reset();
+            var part = Add(Bar(0, 0, 10, 10));
+            Assert.Contains(part.ToString(), Run($"DebugCommand {part}"));
+        }
+    }
+}
