@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using DorriLin.Objects.Bolt;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+using static DorriLin.Tests.Harness;
+
+namespace DorriLin.Tests
+{
+    public class BoltTests
+    {
+        static string[] Blocks() => Doc.Objects.GetObjectList(ObjectType.InstanceReference).Cast<InstanceObject>().Select(i => i.InstanceDefinition.Name).OrderBy(n => n).ToArray();
+
+        static List<Circle> Rims(Guid id) => Logic.Conduit.MechanismBrepConduit.GetCirclesFromBrep((Brep)Obj(id).Geometry);
+
+        /// <summary>
+        /// The bolting command's steps after its dialog: pick the host face and a point, measure
+        /// the stack, size, insert and tag the blocks, and drill each part.
+        /// </summary>
+        static (List<Guid> ids, Guid host, Guid under, double stack) PlaceBolt(BoltingParams p)
+        {
+            Reset();
+            var host = Add(Bar(0, 0, 100, 100));
+            var under = Add(new Box(Plane.WorldXY, new[] { new Point3d(0, 0, -8), new Point3d(100, 100, 0) }).ToBrep());
+            Guid hostId = Guid.Empty; Brep hostBrep = null; Plane frame = Plane.Unset; bool picked = false;
+            StepsCommand.Steps = () => picked = PickUtil.PickFaceAndPointOnFace(out hostId, out hostBrep, out _, out _, out frame);
+            new StepsCommand();
+            Run($"TestSteps {Face(host, new Point3d(50, 50, 10))} 50,50,10");
+            Assert.True(picked);
+            double stack = PickUtil.MeasureStackThickness_OBB_GroupBBox(new List<Brep> { hostBrep, (Brep)Obj(under).Geometry }, frame);
+            p.Length = (double)typeof(Nt_BoltingUI).GetMethod("ComputeAutoLength", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { p, stack });
+            var ids = BoltModeler.InsertBoltAssemblyAsBlocks(Doc, p, frame, stack);
+            HoleUpdater.TagAssembly(Doc, ids[0], ids.Skip(1), hostId, stack, p.HoleType, p.Fit);
+            var hole = new HolePlaceParams { HeadType = p.HeadType, Nominal = p.Nominal, HoleType = p.HoleType, Fit = p.Fit };
+            if (p.UpdateHole)
+            {
+                Assert.True(HoleUpdater.UpdateHoleOnHostForBolt(Doc, hostId, frame, stack, hole, 0.001));
+                Assert.True(HoleUpdater.UpdateHoleOnHostForBolt(Doc, under, frame, 8, hole, 0.001));
+            }
+            return (ids, host, under, stack);
+        }
+
+        static Point3d Origin(InstanceObject block) => block.InstanceXform * Point3d.Origin;
+
+        static InstanceObject Block(string prefix) =>
+            Doc.Objects.GetObjectList(ObjectType.InstanceReference).Cast<InstanceObject>().Single(i => i.InstanceDefinition.Name.StartsWith(prefix));
+
+        [Fact]
+        public void J8_BoltPlacementAfterTheDialogInsertsTaggedBlocksAndDrillsTheStack()
+        {
+            var (ids, host, under, stack) = PlaceBolt(new BoltingParams { DiameterText = "M10" });
+
+            Assert.Equal(18, stack, 6);
+            Assert.Equal(new[] { "Bolt_Hex_M10x40", "Nut_M10", "Washer_M10", "Washer_M10" }, Blocks());
+            var bolt = (InstanceObject)Obj(ids[0]);
+            Near(new Point3d(50, 50, 12), Origin(bolt));
+            Near(new Point3d(50, 50, -10), Origin(Block("Nut")));
+            Assert.All(ids, id => Assert.Equal(bolt.Attributes.GetUserString("NT_ASM_ID"), Obj(id).Attributes.GetUserString("NT_ASM_ID")));
+            Assert.Equal(host.ToString(), bolt.Attributes.GetUserString("NT_HOST_ID"));
+            foreach (var part in new[] { host, under })
+            {
+                var rims = Rims(part);
+                Assert.Equal(2, rims.Count);
+                Assert.All(rims, c => { Assert.Equal(11.2, c.BoundingBox.Max.X - c.BoundingBox.Min.X, 6); Near(new Point3d(50, 50, c.Center.Z), c.Center); });
+            }
+        }
+
+        static object Edit(string name, params object[] args) =>
+            typeof(Nt_BoltEdit).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+
+        [Fact]
+        public void J9_BoltEditAfterTheDialogReplacesTheBlocksInPlaceAndUpdatesTheHostHole()
+        {
+            var (ids, host, under, stack) = PlaceBolt(new BoltingParams { DiameterText = "M10", UpdateHole = false });
+            var bolt = (InstanceObject)Obj(ids[0]);
+            var boltAt = Origin(bolt);
+            var washerAt = Origin(Doc.Objects.GetObjectList(ObjectType.InstanceReference).Cast<InstanceObject>().First(i => i.InstanceDefinition.Name.StartsWith("Washer")));
+            var paramsType = typeof(Nt_BoltEdit).GetNestedType("BoltEditParams", BindingFlags.NonPublic);
+            var args = new object[] { bolt.InstanceDefinition.Name, null };
+            Edit("TryParseFromBoltName", args);
+            var res = args[1];
+            Assert.Equal(40.0, paramsType.GetField("Length").GetValue(res));
+            Assert.Equal(10, paramsType.GetField("NominalM").GetValue(res));
+
+            // The dialog's Apply (M12, 60 mm), then the editor's steps after it, in its order.
+            paramsType.GetField("Length").SetValue(res, 60.0);
+            paramsType.GetField("NominalM").SetValue(res, 12);
+            var names = new object[] { Doc, res, null, null, null };
+            Edit("EnsureOrCreateAssemblyDefs", names);
+            var refs = Edit("FindAssemblySiblings", Doc, bolt);
+            Edit("ReplaceInstanceKeepingXform", Doc, bolt, names[2]);
+            foreach (var list in new[] { "TopWashers", "BottomWashers", "Nuts" })
+                foreach (var part in (IEnumerable<InstanceObject>)refs.GetType().GetField(list).GetValue(refs))
+                    Edit("ReplaceInstanceKeepingXform", Doc, part, list == "Nuts" ? names[4] : names[3]);
+            var top = new object[] { bolt, (Brep)Obj(host).Geometry, 0.001, null };
+            Assert.True((bool)Edit("TryMakeTopPlaneFromBolt", top));
+            var plane = (Plane)top[3];
+            HoleUpdater.UpdateHoleOnHostForBolt(Doc, host, plane, PickUtil.MeasureStackThickness_OBB_GroupBBox(new[] { (Brep)Obj(host).Geometry }, plane),
+                new HolePlaceParams { Nominal = 12, HoleType = HoleType.Through, Fit = FitClass.Normal }, 0.001);
+
+            var newBolt = Block("Bolt");
+            Assert.Equal("Bolt_Hex_M12x60", newBolt.InstanceDefinition.Name);
+            Near(boltAt, Origin(newBolt));
+            Near(washerAt, Origin(Block("Washer_M12")));
+            Near(new Point3d(50, 50, 10), plane.Origin);
+            Assert.Contains(Rims(host), c => Math.Abs(c.BoundingBox.Max.X - c.BoundingBox.Min.X - 13.2) < 1e-6 && c.Center.DistanceTo(new Point3d(50, 50, c.Center.Z)) < 1e-6);
+        }
+    }
+}

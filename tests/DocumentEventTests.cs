@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DorriLin.Objects;
+using Rhino;
+using Rhino.Geometry;
+using Xunit;
+using static DorriLin.Tests.Harness;
+
+namespace DorriLin.Tests
+{
+    public class DocumentEventTests
+    {
+        static readonly string SaveFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MyRhinoPlugin");
+
+        [Fact]
+        public void J12_SavingANewModelThenOpeningItBringsTheConstraintsBack()
+        {
+            var (plate, link) = ConstraintTests.FixedPlateAndLink();
+            Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
+            var name = "Arm" + Guid.NewGuid().ToString("N");
+            var path = Path.Combine(Path.GetTempPath(), name + ".3dm");
+            try
+            {
+                Run($"Save {path}");
+                Reset();
+                Run($"Open {path}");
+
+                var fixation = Assert.Single(csConnections.Fixations);
+                Assert.Equal(plate, fixation.guid);
+                var joint = Assert.Single(csConnections.Concentricities);
+                Assert.Same(joint, fixation.leftNode);
+                Assert.Equal((link, plate), (joint.firstObjectGuid, joint.secondObjectGuid));
+                Assert.Equal("Concentricity 0", Tree.Nodes[0].Nodes[0].Text);
+            }
+            finally
+            {
+                File.Delete(path);
+                File.Delete(Path.Combine(SaveFolder, name + "_mechSave.dat"));
+            }
+        }
+
+        [Fact]
+        public void J13_DeletingAJointedPartRemovesItsJointFromTheChainAndThePartner()
+        {
+            var (plate, link) = ConstraintTests.FixedPlateAndLink();
+            Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
+
+            Doc.Objects.Delete(link, true);
+
+            Assert.Null(Assert.Single(csConnections.Concentricities).name);
+            Assert.Null(Obj(plate).Attributes.GetUserString("Concentricity 0"));
+            Assert.Empty(Tree.Nodes[0].Nodes);
+        }
+
+        [Fact]
+        public void J13_ADraggedFixedPartIsPutBack()
+        {
+            var (plate, link) = ConstraintTests.FixedPlateAndLink();
+            Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
+
+            Run($"Drag {plate} 0,40,0");
+
+            var fixedPart = Obj(csConnections.Fixations[0].guid);
+            Near(new Point3d(20, 20, 5), fixedPart.Geometry.GetBoundingBox(true).Center);
+            Assert.Equal("0", fixedPart.Attributes.GetUserString("Fixation"));
+            Assert.Equal(2, Doc.Objects.Count());
+        }
+
+        [Fact]
+        public void J13_AClickOnEmptySpaceClearsTheHighlightOnlyWhenNothingIsSelected()
+        {
+            Reset();
+            var part = Add(Bar(0, 0, 10, 10));
+            Doc.Views.Redraw();
+            var before = Doc.Views.LastFrame;
+            Doc.Objects.Select(part);
+            Run("Click");
+            Assert.Same(before, Doc.Views.LastFrame);
+
+            Doc.Objects.UnselectAll();
+            Run("Click");
+            Assert.NotSame(before, Doc.Views.LastFrame);
+        }
+
+        [Fact]
+        public void EachFlagSwallowsOneDeleteOnly()
+        {
+            var (plate, link) = ConstraintTests.FixedPlateAndLink();
+            Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
+            var spare = Add(Bar(0, 100, 10, 110));
+
+            Run("Undo");
+            Doc.Objects.Delete(spare, true);
+            Doc.Objects.Delete(link, true);
+
+            Assert.Null(Obj(plate).Attributes.GetUserString("Concentricity 0"));
+        }
+    }
+}
