@@ -19,6 +19,16 @@ namespace DorriLin.Tests
             return (plate, link);
         }
 
+        /// <summary>The plate and link jointed, and a second link jointed to the link's free hole.</summary>
+        internal static (Guid plate, Guid link, Guid link2) Chain()
+        {
+            var (plate, link) = FixedPlateAndLink();
+            var link2 = Add(Bar(100, 50, 160, 70, 110, 60, 150, 60));
+            Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
+            Run($"nmConcentricity {Hole(link2, 110, 60)} {Hole(link, 60, 20)}");
+            return (plate, link, link2);
+        }
+
         [Fact]
         public void J3_FixationMarksListsAndRefusesASecond()
         {

@@ -79,9 +79,10 @@ namespace DorriLin.Tests
             try
             {
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("tr-TR");
-                var (plate, link) = ConstraintTests.FixedPlateAndLink();
-                Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
+                var (plate, link, link2) = ConstraintTests.Chain();
                 Near(new Point3d(20, 20, 5), csPistonHandler.ParseRotationCenter(Obj(link).Attributes.GetUserString("RotationCenter")));
+                Run($"Drag {link} 0,-40,0");
+                Near(new Point3d(20 + 40 / Math.Sqrt(5), 20 - 80 / Math.Sqrt(5), 5), csPistonHandler.ParseRotationCenter(Obj(link2).Attributes.GetUserString("RotationCenter")));
             }
             finally
             {
