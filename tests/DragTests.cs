@@ -26,5 +26,29 @@ namespace DorriLin.Tests
             Assert.Contains(Doc.Views.DragFrame.DrawnBreps, b => b.GetBoundingBox(true).Center.DistanceTo(joint + toward * 60) < 1e-6);
             Near(joint, Center(plate));
         }
+
+        [Fact]
+        public void DragOfAClosedFourBarLoopKeepsItClosed()
+        {
+            Reset();
+            var frame = Add(Bar(0, 0, 120, 30, 20, 20, 100, 20));
+            var crank = Add(Bar(200, 0, 210, 40, 205, 5, 205, 35));
+            var rocker = Add(Bar(300, 0, 310, 40, 305, 5, 305, 35));
+            var coupler = Add(Bar(400, 0, 490, 10, 405, 5, 485, 5));
+            Run($"nmFixation {frame}");
+            Run($"nmConcentricity {Hole(crank, 205, 5)} {Hole(frame, 20, 20)}");
+            Run($"nmConcentricity {Hole(rocker, 305, 5)} {Hole(frame, 100, 20)}");
+            Run($"nmConcentricity {Hole(coupler, 405, 5)} {Hole(crank, 20, 50)}");
+            Run($"nmConcentricity {Hole(coupler, 100, 50)} {Hole(rocker, 100, 50)}");
+
+            Run($"Drag {crank} 20,0,0");
+
+            // The crank points at the drag target (40,35); the parallel rocker follows and the
+            // coupler is carried level between their tips (44,38) and (124,38).
+            Near(new Point3d(32, 29, 5), Center(crank));
+            Near(new Point3d(112, 29, 5), Center(rocker));
+            Near(new Point3d(84, 38, 5), Center(coupler));
+            Near(new Point3d(60, 15, 5), Center(frame));
+        }
     }
 }
