@@ -102,9 +102,6 @@ namespace Rhino.Display
 
         // Host-side: the curves drawn in this frame.
         public List<Curve> DrawnCurves { get; } = new List<Curve>();
-
-        // Host-side: the objects a conduit hid in this frame (DrawObject set to false).
-        public List<Guid> HiddenObjectIds { get; } = new List<Guid>();
     }
 
     public class DisplayMaterial
@@ -153,10 +150,6 @@ namespace Rhino.DocObjects.Tables
                     foreach (var c in conduits)
                     {
                         HostCall.Guard(() => c.CallPreDrawObject(e), "DisplayConduit.PreDrawObject");
-                    }
-                    if (!e.DrawObject)
-                    {
-                        frame.HiddenObjectIds.Add(obj.Id);
                     }
                 }
                 foreach (var c in conduits)
