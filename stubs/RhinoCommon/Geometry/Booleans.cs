@@ -11,7 +11,10 @@ namespace Rhino.Geometry
     {
         // Keeps the first brep's faces and adds the cutter's faces reversed, each swept face cut down
         // to the first brep's extent along its axis; the rims become edges and holes in the planar
-        // faces they lie on. Empty when the breps do not overlap.
+        // faces they lie on. Cutter faces that end inside the first brep (the floor of a blind hole
+        // or counterbore) are kept too, and a swept face running through such a floor (the through
+        // hole of a counterbore) ends there and leaves a hole in it. Empty when the breps do not
+        // overlap.
         public static Brep[] CreateBooleanDifference(Brep firstBrep, Brep secondBrep, double tolerance)
         {
             if (firstBrep == null || secondBrep == null || firstBrep.Faces.Count == 0 || secondBrep.Faces.Count == 0)
@@ -26,20 +29,38 @@ namespace Rhino.Geometry
             }
             var result = firstBrep.DuplicateBrep();
             var original = result.Faces.ToList();
-            bool cut = false;
-            var rims = new List<double>();
+            var floors = new List<BrepFace>();
             foreach (var f in secondBrep.Faces)
             {
-                if (!f.Srf.Axis(out var o, out var dir, out var own))
+                if (f.Srf is PlaneSurface && IsInside(firstBrep, f.GetBoundingBox(true).Center, tol))
                 {
-                    continue;
+                    var floor = f.Clone();
+                    floor.Reversed = !f.Reversed;
+                    floors.Add(floor);
                 }
-                if (!Extent(firstBrep, o, dir, tol, out var e0, out var e1))
+            }
+            bool cut = false;
+            foreach (var f in secondBrep.Faces)
+            {
+                if (!f.Srf.Axis(out var o, out var dir, out var own) || !Extent(firstBrep, o, dir, tol, out var e0, out var e1))
                 {
                     continue;
                 }
                 double w0 = Math.Max(Math.Min(own.T0, own.T1), e0);
                 double w1 = Math.Min(Math.Max(own.T0, own.T1), e1);
+                foreach (var floor in floors)
+                {
+                    // The part on the floor's open side (where its normal points) is in the pocket.
+                    if (floor.GetPlane(out var pl) && Math.Abs(Math.Abs(pl.ZAxis * dir) - 1) <= 1e-6)
+                    {
+                        double w = (pl.Origin - o) * dir;
+                        var rim = w > w0 + tol && w < w1 - tol ? f.Srf.RimAt(w) : null;
+                        if (rim != null && Holds(floor, rim, tol, true))
+                        {
+                            (w0, w1) = floor.OutwardNormal(0, 0) * dir > 0 ? (w0, w) : (w, w1);
+                        }
+                    }
+                }
                 if (w1 - w0 <= tol)
                 {
                     continue;
@@ -51,32 +72,23 @@ namespace Rhino.Geometry
                 }
                 result.AddFace(piece);
                 cut = true;
-                foreach (var w in new[] { w0, w1 })
+                // Its rims and seam become edges, each rim a hole in the face it lies on (a floor's own
+                // outline is not a hole in it).
+                foreach (var (edge, _) in piece.Srf.Boundary())
                 {
-                    var rim = piece.Srf.RimAt(w);
-                    if (rim == null)
-                    {
-                        continue;
-                    }
-                    result.AddEdge(rim, 2);
-                    var host = original.FirstOrDefault(h => Holds(h, rim, tol));
-                    host?.Holes.Add(rim.DuplicateCurve());
+                    result.AddEdge(edge, 2);
+                    var host = !edge.IsClosed ? null
+                        : original.FirstOrDefault(h => Holds(h, edge, tol, false)) ?? floors.FirstOrDefault(h => Holds(h, edge, tol, true));
+                    host?.Holes.Add(edge.DuplicateCurve());
                 }
-                result.AddEdge(new LineCurve(new Line(piece.Srf.Pt(0, w0), piece.Srf.Pt(0, w1))), 2);
             }
             if (!cut)
             {
                 return new Brep[0];
             }
-            // Cutter faces that end inside the first brep (the floor of a blind hole) are kept too.
-            foreach (var f in secondBrep.Faces)
+            foreach (var floor in floors)
             {
-                if (f.Srf is PlaneSurface && IsInside(firstBrep, f.GetBoundingBox(true).Center, tol))
-                {
-                    var floor = f.Clone();
-                    floor.Reversed = !f.Reversed;
-                    result.AddFace(floor);
-                }
+                result.AddFace(floor);
             }
             return new[] { result };
         }
@@ -151,8 +163,9 @@ namespace Rhino.Geometry
             return w1 - w0 > tol;
         }
 
-        // A planar face that a rim curve lies on (coplanar, inside its outer boundary).
-        private static bool Holds(BrepFace f, Curve rim, double tol)
+        // A planar face that a rim curve lies on (coplanar, inside its outer boundary; strictly inside
+        // when asked).
+        private static bool Holds(BrepFace f, Curve rim, double tol, bool strict)
         {
             if (!f.GetPlane(out var pl))
             {
@@ -164,7 +177,8 @@ namespace Rhino.Geometry
                 return false;
             }
             var c = rim.GetBoundingBox(true).Center;
-            return Math.Abs(pl.DistanceTo(c)) <= tol && f.Contains(pl.ClosestPoint(rim.PointAtStart), tol, true) && f.Contains(c, tol, true);
+            double grow = strict ? -tol : tol;
+            return Math.Abs(pl.DistanceTo(c)) <= tol && f.Contains(pl.ClosestPoint(rim.PointAtStart), grow, true) && f.Contains(c, grow, true);
         }
 
         // Strictly inside a closed brep: off its boundary, and an odd number of crossings on a ray.

@@ -100,23 +100,17 @@ namespace Rhino.Geometry
             return best;
         }
 
+        // Transforms are rigid (see Transform), so an arc keeps its radius.
         internal void Transform(Transform x)
         {
-            if (!IsArc)
+            if (IsArc)
+            {
+                Circle.Plane.Transform(x);
+            }
+            else
             {
                 Line = new Line(x * Line.From, x * Line.To);
-                return;
             }
-            double s = x.SimilarityScale();
-            if (s == 0.0)
-            {
-                var o = x * Circle.Plane.Origin;
-                s = 0.5 * ((x * (Circle.Plane.Origin + Circle.Plane.XAxis)) - o).Length
-                  + 0.5 * ((x * (Circle.Plane.Origin + Circle.Plane.YAxis)) - o).Length;
-            }
-            var pl = Circle.Plane;
-            pl.Transform(x);
-            Circle = new Circle(pl, Circle.Radius * s);
         }
 
         internal BoundingBox Box()

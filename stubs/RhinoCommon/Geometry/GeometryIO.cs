@@ -5,11 +5,13 @@ using Rhino.Geometry;
 
 namespace Rhino.FileIO
 {
-    // Lossless binary form of every stand-in geometry type (doubles are written bit for bit).
+    // Lossless binary form of the stand-in geometry types (doubles are written bit for bit). A
+    // BrepFace or BrepEdge never comes here: documents and File3dm hold copies, which are breps
+    // and plain curves.
     internal static class GeometryIO
     {
         private const byte None = 0, LineC = 1, ArcC = 2, PolyC = 3, NurbsC = 4;
-        private const byte PlaneS = 10, CylS = 11, ConeS = 12, ExtrS = 13, BrepG = 20;
+        private const byte PlaneS = 10, ConeS = 12, ExtrS = 13, BrepG = 20;
 
         internal static void Write(BinaryWriter w, GeometryBase g)
         {
@@ -17,9 +19,6 @@ namespace Rhino.FileIO
             {
                 case null:
                     w.Write(None);
-                    break;
-                case BrepEdge e:
-                    Write(w, e.EdgeCurve);
                     break;
                 case Curve c:
                     w.Write(c is LineCurve ? LineC : c is ArcCurve ? ArcC : c is PolylineCurve ? PolyC : NurbsC);
@@ -43,26 +42,17 @@ namespace Rhino.FileIO
                         }
                     }
                     break;
-                case BrepFace f:
-                    Write(w, f.DuplicateFace(false));
-                    break;
                 case PlaneSurface ps:
                     w.Write(PlaneS);
                     Write(w, ps.Frame);
                     Write(w, ps.U);
                     Write(w, ps.V);
                     break;
-                case CylinderSurface cs:
-                    w.Write(CylS);
-                    Write(w, cs.Base.Plane);
-                    w.Write(cs.Base.Radius);
-                    Write(w, cs.V);
-                    break;
                 case ConeSurface co:
                     w.Write(ConeS);
                     Write(w, co.Pl);
                     w.Write(co.R);
-                    w.Write(co.H);
+                    w.Write(co.Slope);
                     Write(w, co.V);
                     break;
                 case Extrusion ex:
@@ -131,11 +121,6 @@ namespace Rhino.FileIO
                     return c;
                 case PlaneS:
                     return new PlaneSurface(ReadPlane(r), ReadInterval(r), ReadInterval(r));
-                case CylS:
-                {
-                    var pl = ReadPlane(r);
-                    return new CylinderSurface(new Circle(pl, r.ReadDouble()), ReadInterval(r));
-                }
                 case ConeS:
                     return new ConeSurface(ReadPlane(r), r.ReadDouble(), r.ReadDouble(), ReadInterval(r));
                 case ExtrS:

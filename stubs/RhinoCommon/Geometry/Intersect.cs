@@ -160,28 +160,17 @@ namespace Rhino.Geometry.Intersect
                     cand.Add(-ps.Frame.DistanceTo(a) / dn);
                 }
             }
-            else if (srf is CylinderSurface cs)
-            {
-                Local(cs.Base.Plane, a, d, out var p0, out var p1);
-                cand.AddRange(Quadratic(p1.X * p1.X + p1.Y * p1.Y, 2 * (p0.X * p1.X + p0.Y * p1.Y), p0.X * p0.X + p0.Y * p0.Y - cs.Base.Radius * cs.Base.Radius)
-                    .Where(t => InRange(cs.V, p0.Z + t * p1.Z, tol)));
-            }
             else if (srf is ConeSurface co)
             {
                 Local(co.Pl, a, d, out var p0, out var p1);
-                double k = co.R / co.H;
-                // x^2 + y^2 = (R - k w)^2 with everything linear in t.
-                double c0 = co.R - k * p0.Z, c1 = -k * p1.Z;
+                // x^2 + y^2 = (R - Slope w)^2 with everything linear in t.
+                double c0 = co.R - co.Slope * p0.Z, c1 = -co.Slope * p1.Z;
                 cand.AddRange(Quadratic(p1.X * p1.X + p1.Y * p1.Y - c1 * c1, 2 * (p0.X * p1.X + p0.Y * p1.Y - c0 * c1), p0.X * p0.X + p0.Y * p0.Y - c0 * c0)
                     .Where(t => InRange(co.V, p0.Z + t * p1.Z, tol)));
             }
             else if (srf is Extrusion ex)
             {
                 cand.AddRange(LineExtrusion(line, ex, tol));
-            }
-            else if (srf is BrepFace bf)
-            {
-                cand.AddRange(LineSurface(line, bf.Srf, tol));
             }
             foreach (var t in cand)
             {

@@ -83,6 +83,36 @@ namespace Rhino.Geometry
         // Boundary edges of the untrimmed surface with their use count (a seam is used twice).
         internal abstract List<(Curve, int)> Boundary();
 
+        // A swept surface's boundary: its rims at both ends of its axis range (used once; a cone's
+        // apex has none) and its seam, the line from surface point (u, v0) to (u, v1) (used twice).
+        internal List<(Curve, int)> SweptBoundary(double u, double v0, double v1)
+        {
+            Axis(out _, out _, out var range);
+            var r = new List<(Curve, int)>();
+            foreach (var w in new[] { range.T0, range.T1 })
+            {
+                var rim = RimAt(w);
+                if (rim != null)
+                {
+                    r.Add((rim, 1));
+                }
+            }
+            r.Add((new LineCurve(new Line(Pt(u, v0), Pt(u, v1))), 2));
+            return r;
+        }
+
+        // The box of the boundary curves: exact for a plane (its corners), a swept (ruled) surface
+        // (its rims and seam) and a face (its outer loop).
+        public override BoundingBox GetBoundingBox(bool accurate)
+        {
+            var bb = BoundingBox.Empty;
+            foreach (var e in Boundary())
+            {
+                bb.Union(e.Item1.GetBoundingBox(true));
+            }
+            return bb;
+        }
+
         internal override GeometryBase Copy() => Dup();
 
         internal abstract Surface Dup();
@@ -131,120 +161,36 @@ namespace Rhino.Geometry
             return r;
         }
 
-        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Corners());
-
-        public override bool Transform(Transform xform)
-        {
-            double s = xform.SimilarityScale();
-            if (!Frame.Transform(xform))
-            {
-                return false;
-            }
-            s = s == 0 ? 1 : s;
-            U = new Interval(U.T0 * s, U.T1 * s);
-            V = new Interval(V.T0 * s, V.T1 * s);
-            return true;
-        }
+        // Transforms are rigid (see Transform), so the extents stay.
+        public override bool Transform(Transform xform) => Frame.Transform(xform);
 
         internal override Surface Dup() => new PlaneSurface(Frame, U, V);
     }
 
-    // The circle swept along its plane's Z axis; u is the angle, v the height (axis coordinate).
-    internal sealed class CylinderSurface : Surface
-    {
-        internal Circle Base;
-        internal Interval V;
-
-        internal CylinderSurface(Circle baseCircle, Interval v)
-        {
-            Base = baseCircle;
-            V = v;
-        }
-
-        private Plane Pl => Base.Plane;
-
-        internal override Point3d Pt(double u, double v) => Base.PointAt(u) + Pl.ZAxis * v;
-        internal override Vector3d DerU(double u, double v) => Base.TangentAt(u);
-        internal override Vector3d Normal(double u, double v) => Vector3d.Sum(Pl.XAxis * Math.Cos(u), Pl.YAxis * Math.Sin(u)).Unit();
-
-        internal override bool Closest(Point3d p, out double u, out double v)
-        {
-            u = Base.ClosestAngle(p);
-            v = V.Clamp((p - Pl.Origin) * Pl.ZAxis);
-            return true;
-        }
-
-        internal override bool Axis(out Point3d origin, out Vector3d dir, out Interval range)
-        {
-            origin = Pl.Origin;
-            dir = Pl.ZAxis;
-            range = V;
-            return true;
-        }
-
-        internal override Surface Clip(double w0, double w1) => new CylinderSurface(Base, new Interval(w0, w1));
-
-        internal override Curve RimAt(double w) => new ArcCurve(new Circle(Pl, Pl.Origin + Pl.ZAxis * w, Base.Radius));
-
-        internal override List<(Curve, int)> Boundary()
-        {
-            return new List<(Curve, int)>
-            {
-                (RimAt(V.T0), 1),
-                (RimAt(V.T1), 1),
-                (new LineCurve(new Line(Pt(0, V.T0), Pt(0, V.T1))), 2)
-            };
-        }
-
-        public override BoundingBox GetBoundingBox(bool accurate)
-        {
-            var bb = RimAt(V.T0).GetBoundingBox(true);
-            bb.Union(RimAt(V.T1).GetBoundingBox(true));
-            return bb;
-        }
-
-        public override bool Transform(Transform xform)
-        {
-            double s = xform.SimilarityScale();
-            var pl = Base.Plane;
-            if (!pl.Transform(xform))
-            {
-                return false;
-            }
-            s = s == 0 ? 1 : s;
-            Base = new Circle(pl, Base.Radius * s);
-            V = new Interval(V.T0 * s, V.T1 * s);
-            return true;
-        }
-
-        internal override Surface Dup() => new CylinderSurface(Base, V);
-    }
-
-    // Base circle of radius R on the plane, apex at Origin + H * ZAxis; u is the angle, v the
-    // axis coordinate (between 0 and H).
+    // Base circle of radius R on the plane, its radius shrinking by Slope per unit along the plane's
+    // Z axis: a cylinder when Slope is 0, else a cone with its apex at Origin + (R / Slope) * ZAxis.
+    // u is the angle, v the axis coordinate.
     internal sealed class ConeSurface : Surface
     {
         internal Plane Pl;
-        internal double R, H;
+        internal double R, Slope;
         internal Interval V;
 
-        internal ConeSurface(Plane plane, double radius, double height, Interval v)
+        internal ConeSurface(Plane plane, double radius, double slope, Interval v)
         {
             Pl = plane;
             R = radius;
-            H = height;
+            Slope = slope;
             V = v;
         }
 
-        internal double RadiusAt(double w) => R * (1 - w / H);
-
         private Vector3d Radial(double u) => Vector3d.Sum(Pl.XAxis * Math.Cos(u), Pl.YAxis * Math.Sin(u));
 
-        internal override Point3d Pt(double u, double v) => Pl.Origin + Radial(u) * RadiusAt(v) + Pl.ZAxis * v;
+        internal override Point3d Pt(double u, double v) => Pl.Origin + Radial(u) * (R - Slope * v) + Pl.ZAxis * v;
         internal override Vector3d DerU(double u, double v) => Vector3d.Sum(Pl.XAxis * -Math.Sin(u), Pl.YAxis * Math.Cos(u));
 
         // Points away from the axis whichever way the apex lies.
-        internal override Vector3d Normal(double u, double v) => Vector3d.Sum(Radial(u) * Math.Abs(H), Pl.ZAxis * (R * Math.Sign(H))).Unit();
+        internal override Vector3d Normal(double u, double v) => Vector3d.Sum(Radial(u), Pl.ZAxis * Slope).Unit();
 
         internal override bool Closest(Point3d p, out double u, out double v)
         {
@@ -254,11 +200,11 @@ namespace Rhino.Geometry
             {
                 u += 2 * Math.PI;
             }
-            // Closest point on the generating line (base rim point to apex) in the half plane of u.
+            // Closest point on the generating line (base rim point a, direction g per unit of v) in
+            // the half plane of u.
             var a = Pl.Origin + Radial(u) * R;
-            var apex = Pl.Origin + Pl.ZAxis * H;
-            double t = new Line(a, apex).ClosestParameter(p);
-            v = V.Clamp(t * H);
+            var g = Vector3d.Sum(Pl.ZAxis, Radial(u) * -Slope);
+            v = V.Clamp(((p - a) * g) / (g * g));
             return true;
         }
 
@@ -270,62 +216,20 @@ namespace Rhino.Geometry
             return true;
         }
 
-        internal override Surface Clip(double w0, double w1) => new ConeSurface(Pl, R, H, new Interval(w0, w1));
+        internal override Surface Clip(double w0, double w1) => new ConeSurface(Pl, R, Slope, new Interval(w0, w1));
 
         internal override Curve RimAt(double w)
         {
-            double r = RadiusAt(w);
+            double r = R - Slope * w;
             return Math.Abs(r) <= 1e-12 * Math.Max(1, R) ? null : new ArcCurve(new Circle(Pl, Pl.Origin + Pl.ZAxis * w, r));
         }
 
-        internal override List<(Curve, int)> Boundary()
-        {
-            var r = new List<(Curve, int)>();
-            foreach (var w in new[] { V.T0, V.T1 })
-            {
-                var rim = RimAt(w);
-                if (rim != null)
-                {
-                    r.Add((rim, 1));
-                }
-            }
-            r.Add((new LineCurve(new Line(Pt(0, V.T0), Pt(0, V.T1))), 2));
-            return r;
-        }
+        internal override List<(Curve, int)> Boundary() => SweptBoundary(0, V.T0, V.T1);
 
-        public override BoundingBox GetBoundingBox(bool accurate)
-        {
-            var bb = BoundingBox.Empty;
-            foreach (var w in new[] { V.T0, V.T1 })
-            {
-                var rim = RimAt(w);
-                if (rim != null)
-                {
-                    bb.Union(rim.GetBoundingBox(true));
-                }
-                else
-                {
-                    bb.Union(Pl.Origin + Pl.ZAxis * w);
-                }
-            }
-            return bb;
-        }
+        // Transforms are rigid (see Transform), so the radius and slope stay.
+        public override bool Transform(Transform xform) => Pl.Transform(xform);
 
-        public override bool Transform(Transform xform)
-        {
-            double s = xform.SimilarityScale();
-            if (!Pl.Transform(xform))
-            {
-                return false;
-            }
-            s = s == 0 ? 1 : s;
-            R *= s;
-            H *= s;
-            V = new Interval(V.T0 * s, V.T1 * s);
-            return true;
-        }
-
-        internal override Surface Dup() => new ConeSurface(Pl, R, H, V);
+        internal override Surface Dup() => new ConeSurface(Pl, R, Slope, V);
     }
 
     // A profile curve swept along a direction: u is the profile parameter, v runs 0..1 along it.
@@ -407,23 +311,14 @@ namespace Rhino.Geometry
 
         internal override List<(Curve, int)> Boundary()
         {
-            double len = Dir.Length;
-            var r = new List<(Curve, int)> { (RimAt(V.T0 * len), 1), (RimAt(V.T1 * len), 1) };
-            double t0 = Profile.Domain.T0, t1 = Profile.Domain.T1;
-            r.Add((new LineCurve(new Line(Pt(t0, V.T0), Pt(t0, V.T1))), Profile.IsClosed ? 2 : 1));
+            var r = SweptBoundary(Profile.Domain.T0, V.T0, V.T1);
             if (!Profile.IsClosed)
             {
-                r.Add((new LineCurve(new Line(Pt(t1, V.T0), Pt(t1, V.T1))), 1));
+                // An open profile leaves two open side lines instead of a seam.
+                r[r.Count - 1] = (r[r.Count - 1].Item1, 1);
+                r.Add((new LineCurve(new Line(Pt(Profile.Domain.T1, V.T0), Pt(Profile.Domain.T1, V.T1))), 1));
             }
             return r;
-        }
-
-        public override BoundingBox GetBoundingBox(bool accurate)
-        {
-            double len = Dir.Length;
-            var bb = RimAt(V.T0 * len).GetBoundingBox(true);
-            bb.Union(RimAt(V.T1 * len).GetBoundingBox(true));
-            return bb;
         }
 
         public override bool Transform(Transform xform)

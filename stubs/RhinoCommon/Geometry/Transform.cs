@@ -150,18 +150,15 @@ namespace Rhino.Geometry
             return new Transform(r);
         }
 
+        // Every transform that can be built (translations, rotations, maps between orthonormal
+        // planes and their products) is rigid with a bottom row of 0, 0, 0, 1.
         public static Point3d operator *(Transform t, Point3d p)
         {
             double x = p.X, y = p.Y, z = p.Z;
-            double w = t[3, 0] * x + t[3, 1] * y + t[3, 2] * z + t[3, 3];
-            if (w == 0.0)
-            {
-                w = 1.0;
-            }
             return new Point3d(
-                (t[0, 0] * x + t[0, 1] * y + t[0, 2] * z + t[0, 3]) / w,
-                (t[1, 0] * x + t[1, 1] * y + t[1, 2] * z + t[1, 3]) / w,
-                (t[2, 0] * x + t[2, 1] * y + t[2, 2] * z + t[2, 3]) / w);
+                t[0, 0] * x + t[0, 1] * y + t[0, 2] * z + t[0, 3],
+                t[1, 0] * x + t[1, 1] * y + t[1, 2] * z + t[1, 3],
+                t[2, 0] * x + t[2, 1] * y + t[2, 2] * z + t[2, 3]);
         }
 
         // Applies the linear part only (for directions).
@@ -171,30 +168,6 @@ namespace Rhino.Geometry
                 this[0, 0] * v.X + this[0, 1] * v.Y + this[0, 2] * v.Z,
                 this[1, 0] * v.X + this[1, 1] * v.Y + this[1, 2] * v.Z,
                 this[2, 0] * v.X + this[2, 1] * v.Y + this[2, 2] * v.Z);
-        }
-
-        // Uniform scale factor of the linear part when it is a similarity (rotation, reflection,
-        // uniform scale, translation); otherwise 0.
-        internal double SimilarityScale()
-        {
-            if (!IsValid || Math.Abs(this[3, 0]) + Math.Abs(this[3, 1]) + Math.Abs(this[3, 2]) > 1e-12 || Math.Abs(this[3, 3] - 1.0) > 1e-12)
-            {
-                return 0.0;
-            }
-            var cx = ApplyToVector(Vector3d.XAxis);
-            var cy = ApplyToVector(Vector3d.YAxis);
-            var cz = ApplyToVector(Vector3d.ZAxis);
-            double s = cx.Length;
-            double tol = 1e-9 * Math.Max(1.0, s);
-            if (s < 1e-12 || Math.Abs(cy.Length - s) > tol || Math.Abs(cz.Length - s) > tol)
-            {
-                return 0.0;
-            }
-            if (Math.Abs(cx * cy) > tol * s || Math.Abs(cy * cz) > tol * s || Math.Abs(cx * cz) > tol * s)
-            {
-                return 0.0;
-            }
-            return s;
         }
     }
 }
