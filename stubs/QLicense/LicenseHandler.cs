@@ -13,9 +13,9 @@ namespace QLicense
     public static class LicenseHandler
     {
         /// <summary>
-        /// This machine's UID: SHA-256 of the machine id (Linux /etc/machine-id, Windows
-        /// MachineGuid), the machine name and the processor count, first 10 bytes as hex in
-        /// five groups of four, e.g. "1A2B-3C4D-5E6F-7A8B-9C0D".
+        /// This machine's UID: SHA-256 of the machine id (Linux /etc/machine-id), the machine name
+        /// and the processor count, first 10 bytes as hex in five groups of four, e.g.
+        /// "1A2B-3C4D-5E6F-7A8B-9C0D".
         /// </summary>
         public static string GenerateUID()
         {
@@ -52,19 +52,6 @@ namespace QLicense
                 {
                 }
             }
-            try
-            {
-                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                {
-                    using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
-                    {
-                        return key?.GetValue("MachineGuid") as string ?? "";
-                    }
-                }
-            }
-            catch (Exception)
-            {
-            }
             return "";
         }
 
@@ -83,6 +70,10 @@ namespace QLicense
                 licStatus = LicenseStatus.Empty;
                 validationMsg = "No license was given.";
                 return null;
+            }
+            if (certPubKeyData == null || certPubKeyData.Length == 0)
+            {
+                return Refuse(LicenseStatus.CryptographicError, "No public key is available to verify the license.", out licStatus, out validationMsg);
             }
             try
             {
@@ -104,10 +95,6 @@ namespace QLicense
                 using (var reader = XmlReader.Create(new MemoryStream(xmlBytes), settings))
                 {
                     doc.Load(reader);
-                }
-                if (certPubKeyData == null || certPubKeyData.Length == 0)
-                {
-                    return Refuse(LicenseStatus.CryptographicError, "No public key is available to verify the license.", out licStatus, out validationMsg);
                 }
                 X509Certificate2 cert;
                 try

@@ -9,13 +9,13 @@ using System.Runtime.Serialization;
 
 namespace Rhino.DocObjects
 {
-    // Serialised as strings, ints and int/string arrays only, so that a binder that knows this one
-    // type can read it back.
+    // Serialised as one byte array (what Write makes), so that a binder that knows this one type can
+    // read it back. User-string keys are case-insensitive; a key keeps the case it was first set with.
     [Serializable]
     public class ObjectAttributes : ISerializable
     {
         private readonly List<int> groups = new List<int>();
-        private readonly NameValueCollection userStrings = new NameValueCollection(StringComparer.Ordinal);
+        private readonly NameValueCollection userStrings = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
 
         public ObjectAttributes()
         {
@@ -24,33 +24,14 @@ namespace Rhino.DocObjects
 
         protected ObjectAttributes(SerializationInfo info, StreamingContext context)
         {
-            ObjectId = new Guid(info.GetString("ObjectId"));
-            ObjectColor = Color.FromArgb(info.GetInt32("ObjectColor"));
-            ColorSource = (ObjectColorSource)info.GetInt32("ColorSource");
-            LayerIndex = info.GetInt32("LayerIndex");
-            groups.AddRange((int[])info.GetValue("Groups", typeof(int[])));
-            var keys = (string[])info.GetValue("Keys", typeof(string[]));
-            var values = (string[])info.GetValue("Values", typeof(string[]));
-            for (int i = 0; i < keys.Length; i++)
-            {
-                userStrings[keys[i]] = values[i];
-            }
+            Read(new BinaryReader(new MemoryStream((byte[])info.GetValue("Data", typeof(byte[])))));
         }
 
         public void GetObjectData(SerializationInfo info, StreamingContext context)
         {
-            info.AddValue("ObjectId", ObjectId.ToString());
-            info.AddValue("ObjectColor", ObjectColor.ToArgb());
-            info.AddValue("ColorSource", (int)ColorSource);
-            info.AddValue("LayerIndex", LayerIndex);
-            info.AddValue("Groups", groups.ToArray());
-            info.AddValue("Keys", userStrings.AllKeys);
-            var values = new string[userStrings.Count];
-            for (int i = 0; i < values.Length; i++)
-            {
-                values[i] = userStrings[i];
-            }
-            info.AddValue("Values", values);
+            var data = new MemoryStream();
+            Write(new BinaryWriter(data));
+            info.AddValue("Data", data.ToArray());
         }
 
         public Color ObjectColor { get; set; }
@@ -155,27 +136,24 @@ namespace Rhino.DocObjects
             }
         }
 
-        internal static ObjectAttributes Read(BinaryReader r)
+        // Fills these (new, empty) attributes from what Write wrote.
+        internal void Read(BinaryReader r)
         {
-            var a = new ObjectAttributes
-            {
-                ObjectId = new Guid(r.ReadString()),
-                ObjectColor = Color.FromArgb(r.ReadInt32()),
-                ColorSource = (ObjectColorSource)r.ReadInt32(),
-                LayerIndex = r.ReadInt32()
-            };
+            ObjectId = new Guid(r.ReadString());
+            ObjectColor = Color.FromArgb(r.ReadInt32());
+            ColorSource = (ObjectColorSource)r.ReadInt32();
+            LayerIndex = r.ReadInt32();
             int n = r.ReadInt32();
             for (int i = 0; i < n; i++)
             {
-                a.groups.Add(r.ReadInt32());
+                groups.Add(r.ReadInt32());
             }
             n = r.ReadInt32();
             for (int i = 0; i < n; i++)
             {
                 string key = r.ReadString();
-                a.userStrings[key] = r.ReadString();
+                userStrings[key] = r.ReadString();
             }
-            return a;
         }
     }
 }

@@ -74,7 +74,7 @@ namespace Rhino.Display
         public bool DrawObject { get; set; } = true;
     }
 
-    // One frame. It keeps copies of what it was asked to draw.
+    // One frame. It keeps copies of the breps it was asked to draw.
     public class DisplayPipeline
     {
         internal DisplayPipeline()
@@ -89,19 +89,13 @@ namespace Rhino.Display
             }
         }
 
+        // Curves drawn are not recorded (nothing reads them).
         public void DrawCurve(Curve curve, Color color)
         {
-            if (curve != null)
-            {
-                DrawnCurves.Add(curve.DuplicateCurve());
-            }
         }
 
         // Host-side: the breps drawn shaded in this frame.
         public List<Brep> DrawnBreps { get; } = new List<Brep>();
-
-        // Host-side: the curves drawn in this frame.
-        public List<Curve> DrawnCurves { get; } = new List<Curve>();
     }
 
     public class DisplayMaterial

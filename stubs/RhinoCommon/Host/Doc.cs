@@ -97,19 +97,11 @@ namespace Rhino
         // Host-side: raises Idle once (the host program calls it after the plug-in has loaded).
         public static void RaiseIdle()
         {
-            var handler = Idle;
-            if (handler == null)
-            {
-                return;
-            }
-            foreach (EventHandler h in handler.GetInvocationList())
-            {
-                HostCall.Guard(() => h(null, EventArgs.Empty), "Idle handler");
-            }
+            HostCall.Each(Idle, h => h(null, EventArgs.Empty), "Idle handler");
         }
 
-        // Host-side: the Result of the last command RunScript ran (built-ins included).
-        public static Result LastCommandResult { get; internal set; } = Result.Nothing;
+        // The Result of the last command RunScript ran (built-ins included).
+        internal static Result LastCommandResult { get; set; } = Result.Nothing;
 
         // Host-side: every exception the host caught from plug-in code (commands, event handlers,
         // conduits, mouse callbacks, panels); it is also printed on standard error. Tests may clear it.
@@ -127,13 +119,15 @@ namespace Rhino
     {
         internal static void Raise<T>(EventHandler<T> handler, object sender, T args)
         {
-            if (handler == null)
+            Each(handler, h => h(sender, args), typeof(T).Name + " handler");
+        }
+
+        // Calls each handler of an event in turn, each one guarded.
+        internal static void Each<D>(D handler, Action<D> call, string where) where D : Delegate
+        {
+            foreach (D h in handler?.GetInvocationList() ?? new Delegate[0])
             {
-                return;
-            }
-            foreach (EventHandler<T> h in handler.GetInvocationList())
-            {
-                Guard(() => h(sender, args), typeof(T).Name + " handler");
+                Guard(() => call(h), where);
             }
         }
 

@@ -225,8 +225,6 @@ namespace Rhino.Input.Custom
     public class GetPoint
     {
         private string prompt = "";
-        private Surface constraint;
-        private bool allowOff = true;
         private Point3d point = Point3d.Unset;
 
         public void SetCommandPrompt(string prompt)
@@ -234,10 +232,9 @@ namespace Rhino.Input.Custom
             this.prompt = prompt ?? "";
         }
 
+        // The point is taken as given: the only caller allows points off the surface.
         public bool Constrain(Surface surface, bool allowPickingPointsNotOnObject)
         {
-            constraint = surface;
-            allowOff = allowPickingPointsNotOnObject;
             return surface != null;
         }
 
@@ -257,10 +254,6 @@ namespace Rhino.Input.Custom
             {
                 RhinoApp.WriteLine($"{prompt}: answer \"{answer}\" refused");
                 return GetResult.Cancel;
-            }
-            if (constraint != null && !allowOff && constraint.ClosestPoint(p, out double u, out double v))
-            {
-                p = constraint.PointAt(u, v);
             }
             point = p;
             return GetResult.Point;

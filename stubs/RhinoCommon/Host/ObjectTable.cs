@@ -143,7 +143,8 @@ namespace Rhino.DocObjects.Tables
             return Transform(FindId(objectId), xform, deleteOriginal);
         }
 
-        // Does nothing for a stale object (one that is no longer the live object for its id).
+        // Replaces the object (every caller deletes the original). Does nothing for a stale object
+        // (one that is no longer the live object for its id).
         public Guid Transform(RhinoObject obj, Transform xform, bool deleteOriginal)
         {
             if (obj == null || !obj.IsLive)
@@ -154,12 +155,6 @@ namespace Rhino.DocObjects.Tables
             if (!geometry.Transform(xform))
             {
                 return Guid.Empty;
-            }
-            if (!deleteOriginal)
-            {
-                var attrs = obj.Attributes.Duplicate();
-                attrs.ObjectId = Guid.Empty;
-                return AddObject(geometry, attrs).Id;
             }
             Swap(obj, geometry);
             return obj.Id;
@@ -251,8 +246,6 @@ namespace Rhino.DocObjects.Tables
             this.doc = doc;
         }
 
-        internal IReadOnlyList<InstanceDefinition> All => definitions;
-
         internal InstanceDefinition ByIndex(int index)
         {
             return index >= 0 && index < definitions.Count ? definitions[index] : null;
@@ -264,6 +257,7 @@ namespace Rhino.DocObjects.Tables
         }
 
         // Returns the new definition's index, or -1 when the name is taken or there is no geometry.
+        // The description and attributes are not kept (nothing reads them).
         public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
         {
             if (string.IsNullOrEmpty(name) || geometry == null || Find(name, true) != null)
@@ -286,13 +280,7 @@ namespace Rhino.DocObjects.Tables
             {
                 return -1;
             }
-            var attrs = (attributes ?? Enumerable.Empty<ObjectAttributes>()).Select(a => a?.Duplicate() ?? new ObjectAttributes()).ToList();
-            return AddDefinition(name, description, parts, attrs);
-        }
-
-        internal int AddDefinition(string name, string description, List<GeometryBase> parts, List<ObjectAttributes> attrs)
-        {
-            definitions.Add(new InstanceDefinition(definitions.Count, name, description, parts, attrs));
+            definitions.Add(new InstanceDefinition(definitions.Count, name, parts));
             return definitions.Count - 1;
         }
     }

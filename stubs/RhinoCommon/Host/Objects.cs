@@ -131,25 +131,19 @@ namespace Rhino.DocObjects
 
     public class InstanceDefinition
     {
-        internal InstanceDefinition(int index, string name, string description, List<GeometryBase> geometry, List<ObjectAttributes> attributes)
+        internal InstanceDefinition(int index, string name, List<GeometryBase> geometry)
         {
             Index = index;
             Name = name;
-            Description = description;
             Geometry = geometry;
-            Attributes = attributes;
         }
 
         public string Name { get; }
 
         public int Index { get; }
 
-        internal string Description { get; }
-
         // The definition's geometry, already moved so that the base point is at the origin.
         internal List<GeometryBase> Geometry { get; }
-
-        internal List<ObjectAttributes> Attributes { get; }
     }
 
     // The geometry of a block instance: its definition placed by a transform.

@@ -1,12 +1,11 @@
 // Stand-in for the Rhino 7 host (RhinoCommon / the Rhino program), written for this project.
 // RhinoApp.RunScript: runs commands, whose prompts take the script's following tokens, and Rhino's
-// own commands Drag, Save, Open, Click, Group and Undo.
+// own commands Drag, Save, Open, Click and Group.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.FileIO;
@@ -17,7 +16,7 @@ namespace Rhino
 {
     internal static class ScriptRunner
     {
-        private static readonly string[] builtIns = { "Drag", "Save", "Open", "Click", "Group", "Undo" };
+        private static readonly string[] builtIns = { "Drag", "Save", "Open", "Click", "Group" };
         private static Queue<string> answers = new Queue<string>();
         private static List<Guid> postSelected = new List<Guid>();
 
@@ -38,68 +37,20 @@ namespace Rhino
             {
                 RhinoApp.WriteLine("Command: " + script);
             }
-            var savedAnswers = answers;
-            var savedSelection = postSelected;
-            answers = new Queue<string>(Tokenize(script ?? ""));
+            // Tokens are separated by white space. Tokens left after a command start the next one;
+            // a command that does not succeed ends the script.
+            answers = new Queue<string>((script ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
             bool ok = true;
-            try
+            while (answers.Count > 0)
             {
-                // Tokens left after a command start the next one; a command that does not succeed
-                // ends the script.
-                while (answers.Count > 0)
+                ok &= RunCommand(answers.Dequeue());
+                if (RhinoApp.LastCommandResult != Result.Success && answers.Count > 0)
                 {
-                    string name = answers.Dequeue().TrimStart('_', '-');
-                    if (name.Length == 0)
-                    {
-                        continue;
-                    }
-                    ok &= RunCommand(name);
-                    if (RhinoApp.LastCommandResult != Result.Success && answers.Count > 0)
-                    {
-                        RhinoApp.WriteLine("Script stopped; unused: " + string.Join(" ", answers));
-                        break;
-                    }
+                    RhinoApp.WriteLine("Script stopped; unused: " + string.Join(" ", answers));
+                    break;
                 }
-            }
-            finally
-            {
-                answers = savedAnswers;
-                postSelected = savedSelection;
             }
             return ok;
-        }
-
-        // Splits on white space; a double-quoted token may hold spaces.
-        private static IEnumerable<string> Tokenize(string script)
-        {
-            var token = new StringBuilder();
-            bool quoted = false, any = false;
-            foreach (char ch in script)
-            {
-                if (ch == '"')
-                {
-                    quoted = !quoted;
-                    any = true;
-                }
-                else if (char.IsWhiteSpace(ch) && !quoted)
-                {
-                    if (any)
-                    {
-                        yield return token.ToString();
-                    }
-                    token.Clear();
-                    any = false;
-                }
-                else
-                {
-                    token.Append(ch);
-                    any = true;
-                }
-            }
-            if (any)
-            {
-                yield return token.ToString();
-            }
         }
 
         private static bool RunCommand(string name)
@@ -151,10 +102,8 @@ namespace Rhino
                 case "Click":
                     MouseCallback.SendMouseDown(MouseButton.Left);
                     return Result.Success;
-                case "Group":
+                default: // Group, the last built-in
                     return Group(doc);
-                default:
-                    return Result.Success;
             }
         }
 
@@ -259,55 +208,29 @@ namespace Rhino
             return Result.Success;
         }
 
-        private const string FileTag = "Rhino stand-in document 1";
+        private const string FileTag = "Rhino stand-in document 2";
 
-        // Save <path>: block definitions, then every object (id and attributes, geometry or block instance).
+        // Save <path>: every object (id, attributes and geometry). Block instances are not stored.
         private static Result Save(RhinoDoc doc, string path)
         {
             if (string.IsNullOrEmpty(path))
             {
                 return Result.Cancel;
             }
+            var objects = doc.Objects.ToList();
+            if (objects.Any(o => o is InstanceObject))
+            {
+                throw new NotSupportedException("The stand-in's Save does not store block instances.");
+            }
             path = Path.GetFullPath(path);
             using (var w = new BinaryWriter(File.Create(path)))
             {
                 w.Write(FileTag);
-                var defs = doc.InstanceDefinitions.All;
-                w.Write(defs.Count);
-                foreach (var def in defs)
-                {
-                    w.Write(def.Name);
-                    w.Write(def.Description ?? "");
-                    w.Write(def.Geometry.Count);
-                    foreach (var g in def.Geometry)
-                    {
-                        GeometryIO.Write(w, g);
-                    }
-                    w.Write(def.Attributes.Count);
-                    foreach (var a in def.Attributes)
-                    {
-                        a.Write(w);
-                    }
-                }
-                var objects = doc.Objects.ToList();
                 w.Write(objects.Count);
                 foreach (var obj in objects)
                 {
                     obj.Attributes.Write(w);
-                    if (obj.Geometry is InstanceReferenceGeometry instance)
-                    {
-                        w.Write(true);
-                        w.Write(instance.Definition.Index);
-                        for (int k = 0; k < 16; k++)
-                        {
-                            w.Write(instance.Xform[k / 4, k % 4]);
-                        }
-                    }
-                    else
-                    {
-                        w.Write(false);
-                        GeometryIO.Write(w, obj.Geometry);
-                    }
+                    GeometryIO.Write(w, obj.Geometry);
                 }
             }
             doc.RaiseEndSave(path);
@@ -335,45 +258,12 @@ namespace Rhino
                     return Result.Failure;
                 }
                 var doc = RhinoDoc.New();
-                int defCount = r.ReadInt32();
-                for (int i = 0; i < defCount; i++)
-                {
-                    string name = r.ReadString();
-                    string description = r.ReadString();
-                    var parts = new List<GeometryBase>();
-                    int n = r.ReadInt32();
-                    for (int k = 0; k < n; k++)
-                    {
-                        parts.Add(GeometryIO.Read(r));
-                    }
-                    var attrs = new List<ObjectAttributes>();
-                    n = r.ReadInt32();
-                    for (int k = 0; k < n; k++)
-                    {
-                        attrs.Add(ObjectAttributes.Read(r));
-                    }
-                    doc.InstanceDefinitions.AddDefinition(name, description, parts, attrs);
-                }
                 int count = r.ReadInt32();
                 for (int i = 0; i < count; i++)
                 {
-                    var attrs = ObjectAttributes.Read(r);
-                    GeometryBase geometry;
-                    if (r.ReadBoolean())
-                    {
-                        var def = doc.InstanceDefinitions.ByIndex(r.ReadInt32());
-                        var m = new double[16];
-                        for (int k = 0; k < 16; k++)
-                        {
-                            m[k] = r.ReadDouble();
-                        }
-                        geometry = new InstanceReferenceGeometry(def, RigidTransform(m));
-                    }
-                    else
-                    {
-                        geometry = GeometryIO.Read(r);
-                    }
-                    var obj = doc.Objects.AddObject(geometry, attrs);
+                    var attrs = new ObjectAttributes();
+                    attrs.Read(r);
+                    var obj = doc.Objects.AddObject(GeometryIO.Read(r), attrs);
                     foreach (var g in obj.Attributes.GetGroupList() ?? new int[0])
                     {
                         doc.Groups.Count = Math.Max(doc.Groups.Count, g + 1);
@@ -382,14 +272,6 @@ namespace Rhino
                 doc.RaiseEndOpen(path, false);
             }
             return Result.Success;
-        }
-
-        // Rebuilds a row-major rigid transform (rotation and translation, what block instances use here)
-        // from its axes and origin.
-        private static Rhino.Geometry.Transform RigidTransform(double[] m)
-        {
-            var plane = new Plane(new Point3d(m[3], m[7], m[11]), new Vector3d(m[0], m[4], m[8]), new Vector3d(m[1], m[5], m[9]));
-            return Rhino.Geometry.Transform.PlaneToPlane(Plane.WorldXY, plane);
         }
     }
 }

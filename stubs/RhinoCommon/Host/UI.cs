@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using Rhino.PlugIns;
 
 namespace Rhino.UI
@@ -24,19 +23,13 @@ namespace Rhino.UI
         // The one dock bar of the stand-in.
         private static readonly Guid dockBarId = new Guid("0B5D3C1E-2F4A-4C6B-9E8D-7A1F2B3C4D5E");
 
-        private static Guid PanelIdOf(Type type)
-        {
-            var attr = (GuidAttribute)Attribute.GetCustomAttribute(type, typeof(GuidAttribute));
-            return attr != null ? new Guid(attr.Value) : type.GUID;
-        }
-
         public static void RegisterPanel(PlugIn plugin, Type type, string caption, System.Drawing.Icon icon)
         {
             if (type == null)
             {
                 return;
             }
-            var id = PanelIdOf(type);
+            var id = type.GUID; // the [Guid] attribute's value
             if (!panels.TryGetValue(id, out var entry))
             {
                 panels[id] = entry = new PanelEntry();
@@ -67,7 +60,7 @@ namespace Rhino.UI
             {
                 return Guid.Empty;
             }
-            return Open(PanelIdOf(panelType)) ? dockBarId : Guid.Empty;
+            return Open(panelType.GUID) ? dockBarId : Guid.Empty;
         }
 
         public static void OpenPanel(Guid panelId, bool makeSelectedPanel)
