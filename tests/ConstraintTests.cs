@@ -79,6 +79,20 @@ namespace DorriLin.Tests
             Assert.Equal(new[] { "Concentricity 0", "Coincidence 0" }, Tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
         }
 
+        [Fact]
+        public void AGroupedLinkMovesWithItsGroupWhoseMembersAllGetTheJoint()
+        {
+            var (plate, link) = FixedPlateAndLink();
+            var badge = Add(Bar(120, 20, 130, 30));
+            Run($"Group {link} {badge}");
+
+            Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
+
+            Near(new Point3d(35, 35, 5), Center(badge));
+            Assert.Equal("0", Obj(badge).Attributes.GetUserString("Concentricity 0"));
+            Near(new Point3d(20, 20, 5), Logic.Handlers.csPistonHandler.ParseRotationCenter(Obj(link).Attributes.GetUserString("RotationCenter")));
+        }
+
         /// <summary>
         /// A crank jointed to a fixed frame, a rod jointed to the crank, a piston jointed to the
         /// rod, and a separately fixed guide on the piston's line.

@@ -91,7 +91,7 @@ namespace DorriLin.Tests
             Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
             var spare = Add(Bar(0, 100, 10, 110));
 
-            Run("Undo");
+            csFlags.undoFlag = true;    // as an Undo's start sets it
             Doc.Objects.Delete(spare, true);
             Doc.Objects.Delete(link, true);
 

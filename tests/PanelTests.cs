@@ -57,7 +57,7 @@ namespace DorriLin.Tests
             Assert.Equal(2, shown.Count);
             Assert.Empty(Tree.Nodes);
             Assert.Null(Obj(plate).Attributes.GetUserString("Fixation"));
-            Assert.Null(Obj(link).Attributes.GetUserString("concentricity 0"));
+            Assert.Null(Obj(link).Attributes.GetUserString("Concentricity 0"));
             Assert.Contains("Fixation Created", Run($"nmFixation {plate}"));
         }
 
