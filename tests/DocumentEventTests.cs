@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using DorriLin.Objects;
 using Rhino;
 using Rhino.Geometry;
@@ -52,6 +53,24 @@ namespace DorriLin.Tests
             Assert.Null(Assert.Single(csConnections.Concentricities).name);
             Assert.Null(Obj(plate).Attributes.GetUserString("Concentricity 0"));
             Assert.Empty(Tree.Nodes[0].Nodes);
+        }
+
+        [Fact]
+        public void J13_APartDeletedAfterADragOrAConstraintClickStillLosesItsJoint()
+        {
+            foreach (var before in new Action<Guid>[] {
+                link => Run($"Drag {link} 0,60,0"),
+                link => PanelTests.ClickNode(Tree.Nodes[0].Nodes[1]) })
+            {
+                var (_, link, link2) = ConstraintTests.Chain();
+                before(link);
+
+                Doc.Objects.Delete(link2, true);
+
+                Assert.Null(csConnections.Concentricities[1].name);
+                Assert.Null(Obj(link).Attributes.GetUserString("Concentricity 1"));
+                Assert.DoesNotContain(Tree.Nodes[0].Nodes.Cast<TreeNode>(), n => n.Text == "Concentricity 1");
+            }
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace DorriLin.Tests
             return (plate, link);
         }
 
-        static void ClickNode(TreeNode node) =>
+        internal static void ClickNode(TreeNode node) =>
             typeof(TreeView).GetMethod("OnNodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(node.TreeView, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 1, 0, 0) });
 

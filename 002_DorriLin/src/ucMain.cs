@@ -167,6 +167,7 @@ namespace DorriLin
             }
             finally
             {
+                csFlags.deleteFlag = false;
                 RhinoDoc.DeleteRhinoObject += csEventHandler.DeleteRhinoObject;
             }
         }

@@ -52,6 +52,8 @@ namespace DorriLin.Logic.Handlers
                 hideObject = false;
                 csConduitHandler.Disable();
                 csFlags.selectObjectId = Guid.Empty;
+                // The drag's own deletes never reach DeleteRhinoObject; their flags end with it.
+                csFlags.pistonDeleteFlag = csFlags.onReplaceDeleteFlag = false;
             }
         }
         internal static void OnReplaceRhinoObject(object sender, RhinoReplaceObjectEventArgs e)
