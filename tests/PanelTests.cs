@@ -35,11 +35,13 @@ namespace DorriLin.Tests
             Assert.Equal(2, Doc.Objects.Count());
 
             var saved = Center(link);
-            Doc.Objects.Transform(link, Transform.Translation(new Vector3d(0, 0, 50)), true);
+            Run($"Drag {link} 0,60,0");
             positions.SelectedNode = positions.Nodes[0];
             Part<Button>("btnLoad").PerformClick();
             Near(saved, Center(link));
             Assert.Equal("0", Obj(link).Attributes.GetUserString("Concentricity 0"));
+            Assert.Equal("Concentricity 0", csConnections.Concentricities[0].name);
+            Assert.Contains(Tree.Nodes[0].Nodes.Cast<TreeNode>(), n => n.Text == "Concentricity 0");
 
             typeof(ucMain).GetMethod("tvPosition_AfterLabelEdit", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(Harness.Panel, new object[] { positions, new NodeLabelEditEventArgs(positions.Nodes[0], " Open ") });

@@ -29,6 +29,8 @@ namespace DorriLin.Logic.Handlers
                 return;
 
             MechanismBrepConduit.lastTransform();
+            // lastTransform's redraw may have attached it again through the conduit.
+            RhinoDoc.DeleteRhinoObject -= DeleteRhinoObject;
             RhinoDoc.DeleteRhinoObject += DeleteRhinoObject;
         }
         internal static void OnBeginCommand(object sender, CommandEventArgs e)
