@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using Rhino.Geometry;
 using Xunit;
 using static DorriLin.Tests.Harness;
 
