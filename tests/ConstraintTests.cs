@@ -150,6 +150,16 @@ namespace DorriLin.Tests
             Assert.Single(csConnections.Concentricities);
             Near(new Point3d(20, 120, 5), Center(free));
 
+            // A refusal leaves the drag's chain lookup and the delete handler working.
+            Run($"Drag {link} 0,60,0");
+            var toward = new Point3d(40, 80, 5) - new Point3d(20, 20, 5);
+            toward.Unitize();
+            Near(new Point3d(20, 20, 5) + toward * 20, Center(link));
+            Assert.Contains("Concentricity already exists", Run($"nmConcentricity {Hole(link, 20, 20)} {Hole(plate, 20, 20)}"));
+            Doc.Objects.Delete(link, true);
+            Assert.Null(Assert.Single(csConnections.Concentricities).name);
+            Assert.Empty(Tree.Nodes[0].Nodes);
+
             var definition = Doc.InstanceDefinitions.Add("Block", "", Point3d.Origin, new GeometryBase[] { Bar(0, 0, 1, 1) }, new[] { new Rhino.DocObjects.ObjectAttributes() });
             var block = Doc.Objects.AddInstanceObject(definition, Transform.Translation(new Vector3d(0, 0, 0)));
             Assert.Contains("Block instances are not allowed", Run($"nmFixation {block}"));

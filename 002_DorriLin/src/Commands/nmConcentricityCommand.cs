@@ -693,7 +693,8 @@ namespace DorriLin.Commands
         {
             // The replace and delete handlers are detached for the whole command, because every
             // Transform call below replaces a document object and would otherwise re-enter those
-            // handlers mid-edit. They are attached again only on the success path at the end.
+            // handlers mid-edit. They are attached again on the success path at the end, and by
+            // ExecuteConcentricityCreation after any other return.
             RhinoDoc.ReplaceRhinoObject -=
                 csEventHandler.OnReplaceRhinoObject;
             RhinoDoc.DeleteRhinoObject -=
@@ -1521,8 +1522,8 @@ namespace DorriLin.Commands
             if (isFullCircle)
                 foreach (var c in allConc)
                     c.isCircle = true;
-            // This re-attaches the handlers removed at the start. Each early return above leaves
-            // them detached, so any new exit path must restore them the same way.
+            // This re-attaches the handlers removed at the start. ExecuteConcentricityCreation
+            // restores them, and clears the flag, after each early return above.
             RhinoDoc.DeleteRhinoObject +=
                 csEventHandler.DeleteRhinoObject;
             RhinoDoc.ReplaceRhinoObject +=
@@ -1542,9 +1543,18 @@ namespace DorriLin.Commands
             if (secondObject == null)
                 return Result.Failure;
 
-            return ExecuteConcentricity(doc, firstObject, secondObject, firstRef, secondRef, firstHole,
+            var result = ExecuteConcentricity(doc, firstObject, secondObject, firstRef, secondRef, firstHole,
                 secondHole,
                 firstRotationCenter, secondRotationCenter);
+            if (result != Result.Success)
+            {
+                csFlags.recursiveFlag = false;
+                RhinoDoc.DeleteRhinoObject +=
+                    csEventHandler.DeleteRhinoObject;
+                RhinoDoc.ReplaceRhinoObject +=
+                    csEventHandler.OnReplaceRhinoObject;
+            }
+            return result;
         }
 
         /// <summary>
