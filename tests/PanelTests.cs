@@ -26,25 +26,34 @@ namespace DorriLin.Tests
         public void J10_ClickedFixationGetsPositionsSavedLoadedAndRenamed()
         {
             var (plate, link) = Jointed();
+            var plate2 = Add(Bar(0, 300, 40, 340, 20, 320));
+            var link2 = Add(Bar(100, 300, 160, 320, 110, 310, 150, 310));
+            Run($"nmFixation {plate2}");
+            Run($"nmConcentricity {Hole(link2, 110, 310)} {Hole(plate2, 20, 320)}");
             var positions = Part<TreeView>("tvPosition");
 
-            ClickNode(Tree.Nodes[0]);
+            // The other mechanism's drag before the save leaves its parts out of the snapshot.
+            Run($"Drag {link} 0,60,0");
+            ClickNode(Tree.Nodes[1]);
             Part<Button>("btnSavePosition").PerformClick();
             Assert.Equal("Position 1", positions.Nodes.Cast<TreeNode>().Single().Text);
-            Assert.Equal(2, Doc.Objects.Count());
+            Assert.Equal(4, Doc.Objects.Count());
 
-            var saved = Center(link);
-            Run($"Drag {link} 0,60,0");
+            var saved = Center(link2);
+            Run($"Drag {link} 0,-40,0");
+            var moved = Center(link);
+            Run($"Drag {link2} 0,60,0");
             positions.SelectedNode = positions.Nodes[0];
             Part<Button>("btnLoad").PerformClick();
-            Near(saved, Center(link));
-            Assert.Equal("0", Obj(link).Attributes.GetUserString("Concentricity 0"));
-            Assert.Equal("Concentricity 0", csConnections.Concentricities[0].name);
-            Assert.Contains(Tree.Nodes[0].Nodes.Cast<TreeNode>(), n => n.Text == "Concentricity 0");
+            Near(saved, Center(link2));
+            Near(moved, Center(link));
+            Assert.Equal("1", Obj(link2).Attributes.GetUserString("Concentricity 1"));
+            Assert.Equal("Concentricity 1", csConnections.Concentricities[1].name);
+            Assert.Contains(Tree.Nodes[1].Nodes.Cast<TreeNode>(), n => n.Text == "Concentricity 1");
 
             typeof(ucMain).GetMethod("tvPosition_AfterLabelEdit", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(Harness.Panel, new object[] { positions, new NodeLabelEditEventArgs(positions.Nodes[0], " Open ") });
-            Assert.Equal(new[] { "Open" }, csConnections.savedPositions["Fixation 0"].Keys);
+            Assert.Equal(new[] { "Open" }, csConnections.savedPositions["Fixation 1"].Keys);
         }
 
         [Fact]

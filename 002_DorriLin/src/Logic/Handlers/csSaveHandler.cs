@@ -26,7 +26,8 @@ namespace DorriLin.Logic.Handlers
             // Determine which mechanism is linked to this fixation
             int fixationIndex = int.Parse(new string(fixationKey.Where(char.IsDigit).ToArray()));
             // Objects from both sides of the fixation are added to the shared collectedObjectIds,
-            // which is not cleared here, so ids from earlier collections are snapshotted too.
+            // emptied first so that ids from earlier collections are not snapshotted too.
+            csConnections.collectedObjectIds.Clear();
             foreach (var id in csObjectCollectorHandler.CollectObjects(csConnections.Fixations[fixationIndex].rightNode, csConnections.Fixations[fixationIndex].leftNode.firstObjectGuid))
                 csConnections.collectedObjectIds.Add(id);
             foreach (var id in csObjectCollectorHandler.CollectObjects(csConnections.Fixations[fixationIndex].leftNode, csConnections.Fixations[fixationIndex].leftNode.secondObjectGuid))
