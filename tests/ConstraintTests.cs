@@ -95,7 +95,7 @@ namespace DorriLin.Tests
 
         /// <summary>
         /// A crank jointed to a fixed frame, a rod jointed to the crank, a piston jointed to the
-        /// rod, and a separately fixed guide on the piston's line.
+        /// rod, and a separately fixed rail whose centre line runs 20 above the frame pin.
         /// </summary>
         internal static (Guid frame, Guid crank, Guid rod, Guid piston, Guid guide) PistonParts()
         {
@@ -103,14 +103,26 @@ namespace DorriLin.Tests
             var frame = Add(Bar(0, 0, 200, 40, 20, 20));
             var crank = Add(Bar(0, 60, 60, 80, 10, 70, 50, 70));
             var rod = Add(Bar(0, 100, 120, 120, 10, 110, 110, 110));
-            var piston = Add(Bar(0, 150, 30, 180, 15, 165));
-            var guide = Add(Bar(100, 10, 300, 30));
+            var piston = Add(Bar(0, 150, 40, 170, 10, 160));
+            var guide = Add(Bar(140, 30, 340, 50));
             Run($"nmFixation {frame}");
             Run($"nmFixation {guide}");
             Run($"nmConcentricity {Hole(crank, 10, 70)} {Hole(frame, 20, 20)}");
             Run($"nmConcentricity {Hole(rod, 10, 110)} {Hole(crank, 60, 20)}");
-            Run($"nmConcentricity {Hole(piston, 15, 165)} {Hole(rod, 160, 20)}");
+            Run($"nmConcentricity {Hole(piston, 10, 160)} {Hole(rod, 160, 20)}");
             return (frame, crank, rod, piston, guide);
+        }
+
+        /// <summary>The crank pin turned, 40 from the frame pin; the piston pin on the rail's line, 100 ahead of it.</summary>
+        internal static void PistonOnTheRail(Guid rod, Guid piston)
+        {
+            var pin = Logic.Handlers.csPistonHandler.ParseRotationCenter(Obj(rod).Attributes.GetUserString("RotationCenter"));
+            var pistonPin = Logic.Handlers.csPistonHandler.ParseRotationCenter(Obj(piston).Attributes.GetUserString("RotationCenter"));
+            Assert.Equal(40, pin.DistanceTo(new Point3d(20, 20, 5)), 6);
+            Assert.True(pin.DistanceTo(new Point3d(60, 20, 5)) > 1, $"crank pin {pin} not turned");
+            Assert.Equal(40, pistonPin.Y, 6);
+            Assert.Equal(100, pistonPin.DistanceTo(pin), 6);
+            Assert.True(pistonPin.X > pin.X, $"piston pin {pistonPin} behind the crank pin {pin}");
         }
 
         [Fact]
@@ -120,9 +132,7 @@ namespace DorriLin.Tests
 
             Assert.Contains("Tangency Created", Run($"nmTangency {Face(piston, Center(piston))} {Face(guide, Center(guide))}"));
 
-            var pin = Logic.Handlers.csPistonHandler.ParseRotationCenter(Obj(rod).Attributes.GetUserString("RotationCenter"));
-            Near(new Point3d(100, 20, 5), Center(piston));
-            Assert.Equal(40, Center(piston).DistanceTo(pin), 6);
+            PistonOnTheRail(rod, piston);
             Assert.Equal(1, Assert.Single(csConnections.Tangencies).fixationId);
             Assert.Equal("Tangency 0", Tree.Nodes[1].Nodes[0].Text);
             Assert.Equal("0", Obj(guide).Attributes.GetUserString("Tangency"));

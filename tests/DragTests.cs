@@ -28,6 +28,24 @@ namespace DorriLin.Tests
         }
 
         [Fact]
+        public void J11_DragOfTheCrankDrivesThePistonAlongItsRail()
+        {
+            var (frame, crank, rod, piston, guide) = ConstraintTests.PistonParts();
+            Run($"nmTangency {Face(piston, Center(piston))} {Face(guide, Center(guide))}");
+            var before = Center(crank);
+
+            Run($"Drag {crank} 0,30,0");
+
+            // The crank turns about the frame pin toward where it was dragged.
+            var frameToCrank = Center(crank) - new Point3d(20, 20, 5);
+            var toward = before + new Vector3d(0, 30, 0) - new Point3d(20, 20, 5);
+            Assert.Equal(0, Vector3d.CrossProduct(frameToCrank, toward).Length / frameToCrank.Length / toward.Length, 6);
+            Assert.Equal(before.DistanceTo(new Point3d(20, 20, 5)), frameToCrank.Length, 6);
+            Assert.True(frameToCrank * toward > 0);
+            ConstraintTests.PistonOnTheRail(rod, piston);
+        }
+
+        [Fact]
         public void DragOfAClosedFourBarLoopKeepsItClosed()
         {
             Reset();

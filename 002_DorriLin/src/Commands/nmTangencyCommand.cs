@@ -152,9 +152,12 @@ namespace DorriLin.Commands
             {
                 var pnthalf = ref2.Geometry.GetBoundingBox(true).Center;
                 vecDir = pnttangency - pnthalf;
+                if (vecDir.Length < RhinoMath.ZeroTolerance)
+                    vecDir = plane2.XAxis;
             }
             // The rotation plane passes through the second part's box centre, with its normal
-            // running from there toward its geometry centre.
+            // running from there toward its geometry centre, or along its box X axis where the two
+            // centres meet.
             var rotationPlane = new Plane(pnttangency, vecDir);
 
             Line lineRotation = Line.Unset;
@@ -197,9 +200,6 @@ namespace DorriLin.Commands
             Point3d primaryCenter = csPistonHandler.ParseRotationCenter(primaryCenterValue);
             Point3d secondaryCenter = csPistonHandler.ParseRotationCenter(secondaryCenterValue);
             Point3d valCenter = csPistonHandler.ParseRotationCenter(val);
-            // lineRotation is still Line.Unset at this point; it is only assigned inside the fixed
-            // branch.
-            Point3d closestOnRotation = lineRotation.ClosestPoint(primaryCenter, true);
 
             // If neither part is fixed, each part is turned about the other's rotation centre
             // along the line joining both centres.
@@ -248,6 +248,7 @@ namespace DorriLin.Commands
                 // The stored solution prefers the second part's fixation and falls back to the
                 // first part's when the second has none (-1).
                 shortestsolution = secondaryfix != -1 ? secondaryfix : primaryfix;
+                Point3d closestOnRotation = lineRotation.ClosestPoint(primaryCenter, true);
                 var transform = csPistonHandler.GetCorrectRotationTransform(closestOnRotation, secondaryCenter, primaryCenter, rotationPlane, lineRotation);
                 RhinoDoc.ActiveDoc.Objects.Transform(connectedSecondary.Id, transform, true);
 
@@ -262,12 +263,13 @@ namespace DorriLin.Commands
                 RhinoDoc.ActiveDoc.Objects.Transform(connectedPrimary.Id, translation, true);
 
 
-                var pp = new Plane(newGlobalCenter2, plane2.YAxis);
-                var dis = secondaryCenter.DistanceTo(primaryCenter);
+                var pp = new Plane(newGlobalCenter2, rotationPlane.YAxis);
+                var dis = primaryCenter.DistanceTo(valCenter);
 
 
-                // The circle has the current centre distance as its radius; where it crosses the
-                // rotation line, the link keeps its length.
+                // The circle, in the plane of motion, has the link's length from its pin to the
+                // part's pin as its radius; where it crosses the rotation line, the link keeps its
+                // length.
                 var circlelocation = new Circle(pp, newGlobalCenter2, dis);
 
                 var limitedline = new LineCurve(lineRotation);

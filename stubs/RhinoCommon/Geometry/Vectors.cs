@@ -144,14 +144,15 @@ namespace Rhino.Geometry
             return v;
         }
 
-        // A unit vector perpendicular to this one: world X (or Y) with this direction taken out.
+        // A unit vector perpendicular to this one: world Z crossed with it, or, for a direction
+        // near Z, world X with this direction taken out.
         internal Vector3d Perpendicular()
         {
             var n = Unit();
-            var x = Sum(XAxis, n * -n.X);
+            var x = CrossProduct(ZAxis, n);
             if (x.Length < 0.1)
             {
-                x = Sum(YAxis, n * -n.Y);
+                x = Sum(XAxis, n * -n.X);
             }
             return x.Unit();
         }

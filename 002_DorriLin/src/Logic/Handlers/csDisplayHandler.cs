@@ -820,9 +820,9 @@ namespace DorriLin.Logic.Handlers
             centerAfterRotation = centerConnectedPart;
             centerAfterRotation.Transform(transformationPrep);
 
-            // The radius is the distance from the fixation center to the connected part's center.
-            // The circle is placed through the rotated center on a plane normal to the swing axis.
-            double radius = centerConnectedPart.DistanceTo(fixationCenter);
+            // The radius is the connected part's length, from its pin to the connector's center.
+            // The circle is placed about the rotated pin on a plane normal to the swing axis.
+            double radius = centerConnectorPart.DistanceTo(centerConnectedPart);
             Plane plane = new Plane(centerConnectedPart, planeAxis);
             Circle circleCenter = new Circle(plane, centerAfterRotation, radius);
 
@@ -866,7 +866,7 @@ namespace DorriLin.Logic.Handlers
             }
 
             // The connected part is first moved by the same displacement as its rotated center,
-            // then turned toward the first intersection.
+            // then turned toward the intersection nearer the connector's current center.
             Vector3d offset = centerAfterRotation - centerConnectedPart;
             Transform correctionTranslation = Transform.Translation(offset);
             movedConnectorCenter.Transform(correctionTranslation);
@@ -883,6 +883,8 @@ namespace DorriLin.Logic.Handlers
 
             result1 = intersections[0].PointA;
             result2 = intersections[1].PointA;
+            if (result2.DistanceTo(centerConnectorPart) < result1.DistanceTo(centerConnectorPart))
+                result1 = result2;
 
             Transform closestRotation = csPistonHandler.GetClosestRotationTransform(centerAfterRotation, result1, movedConnectorCenter, planeAxis);
             connectedObjectReady.Transform(closestRotation);
@@ -895,7 +897,7 @@ namespace DorriLin.Logic.Handlers
                 csConnections.lastBreps.Add(connectedObject.Id, connectedObjectReady);
             }
 
-            // The connector slides along the axis so that its rotation center lands on the first
+            // The connector slides along the axis so that its rotation center lands on that
             // intersection.
             Vector3d vecToCrossSection = result1 - centerConnectorPart;
             Transform tangencyTranslation = Transform.Translation(vecToCrossSection);
