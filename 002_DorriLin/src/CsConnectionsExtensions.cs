@@ -113,6 +113,8 @@ public static class csConnectionsExtensions
             using (var stream = new FileStream(saveFile, FileMode.Open))
             {
                 var deserializer = new BinaryFormatter();
+                // The binder lets the file name only the types that SaveToFile writes.
+                deserializer.Binder = new SaveDataBinder();
                 data = (PluginSaveDataBin)deserializer.Deserialize(stream);
             }
 
@@ -210,5 +212,33 @@ public static class csConnectionsExtensions
         {
             Rhino.RhinoApp.WriteLine("LoadFromFile hatası: " + ex.Message);
         }
+    }
+
+    private sealed class SaveDataBinder : System.Runtime.Serialization.SerializationBinder
+    {
+        private static readonly Type[] allowed =
+        {
+            typeof(PluginSaveDataBin), typeof(SavedPositionItemBin), typeof(csConcentricityBin), typeof(FixationBin),
+            typeof(coincidenceBin), typeof(Guid), typeof(List<csConcentricityBin>), typeof(List<FixationBin>),
+            typeof(List<coincidenceBin>), typeof(List<SavedPositionItemBin>),
+            typeof(Dictionary<string, List<SavedPositionItemBin>>),
+            typeof(Dictionary<string, Dictionary<string, List<SavedPositionItemBin>>>),
+            typeof(KeyValuePair<string, List<SavedPositionItemBin>>),
+            typeof(KeyValuePair<string, Dictionary<string, List<SavedPositionItemBin>>>),
+            EqualityComparer<string>.Default.GetType()
+        };
+
+        /// <summary>
+        /// Any type name other than those listed throws, which stops the load. Assembly versions
+        /// are left out of the comparison, so files written by earlier builds still load.
+        /// </summary>
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            var type = allowed.FirstOrDefault(t => WithoutVersions(t.FullName) == WithoutVersions(typeName));
+            return type ?? throw new System.Runtime.Serialization.SerializationException("Unexpected type in save data: " + typeName);
+        }
+
+        private static string WithoutVersions(string typeName) =>
+            System.Text.RegularExpressions.Regex.Replace(typeName, @", (Version|Culture|PublicKeyToken)=[^,\]]*", "");
     }
 }
