@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
+using DorriLin.Logic.Conduit;
 using DorriLin.Logic.Handlers;
 using DorriLin.Objects;
 using DorriLin.Objects.Bolt;
@@ -45,11 +47,20 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void CollectingAChainStopsAtCyclesAndLeavesFixedPartsOut()
+        public void ChainWalksStopAtCyclesAndCollectingLeavesFixedPartsOut()
         {
             var (ba, cb, a, b, c) = Chain();
             Assert.Equal(new[] { b, c }.OrderBy(g => g), csObjectCollectorHandler.CollectObjects(cb, Guid.Empty).OrderBy(g => g));
             Assert.Equal(new[] { b }, csObjectCollectorHandler.CollectObjects(ba, cb.Id));
+
+            // A joint or a part link that closes a cycle ends the walk that follows it.
+            var bc = new csConcentricity { id = "2", firstObjectGuid = b, secondObjectGuid = c };
+            Assert.True(Task.Run(() => MechanismBrepConduit.UpdateRotationCenters(new[] { ba, cb, bc })).Wait(5000));
+            Obj(b).Attributes.SetUserString("ConnectedSecond", c.ToString());
+            Obj(c).Attributes.SetUserString("ConnectedSecond", b.ToString());
+            var chain = Task.Run(() => csPistonHandler.GetConnectedSecondChain(Obj(b)));
+            Assert.True(chain.Wait(5000));
+            Assert.Equal(new[] { b, c }, chain.Result.Select(o => o.Id));
         }
 
         [Fact]

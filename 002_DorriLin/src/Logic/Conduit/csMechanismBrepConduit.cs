@@ -346,12 +346,14 @@ namespace DorriLin.Logic.Conduit
                 // second object is the current first object.
                 Guid currentGuid = initial.firstObjectGuid;
 
-                // If the links form a cycle, this loop has no visited check and keeps running.
+                // If the links form a cycle, the walk ends when it reaches a joint it has already
+                // visited.
+                var walked = new HashSet<Guid>();
                 while (true)
                 {
                     var nextConcentricity = linkedConcentricities
                         .FirstOrDefault(c => c.secondObjectGuid == currentGuid);
-                    if (nextConcentricity == null) break;
+                    if (nextConcentricity == null || !walked.Add(nextConcentricity.Id)) break;
 
                     if (!csConnections.lastBreps.TryGetValue(nextConcentricity.firstObjectGuid, out Brep firstBrep) || firstBrep == null) break;
                     if (!csConnections.lastBreps.TryGetValue(nextConcentricity.secondObjectGuid, out Brep secondBrep) || secondBrep == null) break;

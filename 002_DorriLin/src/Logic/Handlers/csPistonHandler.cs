@@ -176,8 +176,9 @@ namespace DorriLin.Logic.Handlers
             RhinoObject current = startObj;
 
             // The walk follows ConnectedSecond links. It stops at an object with no such key, an
-            // id that does not parse, or an id that is not in the document.
-            while (current != null)
+            // id that does not parse, an id that is not in the document, or an object already in
+            // the chain.
+            while (current != null && chain.All(o => o.Id != current.Id))
             {
                 chain.Add(current);
 
