@@ -71,6 +71,12 @@ namespace DorriLin.Tests
             var (plate, link) = FixedPlateAndLink();
             Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
             var cap = Add(new Box(Plane.WorldXY, new[] { new Point3d(30, 10, 30), new Point3d(50, 30, 40) }).ToBrep());
+            var loose = Add(Bar(0, 100, 40, 140));
+
+            // A second part with no joint has no fixation to list it under: refused, nothing moved.
+            Assert.Contains("has no Concentricity", Run($"nmCoincidence {Face(cap, new Point3d(40, 20, 30))} {Face(loose, new Point3d(20, 120, 10))}"));
+            Near(new Point3d(40, 20, 35), Center(cap));
+            Assert.Empty(csConnections.Coincidences);
 
             Run($"nmCoincidence {Face(cap, new Point3d(40, 20, 30))} {Face(link, new Point3d(40, 20, 10))}");
 
@@ -149,11 +155,15 @@ namespace DorriLin.Tests
             var other = Add(Bar(100, 100, 140, 140, 120, 120));
 
             Assert.Contains("Please create a fixation before adding concentricity", Run($"nmConcentricity {Hole(free, 20, 120)} {Hole(other, 120, 120)}"));
+            Assert.Null(Obj(other).Attributes.GetUserString("ConnectedFirst"));
             Assert.Contains(" Missing RotationCenter or Fixation", Run($"nmTangency {Face(free, Center(free))} {Face(other, Center(other))}"));
             Assert.Empty(csConnections.Tangencies);
 
             Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
             Assert.Contains("Concentricity already exists", Run($"nmConcentricity {Hole(link, 20, 20)} {Hole(plate, 20, 20)}"));
+            // A refused joint writes no mechanism id and no link.
+            Assert.Equal(1, csConnections.MechanismId);
+            Assert.Null(Obj(plate).Attributes.GetUserString("ConnectedSecond"));
 
             Run($"nmFixation {free}");
             Assert.Contains("Both objects have a Fixation", Run($"nmConcentricity {Hole(free, 20, 120)} {Hole(plate, 20, 20)}"));

@@ -98,9 +98,14 @@ namespace DorriLin.Commands
             }
             secondObjId = secondObjRef.ObjectId;
 
-            // Null when no concentric link names the second part as either member; line 122 then
-            // dereferences it, and the first part has already been moved by then.
+            // Null when no concentric link names the second part as either member; the command then
+            // stops before the first part is moved.
             csConcentricity concentricity = csConnections.Concentricities.FirstOrDefault(c => c.firstObjectGuid == secondObjId || c.secondObjectGuid == secondObjId);
+            if (concentricity == null)
+            {
+                RhinoApp.WriteLine("The second object has no Concentricity. Coincidence cannot be created.");
+                return Result.Failure;
+            }
 
             ObjRef fixatedObjectRef = fixingObject.Object(0);
             if (fixatedObjectRef == null)

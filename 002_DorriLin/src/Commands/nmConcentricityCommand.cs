@@ -828,6 +828,23 @@ namespace DorriLin.Commands
                 return Result.Failure;
             }
 
+            // These checks run before the mechanism id and the links are written, so a refused
+            // joint leaves both parts as they were.
+            if (HaveCommonConcentricity(firstOb, secondObject))
+            {
+                RhinoApp.WriteLine("Concentricity already exists.");
+                return Result.Failure;
+            }
+
+            // A part with no fixation and no concentricity has nothing to anchor to, so a fixation
+            // must exist before the first joint is made.
+            if (existingFixIdForFirst == -1 && existingFixIdForSecond == -1 && concentratedFirst.Count == 0
+                && concentratedSecond.Count == 0)
+            {
+                RhinoApp.WriteLine("Please create a fixation before adding concentricity.");
+                return Result.Failure;
+            }
+
             // When a fixation is involved, both parts receive a fresh mechanism id and the counter
             // advances. The lines below then copy the second part's id onto the first, so the pair
             // always ends up sharing one id.
@@ -874,23 +891,6 @@ namespace DorriLin.Commands
 
             Point3d? plantGeoBB = default;
 
-
-            // This check runs after the attribute writes above, so a refused duplicate still
-            // leaves those user strings committed.
-            if (HaveCommonConcentricity(firstOb, secondObject))
-            {
-                RhinoApp.WriteLine("Concentricity already exists.");
-                return Result.Failure;
-            }
-
-            // A part with no fixation and no concentricity has nothing to anchor to, so a fixation
-            // must exist before the first joint is made.
-            if (existingFixIdForFirst == -1 && existingFixIdForSecond == -1 && concentratedFirst.Count == 0
-                && concentratedSecond.Count == 0)
-            {
-                RhinoApp.WriteLine("Please create a fixation before adding concentricity.");
-                return Result.Failure;
-            }
 
             // The part is moved only if it is not already held by joints on both sides. Every
             // member of its groups moves with it, so grouped geometry stays together.
