@@ -101,16 +101,16 @@ namespace DorriLin.Tests
 
         /// <summary>
         /// A crank jointed to a fixed frame, a rod jointed to the crank, a piston jointed to the
-        /// rod, and a separately fixed rail whose centre line runs 20 above the frame pin.
+        /// rod, and a separately fixed rail whose centre line runs at railY, by default 20 above the frame pin.
         /// </summary>
-        internal static (Guid frame, Guid crank, Guid rod, Guid piston, Guid guide) PistonParts()
+        internal static (Guid frame, Guid crank, Guid rod, Guid piston, Guid guide) PistonParts(double railY = 40)
         {
             Reset();
             var frame = Add(Bar(0, 0, 200, 40, 20, 20));
             var crank = Add(Bar(0, 60, 60, 80, 10, 70, 50, 70));
             var rod = Add(Bar(0, 100, 120, 120, 10, 110, 110, 110));
             var piston = Add(Bar(0, 150, 40, 170, 10, 160));
-            var guide = Add(Bar(140, 30, 340, 50));
+            var guide = Add(Bar(140, railY - 10, 340, railY + 10));
             Run($"nmFixation {frame}");
             Run($"nmFixation {guide}");
             Run($"nmConcentricity {Hole(crank, 10, 70)} {Hole(frame, 20, 20)}");
@@ -145,6 +145,20 @@ namespace DorriLin.Tests
             // The parts moved by the command keep their joints.
             Assert.Equal("2", Obj(piston).Attributes.GetUserString("Concentricity 2"));
             Assert.Equal(3, Tree.Nodes[0].Nodes.Count);
+
+            // Picked the other way round, fixed rail first, the same linkage results.
+            (frame, crank, rod, piston, guide) = PistonParts();
+            Run($"nmTangency {Face(guide, Center(guide))} {Face(piston, Center(piston))}");
+            PistonOnTheRail(rod, piston);
+
+            // A rail out of the rod's reach is refused, with the parts and their centres left alone.
+            (frame, crank, rod, piston, guide) = PistonParts(240);
+            var rodAt = Center(rod);
+            Assert.Contains("cannot reach the rotation line", Run($"nmTangency {Face(piston, Center(piston))} {Face(guide, Center(guide))}"));
+            Near(rodAt, Center(rod));
+            Near(new Point3d(60, 20, 5), Logic.Handlers.csPistonHandler.ParseRotationCenter(Obj(rod).Attributes.GetUserString("RotationCenter")));
+            Near(new Point3d(160, 20, 5), Logic.Handlers.csPistonHandler.ParseRotationCenter(Obj(piston).Attributes.GetUserString("RotationCenter")));
+            Assert.Empty(csConnections.Tangencies);
         }
 
         [Fact]

@@ -245,12 +245,17 @@ namespace DorriLin.Commands
                     secondary = ref1;
 
                 }
+                // The pair and the centres are taken again from the fixed part's mechanism.
+                connectedPrimary = connectedObjects.Value.Item1;
+                connectedSecondary = connectedObjects.Value.Item2;
+                primaryCenter = csPistonHandler.ParseRotationCenter(connectedPrimary.Attributes.GetUserString("RotationCenter"));
+                secondaryCenter = csPistonHandler.ParseRotationCenter(connectedSecondary.Attributes.GetUserString("RotationCenter"));
+                valCenter = csPistonHandler.ParseRotationCenter(val);
                 // The stored solution prefers the second part's fixation and falls back to the
                 // first part's when the second has none (-1).
                 shortestsolution = secondaryfix != -1 ? secondaryfix : primaryfix;
                 Point3d closestOnRotation = lineRotation.ClosestPoint(primaryCenter, true);
                 var transform = csPistonHandler.GetCorrectRotationTransform(closestOnRotation, secondaryCenter, primaryCenter, rotationPlane, lineRotation);
-                RhinoDoc.ActiveDoc.Objects.Transform(connectedSecondary.Id, transform, true);
 
                 var newGlobalCenter2 = primaryCenter;
 
@@ -260,7 +265,6 @@ namespace DorriLin.Commands
 
                 Vector3d move = newGlobalCenter2 - primaryCenter;
                 var translation = Transform.Translation(move);
-                RhinoDoc.ActiveDoc.Objects.Transform(connectedPrimary.Id, translation, true);
 
 
                 var pp = new Plane(newGlobalCenter2, rotationPlane.YAxis);
@@ -276,13 +280,13 @@ namespace DorriLin.Commands
                 var nurbsCircle = circlelocation.ToNurbsCurve();
                 var intersect = Intersection.CurveCurve(nurbsCircle, limitedline, 0.001, 0.001);
                 Point3d myintersection = Point3d.Unset;
-                // Only a clean crossing at two points is used; otherwise myintersection stays
-                // Unset.
-                if (intersect.Count() == 2)
+                // The crossings, or the touching point of a tangent circle, are used; without any,
+                // myintersection stays Unset and the command stops before it is used.
+                if (intersect.Count() > 0)
                 {
                     var validpoints = intersect.Where(i => i.PointA.IsValid).Select(i => i.PointA).ToList();
 
-                    if (validpoints.Count == 2)
+                    if (validpoints.Count > 0)
                     {
                         // Prendre le plus proche du centre de rotation
                         Point3d referencePoint;
@@ -299,6 +303,14 @@ namespace DorriLin.Commands
 
                     }
                 }
+                if (!myintersection.IsValid)
+                {
+                    RhinoApp.WriteLine("The part cannot reach the rotation line. Tangency cannot be created.");
+                    return Result.Failure;
+                }
+                // The parts are moved only once the crossing is known, so a refusal leaves them in place.
+                RhinoDoc.ActiveDoc.Objects.Transform(connectedSecondary.Id, transform, true);
+                RhinoDoc.ActiveDoc.Objects.Transform(connectedPrimary.Id, translation, true);
                 // The objects are fetched again by Id because each transform replaces the document
                 // object and the held references no longer match.
                 var primaryspecial = Rhino.RhinoDoc.ActiveDoc.Objects.FindId(connectedPrimary.Id) as Rhino.DocObjects.RhinoObject;
