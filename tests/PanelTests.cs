@@ -43,8 +43,11 @@ namespace DorriLin.Tests
             Run($"Drag {link} 0,-40,0");
             var moved = Center(link);
             Run($"Drag {link2} 0,60,0");
+            // Picked in the list, then the Load button clicked, which takes the focus from the list.
+            positions.Focus();
             positions.SelectedNode = positions.Nodes[0];
-            Part<Button>("btnLoad").PerformClick();
+            Part<Button>("btnLoad").Focus();
+            Assert.Empty(AnswerDialogs(Part<Button>("btnLoad").PerformClick, f => "OK"));
             Near(saved, Center(link2));
             Near(moved, Center(link));
             Assert.Equal("1", Obj(link2).Attributes.GetUserString("Concentricity 1"));

@@ -376,12 +376,14 @@ namespace DorriLin
         }
 
         /// <summary>
-        /// Leaving the position list clears it; it is filled again only when a fixation is clicked
-        /// or a position is saved.
+        /// Leaving the position list clears it, except toward the Load button, which needs the
+        /// selected position; it is filled again only when a fixation is clicked or a position is
+        /// saved.
         /// </summary>
         private void tvPosition_Leave(object sender, EventArgs e)
         {
-            tvPosition.Nodes.Clear();
+            if (ActiveControl != btnLoad)
+                tvPosition.Nodes.Clear();
         }
 
         private void btnReset_Click(object sender, EventArgs e)
