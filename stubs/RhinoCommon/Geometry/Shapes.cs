@@ -345,7 +345,7 @@ namespace Rhino.Geometry
         }
     }
 
-    // The base circle (radius) lies on the plane; the apex is at Origin + Height * ZAxis.
+    // The apex lies at the plane's origin; the base circle (radius) at Origin + Height * ZAxis.
     public struct Cone
     {
         internal Plane Plane;
