@@ -69,6 +69,25 @@ namespace DorriLin.Tests
             }
         }
 
+        static double Width(Circle c) => c.BoundingBox.Max.X - c.BoundingBox.Min.X;
+
+        [Fact]
+        public void J8_CountersunkHeadAndCountersinkAreWidestAtTheFace()
+        {
+            var (ids, host, _, _) = PlaceBolt(new BoltingParams { DiameterText = "M10", HeadType = BoltHeadType.Countersunk, HoleType = HoleType.Countersink });
+            var bolt = (InstanceObject)Obj(ids[0]);
+            Near(new Point3d(50, 50, 10), Origin(bolt));
+            // The head is the block's first part: its one rim, the 20 mm base, lies on the block's face plane.
+            var parts = (List<GeometryBase>)typeof(InstanceDefinition).GetProperty("Geometry", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bolt.InstanceDefinition);
+            var head = Assert.Single(Logic.Conduit.MechanismBrepConduit.GetCirclesFromBrep((Brep)parts[0]));
+            Assert.Equal(20, Width(head), 6);
+            Assert.Equal(0, head.Center.Z, 6);
+            // The countersink (diameter 20 + 0.6) is widest on the host's top face.
+            var widest = Rims(host).OrderBy(Width).Last();
+            Assert.Equal(20.6, Width(widest), 6);
+            Assert.Equal(10, widest.Center.Z, 6);
+        }
+
         static object Edit(string name, params object[] args) =>
             typeof(Nt_BoltEdit).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
 

@@ -276,9 +276,9 @@ namespace DorriLin.Objects.Bolt
             }
             else if (p.HeadType == BoltHeadType.Countersunk && IsoTables.TryGetCountersunk(M, out var csk))
             {
-                // The cone has negative height, so it points down into the hole along -Z with its
-                // base radius d/2 at the origin plane.
-                var cone = new Cone(Plane.WorldXY, -csk.h, 0.5 * csk.d);
+                // The cone's apex lies h below the origin and its base, radius d/2, on the origin
+                // plane, so the head narrows down into the hole along -Z.
+                var cone = new Cone(new Plane(new Point3d(0, 0, -csk.h), Vector3d.ZAxis), csk.h, 0.5 * csk.d);
                 var brep = Brep.CreateFromCone(cone, true);
                 if (brep != null) { bits.Add(brep); attrs.Add(new ObjectAttributes()); }
             }

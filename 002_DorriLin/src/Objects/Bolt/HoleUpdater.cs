@@ -200,8 +200,9 @@ namespace DorriLin.Objects.Bolt
 
         private static Brep BuildCountersink(Plane plTop, double r, double h, double tol)
         {
-            // The cone's apex lies at -h below the top plane, with radius r at the top face.
-            var cone = new Cone(plTop, -h, r);
+            // The cone's apex lies h below the top plane and its base, radius r, on the top face.
+            var plApex = plTop; plApex.Origin = plTop.Origin - plTop.ZAxis * h;
+            var cone = new Cone(plApex, h, r);
             return Brep.CreateFromCone(cone, capBottom: true);
         }
 
