@@ -85,8 +85,9 @@ namespace DorriLin.Objects.Bolt
             {
                 try
                 {
-                    // Split fallback: pieces whose bounding boxes overlap the cutter's box are
-                    // treated as the hole material and dropped.
+                    // Split fallback: pieces whose bounding boxes lie within the cutter's box are
+                    // treated as the hole material and dropped; the host around the hole reaches
+                    // past that box and is kept.
                     var parts = Brep.CreateBooleanSplit(brepHost, cut, tol);
                     if (parts != null && parts.Length > 0)
                     {
@@ -95,11 +96,13 @@ namespace DorriLin.Objects.Bolt
                         foreach (var p in parts)
                         {
                             var bb = p.GetBoundingBox(true);
-                            bool intersects = AabbIntersects(bb, bboxCut);
-                            if (!intersects) keep.Add(p); // احذف الأجزاء التي تلامس القطع فقط
+                            // A piece within the cutter's box leaves the joined box as it was.
+                            bb.Union(bboxCut);
+                            bool inside = bb.Diagonal.Length <= bboxCut.Diagonal.Length + tol;
+                            if (!inside) keep.Add(p); // احذف الأجزاء الواقعة داخل القطع فقط
                         }
-                        // If every piece overlaps, the unmodified host is kept so that something
-                        // is still written back.
+                        // If every piece lies within the cutter's box, the unmodified host is kept
+                        // so that something is still written back.
                         if (keep.Count == 0) keep.Add(brepHost.DuplicateBrep());
                         cut1 = (keep.Count == 1) ? keep[0] : Union(keep, tol);
                     }
