@@ -91,40 +91,61 @@ namespace DorriLin.Tests
         static object Edit(string name, params object[] args) =>
             typeof(Nt_BoltEdit).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
 
+        static readonly Type EditParams = typeof(Nt_BoltEdit).GetNestedType("BoltEditParams", BindingFlags.NonPublic);
+
+        static List<InstanceObject> Parts(object refs, string list) => (List<InstanceObject>)refs.GetType().GetField(list).GetValue(refs);
+
+        /// <summary>
+        /// The dialog's Apply (the given fields set on the parameters read from the block name),
+        /// then the bolt editor's steps after it, in its order: block definitions, the parts
+        /// gathered around the bolt, the bolt and each part replaced. Returns the new bolt.
+        /// </summary>
+        static InstanceObject ApplyEdit(InstanceObject bolt, params (string field, object value)[] set)
+        {
+            var args = new object[] { bolt.InstanceDefinition.Name, null };
+            Edit("TryParseFromBoltName", args);
+            foreach (var (field, value) in set) EditParams.GetField(field).SetValue(args[1], value);
+            var names = new object[] { Doc, args[1], null, null, null };
+            Edit("EnsureOrCreateAssemblyDefs", names);
+            var refs = Edit("FindAssemblySiblings", Doc, bolt);
+            var newBolt = (InstanceObject)Edit("ReplaceInstanceKeepingXform", Doc, bolt, names[2]);
+            foreach (var list in new[] { "TopWashers", "BottomWashers", "Nuts" })
+                foreach (var part in Parts(refs, list))
+                    Edit("ReplaceInstanceKeepingXform", Doc, part, list == "Nuts" ? names[4] : names[3]);
+            return newBolt;
+        }
+
         [Fact]
         public void J9_BoltEditAfterTheDialogReplacesTheBlocksInPlaceAndUpdatesTheHostHole()
         {
             var (ids, host, under, stack) = PlaceBolt(new BoltingParams { DiameterText = "M10", UpdateHole = false });
             var bolt = (InstanceObject)Obj(ids[0]);
-            var boltAt = Origin(bolt);
-            var washerAt = Origin(Doc.Objects.GetObjectList(ObjectType.InstanceReference).Cast<InstanceObject>().First(i => i.InstanceDefinition.Name.StartsWith("Washer")));
-            var paramsType = typeof(Nt_BoltEdit).GetNestedType("BoltEditParams", BindingFlags.NonPublic);
+            var placed = ids.Select(id => Origin((InstanceObject)Obj(id))).ToList(); // bolt, top washer, bottom washer, nut
             var args = new object[] { bolt.InstanceDefinition.Name, null };
             Edit("TryParseFromBoltName", args);
-            var res = args[1];
-            Assert.Equal(40.0, paramsType.GetField("Length").GetValue(res));
-            Assert.Equal(10, paramsType.GetField("NominalM").GetValue(res));
+            Assert.Equal(40.0, EditParams.GetField("Length").GetValue(args[1]));
+            Assert.Equal(10, EditParams.GetField("NominalM").GetValue(args[1]));
 
             // The dialog's Apply (M12, 60 mm), then the editor's steps after it, in its order.
-            paramsType.GetField("Length").SetValue(res, 60.0);
-            paramsType.GetField("NominalM").SetValue(res, 12);
-            var names = new object[] { Doc, res, null, null, null };
-            Edit("EnsureOrCreateAssemblyDefs", names);
-            var refs = Edit("FindAssemblySiblings", Doc, bolt);
-            Edit("ReplaceInstanceKeepingXform", Doc, bolt, names[2]);
-            foreach (var list in new[] { "TopWashers", "BottomWashers", "Nuts" })
-                foreach (var part in (IEnumerable<InstanceObject>)refs.GetType().GetField(list).GetValue(refs))
-                    Edit("ReplaceInstanceKeepingXform", Doc, part, list == "Nuts" ? names[4] : names[3]);
+            var newBolt = ApplyEdit(bolt, ("Length", 60.0), ("NominalM", 12));
+            // The bottom parts' move gathers them again around the new bolt: the new instances.
+            var refs = Edit("FindAssemblySiblings", Doc, newBolt);
             var top = new object[] { bolt, (Brep)Obj(host).Geometry, 0.001, null };
             Assert.True((bool)Edit("TryMakeTopPlaneFromBolt", top));
             var plane = (Plane)top[3];
             HoleUpdater.UpdateHoleOnHostForBolt(Doc, host, plane, PickUtil.MeasureStackThickness_OBB_GroupBBox(new[] { (Brep)Obj(host).Geometry }, plane),
                 new HolePlaceParams { Nominal = 12, HoleType = HoleType.Through, Fit = FitClass.Normal }, 0.001);
 
-            var newBolt = Block("Bolt");
-            Assert.Equal("Bolt_Hex_M12x60", newBolt.InstanceDefinition.Name);
-            Near(boltAt, Origin(newBolt));
-            Near(washerAt, Origin(Block("Washer_M12")));
+            Assert.Equal(new[] { "Bolt_Hex_M12x60", "Nut_M12", "Washer_M12", "Washer_M12" }, Blocks());
+            Assert.Same(Block("Bolt"), newBolt);
+            Near(placed[0], Origin(newBolt));
+            foreach (var (list, at) in new[] { ("TopWashers", placed[1]), ("BottomWashers", placed[2]), ("Nuts", placed[3]) })
+            {
+                var part = Assert.Single(Parts(refs, list));
+                Assert.Same(Obj(part.Id), part);
+                Assert.EndsWith("_M12", part.InstanceDefinition.Name);
+                Near(at, Origin(part));
+            }
             Near(new Point3d(50, 50, 10), plane.Origin);
             Assert.Contains(Rims(host), c => Math.Abs(c.BoundingBox.Max.X - c.BoundingBox.Min.X - 13.2) < 1e-6 && c.Center.DistanceTo(new Point3d(50, 50, c.Center.Z)) < 1e-6);
         }

@@ -164,14 +164,14 @@ namespace DorriLin.Objects.Bolt
             return true;
         }
 
-        private static void ReplaceInstanceKeepingXform(RhinoDoc doc, InstanceObject io, string newBlockName)
+        private static InstanceObject ReplaceInstanceKeepingXform(RhinoDoc doc, InstanceObject io, string newBlockName)
         {
-            if (io == null || string.IsNullOrEmpty(newBlockName)) return;
+            if (io == null || string.IsNullOrEmpty(newBlockName)) return io;
 
             var def = doc.InstanceDefinitions.Find(newBlockName, true);
             // If the named block is missing, the old instance is left untouched rather than
             // deleted.
-            if (def == null) return;
+            if (def == null) return io;
 
             var xf = io.InstanceXform;
             var layerIndex = io.Attributes.LayerIndex;
@@ -187,6 +187,7 @@ namespace DorriLin.Objects.Bolt
                 attr.LayerIndex = layerIndex;   // вернуть на тот же слой, что был у удалённого блока
                 ro.CommitChanges();
             }
+            return ro as InstanceObject;
         }
         
         private class AssemblyRefs
@@ -211,7 +212,7 @@ namespace DorriLin.Objects.Bolt
 
             double cosThr = Math.Cos(RhinoMath.ToRadians(5.0)); // ось ~ совпадает (≤5°)
             // The match radius never drops below 1 mm. Example: with a tolerance of 0.01 this
-            // gives tol = 1.0, so parts whose origin lies within 2.0 mm of the bolt origin are
+            // gives tol = 1.0, so parts whose origin lies within 2.0 mm of the bolt axis are
             // gathered.
             var tol = Math.Max(1.0, doc.ModelAbsoluteTolerance * 10.0);
 
@@ -229,8 +230,8 @@ namespace DorriLin.Objects.Bolt
                 var pl = Plane.WorldXY; pl.Transform(io.InstanceXform);
                 var p = pl.Origin;
 
-                // 1) Рядом с центром болта (шайба/гайка тут же)
-                if (p.DistanceTo(p0) > (2.0 * tol)) continue;
+                // 1) На оси болта (шайбы и гайка сидят на стержне)
+                if (p.DistanceTo(p0 + z0 * ((p - p0) * z0)) > (2.0 * tol)) continue;
 
                 // 2) Ось шайбы/гайки должна быть почти параллельна оси болта
                 var z = pl.ZAxis; z.Unitize();
@@ -238,13 +239,13 @@ namespace DorriLin.Objects.Bolt
                 // way still count as coaxial.
                 if (Math.Abs(z * z0) < cosThr) continue;
 
-                // 3) Разделяем по положению вдоль оси
+                // 3) Разделяем по направлению вдоль оси
                 if (name.StartsWith("Nut_", StringComparison.OrdinalIgnoreCase)) { refs.Nuts.Add(io); continue; }
 
-                // Positive s means the part sits on the bolt's +Z side and counts as a top washer.
-                // s of exactly zero counts as bottom. Example: origin 3 mm along the axis gives s
-                // = 3, so top.
-                double s = (p - p0) * z0;             // >0 «сверху», <0 «снизу»
+                // The washer under the head faces the bolt's +Z; the one under the stack sits on
+                // the bottom plane and faces back (-Z). Positive s counts as a top washer, so the
+                // facing sorts them wherever along the axis they lie.
+                double s = z * z0;                    // >0 «сверху», <0 «снизу»
                 if (s > 0) refs.TopWashers.Add(io);
                 else refs.BottomWashers.Add(io);
             }
@@ -466,7 +467,7 @@ namespace DorriLin.Objects.Bolt
             double dz = res.Length - origLength;
 
             // 6) обновить болт и шайбы/гайку
-            ReplaceInstanceKeepingXform(doc, boltInst, boltBlockName);
+            var newBolt = ReplaceInstanceKeepingXform(doc, boltInst, boltBlockName);
 
             // When washerBlockName is null (countersunk head or 0 washers),
             // ReplaceInstanceKeepingXform returns early and these washers keep their old block.
@@ -485,12 +486,15 @@ namespace DorriLin.Objects.Bolt
             // 7) сдвигаем нижние части на dz
             if (Math.Abs(dz) > RhinoMath.ZeroTolerance && res.MoveBottom)
             {
+                // The parts were just replaced by new instances, so they are gathered again.
+                refsToMove = FindAssemblySiblings(doc, newBolt);
                 var plBolt = Plane.WorldXY;
                 plBolt.Transform(boltInst.InstanceXform);
                 var zAxis = plBolt.ZAxis;
 
-                // The offset runs along the bolt's Z as placed by its block transform.
-                var tr = Rhino.Geometry.Transform.Translation(zAxis * dz);
+                // The shank runs along the bolt's -Z as placed by its block transform, so its tail
+                // moves by -dz along Z.
+                var tr = Rhino.Geometry.Transform.Translation(zAxis * -dz);
                 // Nuts and bottom washers move by the same dz so they stay at the bolt's tail; top
                 // washers stay under the head.
                 foreach (var w in refsToMove.BottomWashers) doc.Objects.Transform(w, tr, true);
