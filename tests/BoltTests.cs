@@ -149,5 +149,13 @@ namespace DorriLin.Tests
             Near(new Point3d(50, 50, 10), plane.Origin);
             Assert.Contains(Rims(host), c => Math.Abs(c.BoundingBox.Max.X - c.BoundingBox.Min.X - 13.2) < 1e-6 && c.Center.DistanceTo(new Point3d(50, 50, c.Center.Z)) < 1e-6);
         }
+
+        [Fact]
+        public void J9_BoltEditWithoutNutAndWashersRemovesThem()
+        {
+            var (ids, _, _, _) = PlaceBolt(new BoltingParams { DiameterText = "M10", UpdateHole = false });
+            ApplyEdit((InstanceObject)Obj(ids[0]), ("IncludeNut", false), ("WasherCount", 0));
+            Assert.Equal(new[] { "Bolt_Hex_M10x40" }, Blocks());
+        }
     }
 }

@@ -166,7 +166,9 @@ namespace DorriLin.Objects.Bolt
 
         private static InstanceObject ReplaceInstanceKeepingXform(RhinoDoc doc, InstanceObject io, string newBlockName)
         {
-            if (io == null || string.IsNullOrEmpty(newBlockName)) return io;
+            if (io == null) return null;
+            // No block name means the part is left out now (nut unchecked, no washers): it is removed.
+            if (string.IsNullOrEmpty(newBlockName)) { doc.Objects.Delete(io, true); return null; }
 
             var def = doc.InstanceDefinitions.Find(newBlockName, true);
             // If the named block is missing, the old instance is left untouched rather than
@@ -470,8 +472,8 @@ namespace DorriLin.Objects.Bolt
             var newBolt = ReplaceInstanceKeepingXform(doc, boltInst, boltBlockName);
 
             // When washerBlockName is null (countersunk head or 0 washers),
-            // ReplaceInstanceKeepingXform returns early and these washers keep their old block.
-            // The same holds for nuts when the nut is unchecked.
+            // ReplaceInstanceKeepingXform removes these washers. The same holds for nuts when the
+            // nut is unchecked.
             foreach (var w in refsToMove.TopWashers)   ReplaceInstanceKeepingXform(doc, w, washerBlockName);
             foreach (var w in refsToMove.BottomWashers) ReplaceInstanceKeepingXform(doc, w, washerBlockName);
             foreach (var n in refsToMove.Nuts)         ReplaceInstanceKeepingXform(doc, n, nutBlockName);
