@@ -53,6 +53,12 @@ namespace DorriLin.Tests
             Assert.Null(Assert.Single(csConnections.Concentricities).name);
             Assert.Null(Obj(plate).Attributes.GetUserString("Concentricity 0"));
             Assert.Empty(Tree.Nodes[0].Nodes);
+
+            // With the panel closed, every joint of the deleted part still goes.
+            var (_, link1, _) = ConstraintTests.Chain();
+            Rhino.UI.Panels.ClosePanel(PanelId);
+            Doc.Objects.Delete(link1, true);
+            Assert.All(csConnections.Concentricities, c => Assert.Null(c.name));
         }
 
         [Fact]

@@ -183,7 +183,8 @@ namespace DorriLin.Logic.Handlers
                 // and later entries keep their indices.
                 var IntId = Convert.ToInt32(concentricity.id);
                 csConnections.Concentricities[IntId] = new csConcentricity();
-                MechanismBrepConduit.mainPanel.AddToView();
+                // A closed panel has nothing to refresh.
+                MechanismBrepConduit.mainPanel?.AddToView();
             }
         }
 
