@@ -96,13 +96,14 @@ namespace DorriLin.Logic.Conduit
         /// </summary>
         protected override void PreDrawObject(DrawObjectEventArgs e)
         {
-            // The delete handler is detached during drawing and reattached at the end; the early
-            // return for a null object leaves it detached.
+            // The delete handler is detached during drawing and reattached at the end, also on the
+            // early return for a null object.
             RhinoDoc.DeleteRhinoObject -= csEventHandler.DeleteRhinoObject;
 
             if (e.RhinoObject == null)
             {
                 base.PreDrawObject(e);
+                RhinoDoc.DeleteRhinoObject += csEventHandler.DeleteRhinoObject;
                 return;
             }
 
@@ -159,14 +160,16 @@ namespace DorriLin.Logic.Conduit
         /// </summary>
         protected override void DrawForeground(DrawEventArgs e)
         {
-            // Detached while drawing; an early return below leaves it detached until the next pass
-            // reattaches it.
+            // Detached while drawing; each early return below reattaches it, as the end does.
             RhinoDoc.DeleteRhinoObject -= csEventHandler.DeleteRhinoObject;
 
             base.DrawForeground(e);
 
             if (e.RhinoDoc == null)
+            {
+                RhinoDoc.DeleteRhinoObject += csEventHandler.DeleteRhinoObject;
                 return;
+            }
 
             csFlags.pistonDeleteFlag = true;
             csFlags.selectedobject = GetFirstSelectedObject(e.RhinoDoc);
@@ -175,11 +178,16 @@ namespace DorriLin.Logic.Conduit
                     // With nothing selected the collected ids are emptied, so a later
                     // lastTransform does nothing.
                     csConnections.collectedObjectIds.Clear();
+                    RhinoDoc.DeleteRhinoObject += csEventHandler.DeleteRhinoObject;
                     return;
                 }
             
             var concentricityIds = csConcentricityAnalyzerHandler.GetConcentricityValues(e.RhinoDoc.Objects.GetSelectedObjects(false, false).ToList());
-            if (concentricityIds.Count == 0) return;
+            if (concentricityIds.Count == 0)
+            {
+                RhinoDoc.DeleteRhinoObject += csEventHandler.DeleteRhinoObject;
+                return;
+            }
 
             try
             {

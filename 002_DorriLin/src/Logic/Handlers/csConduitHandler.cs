@@ -15,7 +15,9 @@ namespace DorriLin.Logic.Handlers
         }
         internal static void Enable()
         {
-            // Each Enable builds a new conduit, so its preview reflects the current state.
+            // Each Enable builds a new conduit, so its preview reflects the current state; the
+            // previous one is turned off first, so only one ever draws.
+            Conduit.Enabled = false;
             Conduit = new MechanismBrepConduit();
             Conduit.Enabled = true;
             RhinoDoc.ActiveDoc.Views.Redraw();

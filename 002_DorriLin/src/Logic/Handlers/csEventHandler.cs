@@ -23,10 +23,11 @@ namespace DorriLin.Logic.Handlers
         internal static void OnBeforeTransformObjects(object sender, RhinoTransformObjectsEventArgs e)
         {
             // Removing the handler before adding it again means it is never attached twice. While
-            // lastTransform runs, deletes do not reach DeleteRhinoObject.
-            RhinoDoc.DeleteRhinoObject -= DeleteRhinoObject;
+            // lastTransform runs, deletes do not reach DeleteRhinoObject. An event with no objects
+            // leaves the handler as it is.
             if (e.ObjectCount == 0)
                 return;
+            RhinoDoc.DeleteRhinoObject -= DeleteRhinoObject;
 
             MechanismBrepConduit.lastTransform();
             // lastTransform's redraw may have attached it again through the conduit.
