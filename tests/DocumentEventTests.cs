@@ -94,19 +94,20 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J13_AClickOnEmptySpaceClearsTheHighlightOnlyWhenNothingIsSelected()
+        public void J13_AClickOnEmptySpaceClearsTheHighlightAndAClickOnAPartKeepsIt()
         {
             Reset();
             var part = Add(Bar(0, 0, 10, 10));
             Doc.Views.Redraw();
             var before = Doc.Views.LastFrame;
-            Doc.Objects.Select(part);
-            Run("Click");
+            Run($"Click {part}");
             Assert.Same(before, Doc.Views.LastFrame);
+            Assert.Equal(part, Assert.Single(Doc.Objects.GetSelectedObjects(false, false)).Id);
 
-            Doc.Objects.UnselectAll();
+            // A miss while the part is selected.
             Run("Click");
             Assert.NotSame(before, Doc.Views.LastFrame);
+            Assert.Empty(Doc.Objects.GetSelectedObjects(false, false));
         }
 
         [Fact]

@@ -14,11 +14,12 @@ namespace DorriLin
             => _clearHighlightAction = clearHighlightAction;
 
 
-        protected override void OnMouseDown(MouseCallbackEventArgs e)
+        // Read once Rhino has handled the click, so the selection already shows what it hit.
+        protected override void OnEndMouseUp(MouseCallbackEventArgs e)
         {
             if (e.MouseButton != MouseButton.Left)
             {
-                base.OnMouseDown(e);
+                base.OnEndMouseUp(e);
                 return;
             }
 
@@ -29,7 +30,7 @@ namespace DorriLin
                 _clearHighlightAction?.Invoke();      // reset highlight
             }
 
-            base.OnMouseDown(e);   // always let Rhino handle the click too
+            base.OnEndMouseUp(e);
         }
     }
 }

@@ -100,8 +100,7 @@ namespace Rhino
                 case "Open":
                     return Open(NextAnswer());
                 case "Click":
-                    MouseCallback.SendMouseDown(MouseButton.Left);
-                    return Result.Success;
+                    return Click(doc);
                 default: // Group, the last built-in
                     return Group(doc);
             }
@@ -170,6 +169,25 @@ namespace Rhino
             {
                 doc.Objects.DynamicTransforms.Clear();
             }
+            return Result.Success;
+        }
+
+        // Click [<guid>]: a left click on the object, which then is the only one selected, or on
+        // empty space, which unselects everything; callbacks see the press and the handled release.
+        private static Result Click(RhinoDoc doc)
+        {
+            Guid id = Guid.Empty;
+            if (answers.Count > 0 && Guid.TryParse(answers.Peek(), out id))
+            {
+                answers.Dequeue();
+            }
+            MouseCallback.SendMouseDown(MouseButton.Left);
+            doc.Objects.UnselectAll();
+            if (id != Guid.Empty)
+            {
+                doc.Objects.Select(id, true);
+            }
+            MouseCallback.SendEndMouseUp(MouseButton.Left);
             return Result.Success;
         }
 
