@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Rhino;
 using Rhino.Geometry;
 using Xunit;
@@ -43,6 +44,52 @@ namespace DorriLin.Tests
             Assert.Equal(before.DistanceTo(new Point3d(20, 20, 5)), frameToCrank.Length, 6);
             Assert.True(frameToCrank * toward > 0);
             ConstraintTests.PistonOnTheRail(rod, piston);
+        }
+
+        /// <summary>
+        /// A crank on one fixed part, a cylinder on a second one, and a rod jointed to the crank
+        /// that slides in the cylinder (their tangency).
+        /// </summary>
+        static (Guid crank, Guid rod, Guid cylinder) CrankAndCylinder()
+        {
+            Reset();
+            var frame = Add(Bar(0, 0, 40, 40, 20, 20));
+            var pivot = Add(Bar(160, 0, 200, 40, 180, 20));
+            var crank = Add(Bar(0, 60, 60, 80, 10, 70, 50, 70));
+            var rod = Add(Bar(0, 100, 100, 120, 10, 110));
+            var cylinder = Add(Bar(0, 150, 100, 170, 90, 160));
+            Run($"nmFixation {frame}");
+            Run($"nmFixation {pivot}");
+            Run($"nmConcentricity {Hole(crank, 10, 70)} {Hole(frame, 20, 20)}");
+            Run($"nmConcentricity {Hole(cylinder, 90, 160)} {Hole(pivot, 180, 20)}");
+            Run($"nmConcentricity {Hole(rod, 10, 110)} {Hole(crank, 60, 20)}");
+            Run($"nmTangency {Face(rod, Center(rod))} {Face(cylinder, Center(cylinder))}");
+            return (crank, rod, cylinder);
+        }
+
+        [Fact]
+        public void J11_DragOfACrankWhoseRodSlidesInACylinderOnASecondFixationLinesThemUp()
+        {
+            var (crank, rod, cylinder) = CrankAndCylinder();
+
+            Run($"Drag {crank} 0,30,0");
+
+            // The crank turns rigidly toward (40,50); rod and cylinder lie on the line from its pin
+            // to the cylinder's pivot, each with its centre 40 from its own pin.
+            var toward = new Point3d(40, 50, 5) - new Point3d(20, 20, 5);
+            toward.Unitize();
+            Near(new Point3d(20, 20, 5) + toward * 20, Center(crank));
+            var pin = new Point3d(20, 20, 5) + toward * 40;
+            var along = new Point3d(180, 20, 5) - pin;
+            along.Unitize();
+            Assert.True(Center(rod).DistanceTo(pin + along * 40) < 1e-3, $"rod at {Center(rod)}");
+            Assert.True(Center(cylinder).DistanceTo(new Point3d(180, 20, 5) - along * 40) < 1e-3, $"cylinder at {Center(cylinder)}");
+
+            // Dragged past the cylinder's reach, the preview leaves rod and cylinder as they are.
+            (crank, rod, cylinder) = CrankAndCylinder();
+            var at = new[] { rod, cylinder }.Select(Center).ToList();
+            Run($"Drag {crank} -60,20,0");
+            Assert.Equal(at, new[] { rod, cylinder }.Select(Center));
         }
 
         [Fact]

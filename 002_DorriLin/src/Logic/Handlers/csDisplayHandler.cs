@@ -935,7 +935,10 @@ namespace DorriLin.Logic.Handlers
             matches.Remove(tangencyObject);
             matches.Remove(fixationObject);
 
-            var (movingObject2, concentricityObject) = csPistonHandler.GetConcentricityWithFixation(matches).Value;
+            var concentricityWithFixation = csPistonHandler.GetConcentricityWithFixation(matches);
+            if (!concentricityWithFixation.HasValue) return;
+
+            var (movingObject2, concentricityObject) = concentricityWithFixation.Value;
 
             string rotationCenterMovingObject = movingObject.Attributes.GetUserString("RotationCenter");
             string rotationCenterTangencyObject = tangencyObject.Attributes.GetUserString("RotationCenter");
@@ -950,11 +953,11 @@ namespace DorriLin.Logic.Handlers
             // The swing axis is always taken from the first tangency in the shared list.
             csTangency csphere = csConnections.Tangencies[0];
 
-            // The second moving object rotates about its own rotation center by the drag angle.
-            // Its rotated copy of the first object's center becomes the new end of the cross
+            // A copy of the second moving object rotates about its own rotation center by the drag
+            // angle. Its rotated copy of the first object's center becomes the new end of the cross
             // section.
             Transform rotateFixed = Transform.Rotation(angle, csphere.RotationAxisPlane.YAxis, centerMovingObject2);
-            var fixedGroupGeom = movingObject2.Geometry as Brep;
+            var fixedGroupGeom = (movingObject2.Geometry as Brep).DuplicateBrep();
             fixedGroupGeom.Transform(rotateFixed);
 
             Point3d centerRotationPointCrossSectionMoved = centerMovingObject;
@@ -965,7 +968,7 @@ namespace DorriLin.Logic.Handlers
             Vector3d vectorMovingPart = centerRotationPointCrossSectionMoved - centerMovingObject;
             Transform T1 = Transform.Translation(vectorMovingPart);
 
-            var movingGroupTangencyGeom = movingObject.Geometry as Brep;
+            var movingGroupTangencyGeom = (movingObject.Geometry as Brep).DuplicateBrep();
             movingGroupTangencyGeom.Transform(T1);
 
             var zero = csPistonHandler.GetAlignedBoundingBoxBrep(movingGroupTangencyGeom);
@@ -985,7 +988,7 @@ namespace DorriLin.Logic.Handlers
             movingGroupTangencyGeom.Transform(rotateMoveGroupIteration);
             centerTarum.Transform(rotateMoveGroupIteration);
 
-            var MovingObjectClonedTangencyZero = tangencyObject.Geometry as Brep;
+            var MovingObjectClonedTangencyZero = (tangencyObject.Geometry as Brep)?.DuplicateBrep();
 
             if (MovingObjectClonedTangencyZero == null)
             {
@@ -1023,6 +1026,7 @@ namespace DorriLin.Logic.Handlers
 
             // If the joint distance exceeds that combined length, the piston would come apart. The
             // previous pose is redrawn instead.
+            Console.WriteLine($"TF angle={angle} len={continuousCrossSectionLength} comb={movingPieceCombinedLength}");
             if (continuousCrossSectionLength > movingPieceCombinedLength)
             {
                 foreach (var item in csConnections.lastBreps)
