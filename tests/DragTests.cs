@@ -95,25 +95,30 @@ namespace DorriLin.Tests
         [Fact]
         public void DragOfAClosedFourBarLoopKeepsItClosed()
         {
-            Reset();
-            var frame = Add(Bar(0, 0, 120, 30, 20, 20, 100, 20));
-            var crank = Add(Bar(200, 0, 210, 40, 205, 5, 205, 35));
-            var rocker = Add(Bar(300, 0, 310, 40, 305, 5, 305, 35));
-            var coupler = Add(Bar(400, 0, 490, 10, 405, 5, 485, 5));
-            Run($"nmFixation {frame}");
-            Run($"nmConcentricity {Hole(crank, 205, 5)} {Hole(frame, 20, 20)}");
-            Run($"nmConcentricity {Hole(rocker, 305, 5)} {Hole(frame, 100, 20)}");
-            Run($"nmConcentricity {Hole(coupler, 405, 5)} {Hole(crank, 20, 50)}");
-            Run($"nmConcentricity {Hole(coupler, 100, 50)} {Hole(rocker, 100, 50)}");
+            foreach (var (drag, target) in new[] { ("20,0,0", new Point3d(40, 35, 5)), ("10,-10,0", new Point3d(30, 25, 5)) })
+            {
+                Reset();
+                var frame = Add(Bar(0, 0, 120, 30, 20, 20, 100, 20));
+                var crank = Add(Bar(200, 0, 210, 40, 205, 5, 205, 35));
+                var rocker = Add(Bar(300, 0, 310, 40, 305, 5, 305, 35));
+                var coupler = Add(Bar(400, 0, 490, 10, 405, 5, 485, 5));
+                Run($"nmFixation {frame}");
+                Run($"nmConcentricity {Hole(crank, 205, 5)} {Hole(frame, 20, 20)}");
+                Run($"nmConcentricity {Hole(rocker, 305, 5)} {Hole(frame, 100, 20)}");
+                Run($"nmConcentricity {Hole(coupler, 405, 5)} {Hole(crank, 20, 50)}");
+                Run($"nmConcentricity {Hole(coupler, 100, 50)} {Hole(rocker, 100, 50)}");
 
-            Run($"Drag {crank} 20,0,0");
+                Run($"Drag {crank} {drag}");
 
-            // The crank points at the drag target (40,35); the parallel rocker follows and the
-            // coupler is carried level between their tips (44,38) and (124,38).
-            Near(new Point3d(32, 29, 5), Center(crank));
-            Near(new Point3d(112, 29, 5), Center(rocker));
-            Near(new Point3d(84, 38, 5), Center(coupler));
-            Near(new Point3d(60, 15, 5), Center(frame));
+                // The crank points at the drag target, e.g. (40,35); the parallel rocker follows
+                // and the coupler is carried level between their tips, e.g. (44,38) and (124,38).
+                var toward = target - new Point3d(20, 20, 5);
+                toward.Unitize();
+                Near(new Point3d(20, 20, 5) + toward * 15, Center(crank));
+                Near(new Point3d(100, 20, 5) + toward * 15, Center(rocker));
+                Near(new Point3d(60, 20, 5) + toward * 30, Center(coupler));
+                Near(new Point3d(60, 15, 5), Center(frame));
+            }
         }
     }
 }

@@ -545,14 +545,15 @@ namespace DorriLin.Logic.Handlers
 
                 var nextPosAP = Point3d.Unset;
 
-                // With two solutions, one is chosen and kept as nextPosAP. The vectors from pointB
-                // to the old joint and to the chosen solution give the follower's swing angle.
+                // With two solutions, the one nearer the follower's joint is kept as nextPosAP. The
+                // vectors from pointB to the old joint and to the chosen solution give the
+                // follower's swing angle.
                 if (intersections.Count() == 2)
                 {
                     var P1 = intersections[0].PointA;
                     var P2 = intersections[1].PointA;
 
-                    if (pointC.DistanceTo(P1) < pointB.DistanceTo(P2))
+                    if (pointC.DistanceTo(P1) < pointC.DistanceTo(P2))
                     {
                         normalizedVecC1 = pointB - pointC;
                         normalizedVecAB = pointB - P1;
