@@ -65,6 +65,44 @@ namespace DorriLin.Tests
             Assert.Equal("Concentricity 0", Tree.Nodes[0].Nodes[0].Text);
         }
 
+        /// <summary>
+        /// A fixed frame with pins at (20,20) and (100,20), a crank jointed to the first, and a free
+        /// rocker and coupler, each with a hole at both ends.
+        /// </summary>
+        internal static (Guid frame, Guid crank, Guid rocker, Guid coupler) FourBarParts(double crankArm = 30, double rockerArm = 30, double couplerLength = 80)
+        {
+            Reset();
+            var frame = Add(Bar(0, 0, 120, 30, 20, 20, 100, 20));
+            var crank = Add(Bar(200, 0, 210, crankArm + 10, 205, 5, 205, 5 + crankArm));
+            var rocker = Add(Bar(300, 0, 310, rockerArm + 10, 305, 5, 305, 5 + rockerArm));
+            var coupler = Add(Bar(400, 0, 410 + couplerLength, 10, 405, 5, 405 + couplerLength, 5));
+            Run($"nmFixation {frame}");
+            Run($"nmConcentricity {Hole(crank, 205, 5)} {Hole(frame, 20, 20)}");
+            return (frame, crank, rocker, coupler);
+        }
+
+        [Fact]
+        public void JointsBetweenJointedPartsKeepEarlierCentresAndALoopThatCannotCloseStaysOpen()
+        {
+            // Jointed to a coupler that was fixed after its own joint, the rocker's joint to the
+            // frame keeps its centre.
+            var (frame, crank, rocker, coupler) = FourBarParts();
+            Run($"nmConcentricity {Hole(rocker, 305, 5)} {Hole(frame, 100, 20)}");
+            Run($"nmConcentricity {Hole(coupler, 405, 5)} {Hole(crank, 20, 50)}");
+            Run($"nmFixation {coupler}");
+            Run($"nmConcentricity {Hole(rocker, 100, 50)} {Hole(coupler, 100, 50)}");
+            Near(new Point3d(100, 20, 5), csConnections.Concentricities[1].RotationCenterPoint);
+
+            // Crank 20, coupler 10 and rocker 40 cannot span the frame's 80: the closing joint is
+            // recorded and nothing more moves.
+            (frame, crank, rocker, coupler) = FourBarParts(20, 40, 10);
+            Run($"nmConcentricity {Hole(coupler, 405, 5)} {Hole(crank, 20, 40)}");
+            Run($"nmConcentricity {Hole(rocker, 305, 45)} {Hole(coupler, 30, 40)}");
+            Run($"nmConcentricity {Hole(rocker, 30, 0)} {Hole(frame, 100, 20)}");
+            Assert.Equal("Concentricity 3", csConnections.Concentricities[3].name);
+            Near(new Point3d(25, 40, 5), Center(coupler));
+        }
+
         [Fact]
         public void J5_CoincidenceLaysTheFirstFaceOnTheSecondPlaneAndListsIt()
         {

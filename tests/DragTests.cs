@@ -97,13 +97,7 @@ namespace DorriLin.Tests
         {
             foreach (var (drag, target) in new[] { ("20,0,0", new Point3d(40, 35, 5)), ("10,-10,0", new Point3d(30, 25, 5)) })
             {
-                Reset();
-                var frame = Add(Bar(0, 0, 120, 30, 20, 20, 100, 20));
-                var crank = Add(Bar(200, 0, 210, 40, 205, 5, 205, 35));
-                var rocker = Add(Bar(300, 0, 310, 40, 305, 5, 305, 35));
-                var coupler = Add(Bar(400, 0, 490, 10, 405, 5, 485, 5));
-                Run($"nmFixation {frame}");
-                Run($"nmConcentricity {Hole(crank, 205, 5)} {Hole(frame, 20, 20)}");
+                var (frame, crank, rocker, coupler) = ConstraintTests.FourBarParts();
                 Run($"nmConcentricity {Hole(rocker, 305, 5)} {Hole(frame, 100, 20)}");
                 Run($"nmConcentricity {Hole(coupler, 405, 5)} {Hole(crank, 20, 50)}");
                 Run($"nmConcentricity {Hole(coupler, 100, 50)} {Hole(rocker, 100, 50)}");

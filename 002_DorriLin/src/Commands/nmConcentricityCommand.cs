@@ -93,12 +93,15 @@ namespace DorriLin.Commands
             double radius3)
         {
             Point3d maxValue = Point3d.Unset;
-            // This needs exactly two crossings. With fewer, the indexer fails.
+            // This needs two crossings; with fewer the loop cannot close, and nothing is moved.
+            if (intersectionsOther.Count < 2)
+                return;
             Point3d pIntersection01 = intersectionsOther[0].PointA;
             Point3d pIntersection2 = intersectionsOther[1].PointA;
 
-            double distPI1 = pIntersection01.DistanceTo(maxValue);
-            double distPI2 = pIntersection2.DistanceTo(maxValue);
+            // The crossing nearer the moving joint is taken.
+            double distPI1 = pIntersection01.DistanceTo(newRotation);
+            double distPI2 = pIntersection2.DistanceTo(newRotation);
 
             Point3d selectedIntersectionPoint = distPI1 < distPI2 ? pIntersection01 : pIntersection2;
             Vector3d vectOldRotation = secondHole.GetBoundingBox(true).Center - newRotation;
@@ -135,7 +138,7 @@ namespace DorriLin.Commands
 
             Point3d afterTransPoint = p1;
             // If circles 2 and 3 do not meet twice after the move, chosenPoint stays Unset, and
-            // the last rotation below is then measured against an unset point.
+            // the far part is left as it is.
             Point3d chosenPoint = Point3d.Unset;
             afterTransPoint.Transform(translate);
 
@@ -180,6 +183,8 @@ namespace DorriLin.Commands
 
                 RhinoDoc.ActiveDoc.Views.Redraw();
             }
+            if (!chosenPoint.IsValid)
+                return;
 
             vectOldRotation = secondConcentricity.RotationCenterPoint - chosenPoint;
             vectNewRotation = secondConcentricity.RotationCenterPoint - p2;
@@ -267,7 +272,7 @@ namespace DorriLin.Commands
             RotateThirdObject(doc, secondConcentricity, chosenPoint, p2, otherSelectObject);
             // Joint ids are the counter as text. When the id parses, it is used as the list index,
             // which assumes the list order matches the counter.
-            if (int.TryParse(firstConcentricity.Id.ToString(), out int index))
+            if (int.TryParse(firstConcentricity.id, out int index))
             {
                 csConnections.Concentricities[index].RotationCenterPoint = newRotation;
             }
@@ -1121,7 +1126,10 @@ namespace DorriLin.Commands
                             Point3d oldCenterFirst = firstConcIndex.RotationCenterPoint;
                             rotationCenterConcentricity.Transform(translation);
 
-                            firstConcIndex.RotationCenterPoint = rotationCenterConcentricity;
+                            // The average point exists only when this joint closes a loop; otherwise
+                            // the earlier joint keeps its centre.
+                            if (averagePoint.IsValid)
+                                firstConcIndex.RotationCenterPoint = rotationCenterConcentricity;
                             firstConcIndex.OtherCenterPoint = secondConcIndex.RotationCenterPoint;
                             // OtherCenterPoint is set on each side as the partner's center. This
                             // is done after firstConcIndex's center was replaced, so
@@ -1134,7 +1142,7 @@ namespace DorriLin.Commands
                                                                   concentratedSecond.Count > 0)
                             {
                                 Point3d oldRot = averagePoint;
-                                Point3d oldOtherCenter = firstConcIndex.rightNodeConcentricity.RotationCenterPoint;
+                                Point3d oldOtherCenter = firstConcIndex.rightNodeConcentricity?.RotationCenterPoint ?? Point3d.Unset;
 
                                 Guid otherGuid =
                                     GetOtherSelectObject(existingConcentricities, firstOb.Id);
@@ -1174,8 +1182,9 @@ namespace DorriLin.Commands
                                     secondConcIndex.RotationCenterPoint);
                                 // The link length of the middle part is the distance between the
                                 // midpoints of its two circle pairs. It needs at least two pairs,
-                                // meaning four circles, on that part.
-                                double baseRadius3 = circleCenters[0].DistanceTo(circleCenters[1]);
+                                // meaning four circles, on that part; without them the loop is left
+                                // as it is.
+                                double baseRadius3 = circleCenters.Count > 1 ? circleCenters[0].DistanceTo(circleCenters[1]) : 0;
 
                                 // With four or more joints on the fixation, the fourth joint's
                                 // part is the other link. Its own pair spacing then replaces the
@@ -1186,7 +1195,8 @@ namespace DorriLin.Commands
                                     if (otherGuidSecond != Guid.Empty)
                                     {
                                         var circleCenters2 = GetCirclePairCentersFromObject(doc, otherGuidSecond);
-                                        baseRadius2 = circleCenters2[0].DistanceTo(circleCenters2[1]);
+                                        if (circleCenters2.Count > 1)
+                                            baseRadius2 = circleCenters2[0].DistanceTo(circleCenters2[1]);
                                     }
                                 }
 
@@ -1220,7 +1230,11 @@ namespace DorriLin.Commands
                                 // from its current spot. The other routine first moves it onto a
                                 // crossing of circles 1 and 2. The intersection lists are passed
                                 // in swapped order between the two calls.
-                                if (intersectionsOther.Count() == 0)
+                                if (circleCenters.Count < 2)
+                                {
+                                    RhinoApp.WriteLine("The middle part has no two holes to close the loop with.");
+                                }
+                                else if (intersectionsOther.Count() == 0)
                                 {
                                     HandleNoIntersections(
                                         firstConcIndex,
