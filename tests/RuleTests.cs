@@ -84,6 +84,17 @@ namespace DorriLin.Tests
         }
 
         [Fact]
+        public void APartsAlignedBoxFollowsItsLongestEdgeEvenPointingDown()
+        {
+            var tower = new Box(Plane.WorldXY, new[] { new Point3d(0, 0, 0), new Point3d(10, 20, 100) }).ToBrep();
+            tower.Transform(Transform.Rotation(Math.PI, new Vector3d(1, 0, 0), new Point3d(5, 10, 50)));
+            var (box, _, plane) = csPistonHandler.GetAlignedBoundingBoxBrep(tower);
+            Assert.Equal(1, plane.YAxis.Length, 6);
+            Near(new Point3d(5, 10, 50), box.GetBoundingBox(true).Center);
+            Assert.Equal(100, Math.Abs(plane.XAxis * (box.GetBoundingBox(true).Max - box.GetBoundingBox(true).Min)), 6);
+        }
+
+        [Fact]
         public void RotationCentreReadsBackInEveryCulture()
         {
             var saved = Thread.CurrentThread.CurrentCulture;

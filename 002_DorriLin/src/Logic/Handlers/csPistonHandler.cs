@@ -325,9 +325,9 @@ namespace DorriLin.Logic.Handlers
             xAxis.Unitize();
 
             Vector3d temp = Vector3d.ZAxis;
-            // If the tangent is within 1 degree of Z, the cross product with Z would be close to
-            // zero. Y is used instead so the frame stays well defined.
-            if (Vector3d.VectorAngle(xAxis, temp) < RhinoMath.ToRadians(1))
+            // If the tangent is within 1 degree of Z, up or down, the cross product with Z would be
+            // close to zero. Y is used instead so the frame stays well defined.
+            if (Vector3d.VectorAngle(xAxis, temp) < RhinoMath.ToRadians(1) || Vector3d.VectorAngle(-xAxis, temp) < RhinoMath.ToRadians(1))
                 temp = Vector3d.YAxis;
 
             Vector3d yAxis = Vector3d.CrossProduct(temp, xAxis);
