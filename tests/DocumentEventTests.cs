@@ -34,11 +34,20 @@ namespace DorriLin.Tests
                 Assert.Same(joint, fixation.leftNode);
                 Assert.Equal((link, plate), (joint.firstObjectGuid, joint.secondObjectGuid));
                 Assert.Equal("Concentricity 0", Tree.Nodes[0].Nodes[0].Text);
+
+                // A save file cut short cannot be read; it is kept aside before the next save.
+                var saved = Path.Combine(SaveFolder, name + "_mechSave.dat");
+                var damaged = File.ReadAllBytes(saved).Take(100).ToArray();
+                File.WriteAllBytes(saved, damaged);
+                Run($"Open {path}");
+                Run($"Save {path}");
+                Assert.Equal(damaged, File.ReadAllBytes(saved + ".bak"));
             }
             finally
             {
                 File.Delete(path);
                 File.Delete(Path.Combine(SaveFolder, name + "_mechSave.dat"));
+                File.Delete(Path.Combine(SaveFolder, name + "_mechSave.dat.bak"));
             }
         }
 

@@ -84,6 +84,7 @@ public static class csConnectionsExtensions
 
     public static void LoadFromFile(string safeFileName)
     {
+        string saveFile = null;
         try
         {
             // ────── Temizlik ──────
@@ -103,7 +104,7 @@ public static class csConnectionsExtensions
 
             // Dosya adını güvenli hâle getir
             safeFileName = string.Concat(safeFileName.Split(Path.GetInvalidFileNameChars()));
-            string saveFile = Path.Combine(saveFilePath, safeFileName + "_mechSave.dat");
+            saveFile = Path.Combine(saveFilePath, safeFileName + "_mechSave.dat");
 
             if (!File.Exists(saveFile))
                 return;
@@ -211,6 +212,9 @@ public static class csConnectionsExtensions
         catch (Exception ex)
         {
             Rhino.RhinoApp.WriteLine("LoadFromFile hatası: " + ex.Message);
+            // The file that could not be read is copied aside, so the next save cannot lose it.
+            try { if (saveFile != null && File.Exists(saveFile)) File.Copy(saveFile, saveFile + ".bak", true); }
+            catch (Exception) { }
         }
     }
 
