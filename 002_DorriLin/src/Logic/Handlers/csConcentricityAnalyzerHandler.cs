@@ -315,12 +315,6 @@ namespace DorriLin.Logic.Handlers
 
             var doc = RhinoDoc.ActiveDoc;
 
-            // Each call adds the input curves to the active document, coloured red for the first
-            // list and yellow for the second.
-            var attrRed = new ObjectAttributes { ObjectColor = Color.Red, ColorSource = ObjectColorSource.ColorFromObject };
-            foreach (var c in first) doc.Objects.AddCurve(c, attrRed);
-            var attrYellow = new ObjectAttributes { ObjectColor = Color.Yellow, ColorSource = ObjectColorSource.ColorFromObject };
-            foreach (var c in second) doc.Objects.AddCurve(c, attrYellow);
             doc.Views.Redraw();
 
             var firstPts = first.Where(c => c != null)
