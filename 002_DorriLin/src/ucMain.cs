@@ -72,6 +72,7 @@ namespace DorriLin
                                      groupBox.Width - 2, (int)(titleSize.Height / 2));
                 p.Graphics.DrawString(groupBox.Text, titleFont, textBrush, textLeft, 0);
             }
+            titleFont.Dispose();
         }
         private void LoadFixationPositionsIntoTreeView(string fixationKey)
         {
@@ -174,7 +175,7 @@ namespace DorriLin
 
         /// <summary>
         /// Rebuilds the constraint tree from scratch on each call; the image list and font are
-        /// recreated every time. Fixations with blank names, and children with blank names, are
+        /// recreated every time, and the previous image list is disposed. Fixations with blank names, and children with blank names, are
         /// left out of the tree.
         /// </summary>
         public void AddToView()
@@ -202,7 +203,10 @@ namespace DorriLin
             ımageList.Images.Add("tangency",
                       Resources.tangent_icon_2);
 
+            // The previous image list is released once the new one is in place.
+            var previousImages = tvConstraints.ImageList;
             tvConstraints.ImageList = ımageList;
+            previousImages?.Dispose();
             tvConstraints.Nodes.Clear();
             foreach (var fixation in fixationList)
             {

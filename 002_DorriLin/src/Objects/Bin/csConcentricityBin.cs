@@ -63,11 +63,13 @@ namespace DorriLin.Objects.Bin
             string tempFile = Path.GetTempFileName();
             try
             {
-                var file = new Rhino.FileIO.File3dm();
-                file.Objects.AddBrep(brep);
-                // Writes as a version 6 3dm file.
-                file.Write(tempFile, 6);
-                return File.ReadAllBytes(tempFile);
+                using (var file = new Rhino.FileIO.File3dm())
+                {
+                    file.Objects.AddBrep(brep);
+                    // Writes as a version 6 3dm file.
+                    file.Write(tempFile, 6);
+                    return File.ReadAllBytes(tempFile);
+                }
             }
             finally { if (File.Exists(tempFile)) File.Delete(tempFile); }
         }
