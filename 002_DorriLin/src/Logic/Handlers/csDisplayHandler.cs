@@ -1027,7 +1027,6 @@ namespace DorriLin.Logic.Handlers
 
             // If the joint distance exceeds that combined length, the piston would come apart. The
             // previous pose is redrawn instead.
-            Console.WriteLine($"TF angle={angle} len={continuousCrossSectionLength} comb={movingPieceCombinedLength}");
             if (continuousCrossSectionLength > movingPieceCombinedLength)
             {
                 foreach (var item in csConnections.lastBreps)
