@@ -173,7 +173,7 @@ namespace Rhino
         }
 
         // Click [<guid>]: a left click on the object, which then is the only one selected, or on
-        // empty space, which unselects everything; callbacks see the press and the handled release.
+        // empty space, which unselects everything; callbacks see the handled release.
         private static Result Click(RhinoDoc doc)
         {
             Guid id = Guid.Empty;
@@ -181,7 +181,6 @@ namespace Rhino
             {
                 answers.Dequeue();
             }
-            MouseCallback.SendMouseDown(MouseButton.Left);
             doc.Objects.UnselectAll();
             if (id != Guid.Empty)
             {

@@ -159,22 +159,9 @@ namespace Rhino.UI
             }
         }
 
-        protected virtual void OnMouseDown(MouseCallbackEventArgs e)
-        {
-        }
-
         // Called once the host has handled a mouse-up, e.g. changed the selection after a click.
         protected virtual void OnEndMouseUp(MouseCallbackEventArgs e)
         {
-        }
-
-        // A mouse-down in a view, given to every enabled callback.
-        internal static void SendMouseDown(MouseButton button)
-        {
-            foreach (var cb in enabled.ToList())
-            {
-                HostCall.Guard(() => cb.OnMouseDown(new MouseCallbackEventArgs(button)), "MouseCallback.OnMouseDown");
-            }
         }
 
         // The end of a handled mouse-up, given to every enabled callback.
