@@ -218,15 +218,5 @@ namespace DorriLin.Objects.Bolt
             return (arr != null && arr.Length > 0) ? arr[0] : list[0];
         }
 
-        /// <summary>
-        /// Touching boxes count as intersecting, because every comparison is inclusive.
-        /// </summary>
-        private static bool AabbIntersects(BoundingBox a, BoundingBox b)
-        {
-            return a.Min.X <= b.Max.X && a.Max.X >= b.Min.X &&
-                   a.Min.Y <= b.Max.Y && a.Max.Y >= b.Min.Y &&
-                   a.Min.Z <= b.Max.Z && a.Max.Z >= b.Min.Z;
-        }
-
     }
 }
