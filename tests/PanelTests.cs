@@ -57,6 +57,12 @@ namespace DorriLin.Tests
             typeof(ucMain).GetMethod("tvPosition_AfterLabelEdit", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(Harness.Panel, new object[] { positions, new NodeLabelEditEventArgs(positions.Nodes[0], " Open ") });
             Assert.Equal(new[] { "Open" }, csConnections.savedPositions["Fixation 1"].Keys);
+
+            // A fixation with no joint yet saves a position with no parts.
+            Run($"nmFixation {Add(Bar(0, 600, 40, 640, 20, 620))}");
+            ClickNode(Tree.Nodes[2]);
+            Part<Button>("btnSavePosition").PerformClick();
+            Assert.Empty(csConnections.savedPositions["Fixation 2"]["Position 1"]);
         }
 
         [Fact]

@@ -28,9 +28,9 @@ namespace DorriLin.Logic.Handlers
             // Objects from both sides of the fixation are added to the shared collectedObjectIds,
             // emptied first so that ids from earlier collections are not snapshotted too.
             csConnections.collectedObjectIds.Clear();
-            foreach (var id in csObjectCollectorHandler.CollectObjects(csConnections.Fixations[fixationIndex].rightNode, csConnections.Fixations[fixationIndex].leftNode.firstObjectGuid))
+            foreach (var id in csObjectCollectorHandler.CollectObjects(csConnections.Fixations[fixationIndex].rightNode, csConnections.Fixations[fixationIndex].leftNode?.firstObjectGuid ?? Guid.Empty))
                 csConnections.collectedObjectIds.Add(id);
-            foreach (var id in csObjectCollectorHandler.CollectObjects(csConnections.Fixations[fixationIndex].leftNode, csConnections.Fixations[fixationIndex].leftNode.secondObjectGuid))
+            foreach (var id in csObjectCollectorHandler.CollectObjects(csConnections.Fixations[fixationIndex].leftNode, csConnections.Fixations[fixationIndex].leftNode?.secondObjectGuid ?? Guid.Empty))
                 csConnections.collectedObjectIds.Add(id);
 
             // Save geometry and attributes of all connected objects
