@@ -265,8 +265,8 @@ namespace DorriLin.Logic.Handlers
         internal static void msgBox(string msg)
         {
             // The owner form is TopMost so the message box shows above the Rhino window and is
-            // centred on the screen.
-            var parent = new System.Windows.Forms.Form
+            // centred on the screen. It is disposed once the box is closed.
+            using var parent = new System.Windows.Forms.Form
             {
                 TopMost = true,
                 StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen
