@@ -6,7 +6,6 @@ using DorriLin.Objects;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using System.Drawing;
 
 namespace DorriLin.Logic.Handlers
 {
@@ -312,10 +311,6 @@ namespace DorriLin.Logic.Handlers
         {
             if (first == null || second == null || first.Count == 0 || second.Count == 0)
                 return Point3d.Unset;
-
-            var doc = RhinoDoc.ActiveDoc;
-
-            doc.Views.Redraw();
 
             var firstPts = first.Where(c => c != null)
                                 .Select(c => {
