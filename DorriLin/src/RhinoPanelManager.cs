@@ -18,7 +18,7 @@ namespace DorriLin
     public static class RhinoPanelManager
     {
         // GUID uniquely identifies the panel in Rhino's Panels system
-        private static readonly Guid PanelId = new Guid("275544AC-7F2D-4A0C-85EE-FA4AEF2B70A4");
+        private static readonly Guid PanelId = ucMain.PanelId;
 
         // Panel type
         private static readonly Type PanelType = typeof(ucMain);

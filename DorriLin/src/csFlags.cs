@@ -26,6 +26,6 @@ namespace DorriLin
         internal static double limitAngle = 0;
         internal static int limitDirection = 0;
         internal static DisplayMaterial material = new DisplayMaterial(Color.FromArgb(128, 152, 77, 158), 0.5);
-        internal static Guid PanelId = new Guid("275544AC-7F2D-4A0C-85EE-FA4AEF2B70A4");
+        internal static Guid PanelId = ucMain.PanelId;
     }
 }

@@ -24,7 +24,6 @@ namespace DorriLin.Commands
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            Guid panelId = new Guid("275544AC-7F2D-4A0C-85EE-FA4AEF2B70A4");
             Guid secondObjId;
             // The number is read once here, so the coincidence gets the value that was current
             // when the command started.
@@ -33,7 +32,7 @@ namespace DorriLin.Commands
             // The panel must be open before it is looked up; if it cannot be found, the command
             // stops before asking for any selection.
             RhinoPanelManager.EnsurePanelOpen();
-            if (!(Panels.GetPanel(panelId) is ucMain ucMain))
+            if (!(Panels.GetPanel(ucMain.PanelId) is ucMain panel))
             {
                 return Result.Failure;
             }
@@ -143,7 +142,7 @@ namespace DorriLin.Commands
             // leaves the next number unchanged.
             csConnections.CoincidenceNumber++;
 
-            ucMain.AddToView();
+            panel.AddToView();
             return Result.Success;
         }
     }

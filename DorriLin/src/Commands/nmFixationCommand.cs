@@ -31,13 +31,12 @@ namespace DorriLin.Commands
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            Guid panelId = new Guid("275544AC-7F2D-4A0C-85EE-FA4AEF2B70A4");
             // The number is captured before anything can fail, and the counter is only advanced
             // after a fixation is actually recorded, so cancelled runs never consume a number.
             int Internalnumber = csConnections.FixationsNumber;
 
             RhinoPanelManager.EnsurePanelOpen();
-            ucMain panel = Panels.GetPanel(panelId) as ucMain;
+            ucMain panel = Panels.GetPanel(ucMain.PanelId) as ucMain;
             if (panel == null)
             {
                 return Result.Failure;

@@ -40,10 +40,9 @@ namespace DorriLin.Commands
             // The tangency number is read before any selection so that a cancelled run leaves
             // TangencyNumber unchanged.
             int Internalnumber = csConnections.TangencyNumber;
-            Guid panelId = new Guid("275544AC-7F2D-4A0C-85EE-FA4AEF2B70A4");
 
             RhinoPanelManager.EnsurePanelOpen();
-            ucMain panel = Panels.GetPanel(panelId) as ucMain;
+            ucMain panel = Panels.GetPanel(ucMain.PanelId) as ucMain;
             if (panel == null)
             {
                 return Result.Failure;

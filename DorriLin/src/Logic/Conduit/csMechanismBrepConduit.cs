@@ -74,7 +74,7 @@ namespace DorriLin.Logic.Conduit
         /// <summary>
         /// Stores the GUID of the MechanismPanel.
         /// </summary>
-        internal static Guid PanelId = new Guid("275544AC-7F2D-4A0C-85EE-FA4AEF2B70A4");
+        internal static Guid PanelId = ucMain.PanelId;
 
         /// <summary>
         /// Locked rotation angle; NaN when no angle is locked.

@@ -236,11 +236,10 @@ namespace DorriLin.Logic.Handlers
 
                 csConnectionsExtensions.LoadFromFile(csConnections.safeFileName);
 
-                var mainPanelId = new Guid("275544AC-7F2D-4A0C-85EE-FA4AEF2B70A4");
                 // The panel is opened first so that GetPanel can find it. The null check covers a
                 // panel that is missing or of another type.
                 RhinoPanelManager.EnsurePanelOpen();
-                var panel = Panels.GetPanel(mainPanelId) as ucMain;
+                var panel = Panels.GetPanel(ucMain.PanelId) as ucMain;
                 if (panel != null)
                 {
                     panel.AddToView();
