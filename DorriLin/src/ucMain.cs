@@ -185,27 +185,27 @@ namespace DorriLin
             coincidenceList = csConnections.Coincidences;
             var tangencyList = csConnections.Tangencies;
 
-            var ımageList = new System.Windows.Forms.ImageList();
-            ımageList.ImageSize = new System.Drawing.Size(18, 18);
+            var imageList = new System.Windows.Forms.ImageList();
+            imageList.ImageSize = new System.Drawing.Size(18, 18);
             tvConstraints.Font = new System.Drawing.Font("Tahoma", 10);
-            ımageList.Images.Add("fixation",
+            imageList.Images.Add("fixation",
                       System.Drawing.Image.FromStream(
                           new MemoryStream(Resources.Fixation))
                     );
-            ımageList.Images.Add("concentricity",
+            imageList.Images.Add("concentricity",
                       System.Drawing.Image.FromStream(
                           new MemoryStream(global::DorriLin.Properties.Resources.Concentric))
                     );
-            ımageList.Images.Add("coincidence",
+            imageList.Images.Add("coincidence",
                       System.Drawing.Image.FromStream(
                           new MemoryStream(global::DorriLin.Properties.Resources.Align))
                     );
-            ımageList.Images.Add("tangency",
+            imageList.Images.Add("tangency",
                       Resources.tangent_icon_2);
 
             // The previous image list is released once the new one is in place.
             var previousImages = tvConstraints.ImageList;
-            tvConstraints.ImageList = ımageList;
+            tvConstraints.ImageList = imageList;
             previousImages?.Dispose();
             tvConstraints.Nodes.Clear();
             foreach (var fixation in fixationList)

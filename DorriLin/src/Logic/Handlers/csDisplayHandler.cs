@@ -37,16 +37,16 @@ namespace DorriLin.Logic.Handlers
 
             // Of the two foot points on the normal lines, the one farther from RotatePoint is used
             // as the pivot for measuring the drag angle.
-            Point3d ChosenLine = RotatePoint.DistanceTo(ClosestPointOnLine) > RotatePoint.DistanceTo(ClosestPointOnLine2) ? ClosestPointOnLine : ClosestPointOnLine2;
+            Point3d PivotPoint = RotatePoint.DistanceTo(ClosestPointOnLine) > RotatePoint.DistanceTo(ClosestPointOnLine2) ? ClosestPointOnLine : ClosestPointOnLine2;
 
-            Vector3d BBCenterToClosest = ChosenLine - BBoxCenter;
-            Vector3d BBCenterTransformedToClosest = ChosenLine - BBoxCenterTransformed;
+            Vector3d BBCenterToClosest = PivotPoint - BBoxCenter;
+            Vector3d BBCenterTransformedToClosest = PivotPoint - BBoxCenterTransformed;
 
             // VectorAngle is unsigned, in the range 0 to π, so the direction of the drag is
             // resolved in the next steps by trying both signs.
             double RotationAngle = Vector3d.VectorAngle(BBCenterToClosest, BBCenterTransformedToClosest);
-            Transform RotationTransformMove = Transform.Rotation(RotationAngle, RotateAxis, ChosenLine);
-            Transform RotationTransformMove2 = Transform.Rotation(-RotationAngle, RotateAxis, ChosenLine);
+            Transform RotationTransformMove = Transform.Rotation(RotationAngle, RotateAxis, PivotPoint);
+            Transform RotationTransformMove2 = Transform.Rotation(-RotationAngle, RotateAxis, PivotPoint);
 
             Point3d pointA = BBoxCenter;
             Point3d pointB = BBoxCenter;
@@ -234,34 +234,33 @@ namespace DorriLin.Logic.Handlers
 
                 List<Point3d> circleCenters = circlesData.Select(c => c.BoundingBox.Center).ToList();
 
-                // Despite the name, this tracks the smallest distance, so maxI and maxJ end up as
-                // the closest pair of circular edge centers. With centers (0,0,0), (0,0,2),
-                // (10,0,0) and (10,0,2), the pair is 0 and 1, at distance 2.
-                double maxDistance = double.MaxValue;
-                int maxI = -1, maxJ = -1;
+                // minI and minJ end up as the closest pair of circular edge centers. With centers
+                // (0,0,0), (0,0,2), (10,0,0) and (10,0,2), the pair is 0 and 1, at distance 2.
+                double minDistance = double.MaxValue;
+                int minI = -1, minJ = -1;
 
                 for (int i = 0; i < circleCenters.Count; i++)
                 {
                     for (int j = i + 1; j < circleCenters.Count; j++)
                     {
                         double distance = circleCenters[i].DistanceTo(circleCenters[j]);
-                        if (distance < maxDistance)
+                        if (distance < minDistance)
                         {
-                            maxDistance = distance;
-                            maxI = i;
-                            maxJ = j;
+                            minDistance = distance;
+                            minI = i;
+                            minJ = j;
                         }
                     }
                 }
 
                 // The midpoint of the closest pair is taken as one joint of the connector. With
                 // the example centers it is (0,0,1), and the remaining two give (10,0,1) below.
-                var commonRotationPoint = (circleCenters[maxI] + circleCenters[maxJ]) / 2;
+                var commonRotationPoint = (circleCenters[minI] + circleCenters[minJ]) / 2;
 
                 // This and the indexing below need at least four circular edges on the connector.
-                // With fewer, maxI stays -1 or fewer than two indices remain.
+                // With fewer, minI stays -1 or fewer than two indices remain.
                 var remainingIndices = Enumerable.Range(0, circleCenters.Count)
-                    .Except(new[] { maxI, maxJ })
+                    .Except(new[] { minI, minJ })
                     .ToList();
 
                 var otherRotationCenter = (circleCenters[remainingIndices[0]] + circleCenters[remainingIndices[1]]) / 2;
@@ -486,13 +485,13 @@ namespace DorriLin.Logic.Handlers
                 Plane replaceCutPlane = new Plane(offsetCircleCenterOnPlaneMax, axisZ, axisX);
                 Circle replaceCircleOnPlane = new Circle(replaceCutPlane, radius);
                 Curve replaceCircleCurve = replaceCircleOnPlane.ToNurbsCurve();
-                Brep[] replaceСutСircle = Brep.CreatePlanarBreps(replaceCircleCurve);
+                Brep[] replaceCutCircle = Brep.CreatePlanarBreps(replaceCircleCurve);
 
                 // Create point for destination of moving
                 Point3d closestPointOnCurr = Point3d.Unset;
-                if (replaceСutСircle != null && replaceСutСircle.Length > 0)
+                if (replaceCutCircle != null && replaceCutCircle.Length > 0)
                 {
-                    foreach (var surface1 in replaceСutСircle)
+                    foreach (var surface1 in replaceCutCircle)
                     {
                         closestPointOnCurr = surface1.ClosestPoint(closestPointOnPlaneMax);
                     }
@@ -675,27 +674,27 @@ namespace DorriLin.Logic.Handlers
 
                 List<Point3d> circleCenters2 = circlesData2.Select(c => c.BoundingBox.Center).ToList();
 
-                double maxDistance2 = double.MaxValue;
-                int maxI2 = -1, maxJ2 = -1;
+                double minDistance2 = double.MaxValue;
+                int minI2 = -1, minJ2 = -1;
 
                 for (int i = 0; i < circleCenters2.Count; i++)
                 {
                     for (int j = i + 1; j < circleCenters2.Count; j++)
                     {
                         double distance = circleCenters2[i].DistanceTo(circleCenters2[j]);
-                        if (distance < maxDistance2)
+                        if (distance < minDistance2)
                         {
-                            maxDistance2 = distance;
-                            maxI2 = i;
-                            maxJ2 = j;
+                            minDistance2 = distance;
+                            minI2 = i;
+                            minJ2 = j;
                         }
                     }
                 }
 
-                var commonRotationPointOffseted = (circleCenters2[maxI2] + circleCenters2[maxJ2]) / 2;
+                var commonRotationPointOffseted = (circleCenters2[minI2] + circleCenters2[minJ2]) / 2;
 
                 var remainingIndices2 = Enumerable.Range(0, circleCenters2.Count)
-                    .Except(new[] { maxI2, maxJ2 })
+                    .Except(new[] { minI2, minJ2 })
                     .ToList();
 
                 var otherRotationCenterOffseted = (circleCenters2[remainingIndices2[0]] + circleCenters2[remainingIndices2[1]]) / 2;
@@ -815,7 +814,7 @@ namespace DorriLin.Logic.Handlers
             var fixationObjectGeom = fixationObject.Geometry as Brep;
             if (fixationObjectGeom == null) return;
 
-            Brep duplClo = fixationObjectGeom.DuplicateBrep();
+            Brep fixationObjectCopy = fixationObjectGeom.DuplicateBrep();
 
             Transform transformationPrep = Transform.Rotation(angle, planeAxis, fixationCenter);
             centerAfterRotation = centerConnectedPart;
@@ -857,13 +856,13 @@ namespace DorriLin.Logic.Handlers
             csConnections.lastBreps.Clear();
             csConnections.lastCurves.Clear();
 
-            duplClo.Transform(transformationPrep);
+            fixationObjectCopy.Transform(transformationPrep);
 
-            display.DrawBrepShaded(duplClo, csFlags.material);
+            display.DrawBrepShaded(fixationObjectCopy, csFlags.material);
 
             if (!csConnections.lastBreps.ContainsKey(fixationObject.Id))
             {
-                csConnections.lastBreps.Add(fixationObject.Id, duplClo);
+                csConnections.lastBreps.Add(fixationObject.Id, fixationObjectCopy);
             }
 
             // The connected part is first moved by the same displacement as its rotated center,
@@ -952,12 +951,12 @@ namespace DorriLin.Logic.Handlers
             Line centerCrossSection = new Line(centerTangencyObject, centerMovingObject);
 
             // The swing axis is always taken from the first tangency in the shared list.
-            csTangency csphere = csConnections.Tangencies[0];
+            csTangency tangency = csConnections.Tangencies[0];
 
             // A copy of the second moving object rotates about its own rotation center by the drag
             // angle. Its rotated copy of the first object's center becomes the new end of the cross
             // section.
-            Transform rotateFixed = Transform.Rotation(angle, csphere.RotationAxisPlane.YAxis, centerMovingObject2);
+            Transform rotateFixed = Transform.Rotation(angle, tangency.RotationAxisPlane.YAxis, centerMovingObject2);
             var fixedGroupGeom = (movingObject2.Geometry as Brep).DuplicateBrep();
             fixedGroupGeom.Transform(rotateFixed);
 
@@ -972,52 +971,52 @@ namespace DorriLin.Logic.Handlers
             var movingGroupTangencyGeom = (movingObject.Geometry as Brep).DuplicateBrep();
             movingGroupTangencyGeom.Transform(T1);
 
-            var zero = csPistonHandler.GetAlignedBoundingBoxBrep(movingGroupTangencyGeom);
+            var movingAlignedBox = csPistonHandler.GetAlignedBoundingBoxBrep(movingGroupTangencyGeom);
 
-            Point3d centerTarum = movingGroupTangencyGeom.GetBoundingBox(true).Center;
+            Point3d movingGroupCenter = movingGroupTangencyGeom.GetBoundingBox(true).Center;
 
             // The sliding part is moved with that end, then turned so that it points along the new
             // cross section toward the tangency center.
             Transform rotateMoveGroupIteration = csPistonHandler.GetCorrectRotationTransform(
                         centerTangencyObject,
                         centerRotationPointCrossSectionMoved,
-                        centerTarum,
-                        csphere.RotationAxisPlane,
+                        movingGroupCenter,
+                        tangency.RotationAxisPlane,
                         centerCrossSectionMovedPart
                     );
 
             movingGroupTangencyGeom.Transform(rotateMoveGroupIteration);
-            centerTarum.Transform(rotateMoveGroupIteration);
+            movingGroupCenter.Transform(rotateMoveGroupIteration);
 
-            var MovingObjectClonedTangencyZero = (tangencyObject.Geometry as Brep)?.DuplicateBrep();
+            var tangencyObjectCopy = (tangencyObject.Geometry as Brep)?.DuplicateBrep();
 
-            if (MovingObjectClonedTangencyZero == null)
+            if (tangencyObjectCopy == null)
             {
                 return;
             }
 
-            var zero1 = csPistonHandler.GetAlignedBoundingBoxBrep(MovingObjectClonedTangencyZero);
+            var tangencyAlignedBox = csPistonHandler.GetAlignedBoundingBoxBrep(tangencyObjectCopy);
 
-            Point3d centerTarum1 = zero1.Item1.GetBoundingBox(true).Center;
+            Point3d tangencyBoxCenter = tangencyAlignedBox.Item1.GetBoundingBox(true).Center;
 
             // The tangency part is turned the other way along the same cross section, so both
             // halves of the piston face each other.
             Transform rotateMoveGroupIteration1 = csPistonHandler.GetCorrectRotationTransform(
                 centerRotationPointCrossSectionMoved,
                 centerTangencyObject,
-                centerTarum1,
-                csphere.RotationAxisPlane,
+                tangencyBoxCenter,
+                tangency.RotationAxisPlane,
                 centerCrossSectionMovedPart
             );
 
-            MovingObjectClonedTangencyZero.Transform(rotateMoveGroupIteration1);
+            tangencyObjectCopy.Transform(rotateMoveGroupIteration1);
 
 
             // The combined length of the two piston pieces along the cross section is the most the
             // piston can span.
             double movingPieceCombinedLength = csPistonHandler.GetCombinedSplitCurveLength(
-                        zero1.Item1,
-                        zero.Item1,
+                        tangencyAlignedBox.Item1,
+                        movingAlignedBox.Item1,
                         centerTangencyObject,
                         centerMovingObject,
                         centerCrossSectionMovedPart
@@ -1054,10 +1053,10 @@ namespace DorriLin.Logic.Handlers
 
                 if (!csConnections.lastBreps.ContainsKey(tangencyObject.Id))
                 {
-                    csConnections.lastBreps.Add(tangencyObject.Id, MovingObjectClonedTangencyZero);
+                    csConnections.lastBreps.Add(tangencyObject.Id, tangencyObjectCopy);
                 }
 
-                display.DrawBrepShaded(MovingObjectClonedTangencyZero, csFlags.material);
+                display.DrawBrepShaded(tangencyObjectCopy, csFlags.material);
                 RhinoDoc.ActiveDoc.Views.Redraw();
             }
         }
