@@ -96,14 +96,14 @@ namespace DorriLin.Commands
             // This needs two crossings; with fewer the loop cannot close, and nothing is moved.
             if (intersectionsOther.Count < 2)
                 return;
-            Point3d pIntersection01 = intersectionsOther[0].PointA;
+            Point3d pIntersection1 = intersectionsOther[0].PointA;
             Point3d pIntersection2 = intersectionsOther[1].PointA;
 
             // The crossing nearer the moving joint is taken.
-            double distPI1 = pIntersection01.DistanceTo(newRotation);
+            double distPI1 = pIntersection1.DistanceTo(newRotation);
             double distPI2 = pIntersection2.DistanceTo(newRotation);
 
-            Point3d selectedIntersectionPoint = distPI1 < distPI2 ? pIntersection01 : pIntersection2;
+            Point3d selectedIntersectionPoint = distPI1 < distPI2 ? pIntersection1 : pIntersection2;
             Vector3d vectOldRotation = secondHole.GetBoundingBox(true).Center - newRotation;
             Vector3d vectNewRotation = secondHole.GetBoundingBox(true).Center - selectedIntersectionPoint;
 
@@ -151,12 +151,12 @@ namespace DorriLin.Commands
             if (newIntersections.Count == 2)
             {
                 maxValue = Point3d.Unset;
-                pIntersection01 = newIntersections[0].PointA;
+                pIntersection1 = newIntersections[0].PointA;
                 pIntersection2 = newIntersections[1].PointA;
-                distPI1 = pIntersection01.DistanceTo(afterTransPoint);
+                distPI1 = pIntersection1.DistanceTo(afterTransPoint);
                 distPI2 = pIntersection2.DistanceTo(afterTransPoint);
 
-                chosenPoint = distPI1 < distPI2 ? pIntersection01 : pIntersection2;
+                chosenPoint = distPI1 < distPI2 ? pIntersection1 : pIntersection2;
                 vectOldRotation = selectedIntersectionPoint - chosenPoint;
                 vectNewRotation = selectedIntersectionPoint - afterTransPoint;
 
@@ -751,15 +751,15 @@ namespace DorriLin.Commands
                 ? existingFixIdForSecond
                 : existingFixIdForFirst;
 
-            List<int> concentratedFirst = csConnections.GetConcentricityValues(firstObject);
-            List<int> concentratedSecond = csConnections.GetConcentricityValues(secondObject);
+            List<int> firstConcentricityIds = csConnections.GetConcentricityValues(firstObject);
+            List<int> secondConcentricityIds = csConnections.GetConcentricityValues(secondObject);
             csFixation currentFixation =
                 csConnections.Fixations
                     .Where(f => f.id == fixationId.ToString())
                     .FirstOrDefault();
 
             var existingConcentricities = GetConcentricitiesForFixation(fixationId);
-            csConcentricity existingGsAny =
+            csConcentricity firstObjectConcentricity =
                 csConnections.Concentricities.FirstOrDefault(c =>
                     c.firstObjectGuid == firstObject.Id ||
                     c.secondObjectGuid == firstObject.Id);
@@ -772,8 +772,8 @@ namespace DorriLin.Commands
             if (currentFixation != null)
             {
                 if (currentFixation.rightNode != null && currentFixation.leftNode != null &&
-                    concentratedFirst != null && concentratedFirst.Count > 0 && concentratedSecond != null &&
-                    concentratedSecond.Count > 0)
+                    firstConcentricityIds != null && firstConcentricityIds.Count > 0 && secondConcentricityIds != null &&
+                    secondConcentricityIds.Count > 0)
                 {
                     needConcentricityCheck = true;
                 }
@@ -794,8 +794,8 @@ namespace DorriLin.Commands
                 // unfixed members of concentricities. It also needs an existing joint on the first
                 // part to start the walk from.
                 bool bothConcentric = existingFixIdForFirst == -1 && existingFixIdForSecond == -1 &&
-                                      concentratedFirst.Count > 0 && concentratedSecond.Count > 0;
-                if (!bothConcentric && existingGsAny != null)
+                                      firstConcentricityIds.Count > 0 && secondConcentricityIds.Count > 0;
+                if (!bothConcentric && firstObjectConcentricity != null)
                 {
                     needConcentricityCheck = true;
                 }
@@ -806,7 +806,7 @@ namespace DorriLin.Commands
                 var visited = new HashSet<Guid>();
                 // If the chain through the first part reaches a fixed object, that side is
                 // anchored, so the roles are swapped and the other side is moved.
-                if (HasFixationSafe(existingGsAny, visited))
+                if (HasFixationSafe(firstObjectConcentricity, visited))
                 {
                     (firstObject, secondObject) = (secondObject, firstObject);
                     (firstObjectId, secondObjectId) = (secondObjectId, firstObjectId);
@@ -843,8 +843,8 @@ namespace DorriLin.Commands
 
             // A part with no fixation and no concentricity has nothing to anchor to, so a fixation
             // must exist before the first joint is made.
-            if (existingFixIdForFirst == -1 && existingFixIdForSecond == -1 && concentratedFirst.Count == 0
-                && concentratedSecond.Count == 0)
+            if (existingFixIdForFirst == -1 && existingFixIdForSecond == -1 && firstConcentricityIds.Count == 0
+                && secondConcentricityIds.Count == 0)
             {
                 RhinoApp.WriteLine("Please create a fixation before adding concentricity.");
                 return Result.Failure;
@@ -862,19 +862,19 @@ namespace DorriLin.Commands
                 csConnections.MechanismId++;
             }
 
-            var sd = secondObject.Attributes.GetUserString("NMmechanismaId");
-            if (!string.IsNullOrEmpty(sd))
+            var mechanismId = secondObject.Attributes.GetUserString("NMmechanismaId");
+            if (!string.IsNullOrEmpty(mechanismId))
             {
-                firstObject.Attributes.SetUserString("NMmechanismaId", sd);
+                firstObject.Attributes.SetUserString("NMmechanismaId", mechanismId);
             }
 
             // Существущие конентрик информация
-            var t1 = secondObject.Attributes.GetUserString("ConnectedFirst");
+            var connectedFirst = secondObject.Attributes.GetUserString("ConnectedFirst");
 
             // If the second part already has a "ConnectedFirst" link, its existing value is kept
             // and this joint is recorded in the "second" slots. A value of "-1" is treated the
             // same as no link.
-            if (!string.IsNullOrEmpty(t1) && t1 != "-1")
+            if (!string.IsNullOrEmpty(connectedFirst) && connectedFirst != "-1")
             {
                 secondObject.Attributes.SetUserString("ConnectedSecond", firstObject.Id.ToString());
                 firstObject.Attributes.SetUserString("ConnectedFirst", secondObject.Id.ToString());
@@ -894,12 +894,12 @@ namespace DorriLin.Commands
             Guid newObjectId = firstOb.Id;
             int[] groupIds = firstOb.Attributes.GetGroupList();
 
-            Point3d? plantGeoBB = default;
+            Point3d? otherCenterPoint = default;
 
 
             // The part is moved only if it is not already held by joints on both sides. Every
             // member of its groups moves with it, so grouped geometry stays together.
-            if (!(concentratedFirst.Count > 0 && concentratedSecond.Count > 0))
+            if (!(firstConcentricityIds.Count > 0 && secondConcentricityIds.Count > 0))
             {
                 if (groupIds != null && groupIds.Length > 0)
                 {
@@ -999,7 +999,7 @@ namespace DorriLin.Commands
                         $"Concentricity {concentricityIndex}",
                         concentricityIndex.ToString(),
                         finalCenter,
-                        plantGeoBB,
+                        otherCenterPoint,
                         null,
                         null,
                         currentFixation,
@@ -1027,32 +1027,27 @@ namespace DorriLin.Commands
                     // joint closes the linkage. It is chained to the first part's earlier joint,
                     // and the part is translated again.
                     if (currentFixation.rightNode != null && currentFixation.leftNode != null &&
-                        concentratedFirst.Count > 0 && concentratedSecond.Count > 0)
+                        firstConcentricityIds.Count > 0 && secondConcentricityIds.Count > 0)
                     {
-                        int index1 = concentratedFirst[0];
-                        csConcentricity firstConcIndex = csConnections.Concentricities[index1];
+                        int index1 = firstConcentricityIds[0];
+                        csConcentricity firstConcentricity = csConnections.Concentricities[index1];
                         // Привязываем новый пирсинг к выбранному первому пирсингу
-                        if (firstConcIndex.leftNodeConcentricity == null)
+                        if (firstConcentricity.leftNodeConcentricity == null)
                         {
-                            firstConcIndex.leftNodeConcentricity = newC;
-                            newC.rightNodeConcentricity = firstConcIndex;
-                            firstConcIndex.leftNodeConcentricityId = newC.id;
-                            newC.rightNodeConcentricityId = firstConcIndex.id;
+                            firstConcentricity.leftNodeConcentricity = newC;
+                            newC.rightNodeConcentricity = firstConcentricity;
+                            firstConcentricity.leftNodeConcentricityId = newC.id;
+                            newC.rightNodeConcentricityId = firstConcentricity.id;
                         }
-                        else if (firstConcIndex.rightNodeConcentricity == null)
+                        else if (firstConcentricity.rightNodeConcentricity == null)
                         {
-                            firstConcIndex.rightNodeConcentricity = newC;
-                            newC.leftNodeConcentricity = firstConcIndex;
-                            firstConcIndex.rightNodeConcentricityId = newC.id;
-                            newC.leftNodeConcentricityId = firstConcIndex.id;
+                            firstConcentricity.rightNodeConcentricity = newC;
+                            newC.leftNodeConcentricity = firstConcentricity;
+                            firstConcentricity.rightNodeConcentricityId = newC.id;
+                            newC.leftNodeConcentricityId = firstConcentricity.id;
                         }
 
-                        int index11 = concentratedFirst[0];
-                        int index22 = concentratedSecond[0];
-                        csConcentricity s11 = csConnections.Concentricities[index11];
-                        csConcentricity s22 = csConnections.Concentricities[index22];
-
-                        var threeDobject1 = doc.Objects.Find(s11.firstObjectGuid);
+                        var threeDobject1 = doc.Objects.Find(firstConcentricity.firstObjectGuid);
                         Brep brepObject1 = threeDobject1?.Geometry as Brep;
 
                         List<Circle> circlesBrep1 = new List<Circle>();
@@ -1063,7 +1058,7 @@ namespace DorriLin.Commands
                             circlesBrep1 = MechanismBrepConduit.GetCirclesFromBrep(brepObject1);
                         }
 
-                        var threeDobject2 = doc.Objects.Find(s11.secondObjectGuid);
+                        var threeDobject2 = doc.Objects.Find(firstConcentricity.secondObjectGuid);
                         Brep brepObject2 = threeDobject2?.Geometry as Brep;
 
                         if (brepObject2 != null)
@@ -1106,43 +1101,43 @@ namespace DorriLin.Commands
                         RhinoDoc.ActiveDoc.Views.Redraw();
                     }
 
-                    if (concentratedFirst.Count > 0 && concentratedSecond.Count > 0)
+                    if (firstConcentricityIds.Count > 0 && secondConcentricityIds.Count > 0)
                     {
-                        int index1 = concentratedFirst[0];
-                        int index2 = concentratedSecond[0];
+                        int index1 = firstConcentricityIds[0];
+                        int index2 = secondConcentricityIds[0];
                         if (index1 != index2)
                         {
                             // After a role swap, the earlier joints are swapped as well, so
-                            // firstConcIndex always belongs to the part that moved.
+                            // firstConcentricity always belongs to the part that moved.
                             if (isSwapped)
                             {
                                 (index1, index2) = (index2, index1);
                             }
 
-                            csConcentricity firstConcIndex = csConnections.Concentricities[index1];
-                            csConcentricity secondConcIndex = csConnections.Concentricities[index2];
+                            csConcentricity firstConcentricity = csConnections.Concentricities[index1];
+                            csConcentricity secondConcentricity = csConnections.Concentricities[index2];
 
                             rotationCenterConcentricity = averagePoint;
-                            Point3d oldCenterFirst = firstConcIndex.RotationCenterPoint;
+                            Point3d oldCenterFirst = firstConcentricity.RotationCenterPoint;
                             rotationCenterConcentricity.Transform(translation);
 
                             // The average point exists only when this joint closes a loop; otherwise
                             // the earlier joint keeps its centre.
                             if (averagePoint.IsValid)
-                                firstConcIndex.RotationCenterPoint = rotationCenterConcentricity;
-                            firstConcIndex.OtherCenterPoint = secondConcIndex.RotationCenterPoint;
+                                firstConcentricity.RotationCenterPoint = rotationCenterConcentricity;
+                            firstConcentricity.OtherCenterPoint = secondConcentricity.RotationCenterPoint;
                             // OtherCenterPoint is set on each side as the partner's center. This
-                            // is done after firstConcIndex's center was replaced, so
-                            // secondConcIndex points to the new value.
-                            secondConcIndex.OtherCenterPoint = firstConcIndex.RotationCenterPoint;
-                            newC.OtherCenterPoint = firstConcIndex.RotationCenterPoint;
+                            // is done after firstConcentricity's center was replaced, so
+                            // secondConcentricity points to the new value.
+                            secondConcentricity.OtherCenterPoint = firstConcentricity.RotationCenterPoint;
+                            newC.OtherCenterPoint = firstConcentricity.RotationCenterPoint;
 
                             if (currentFixation.rightNode != null && currentFixation.leftNode != null
-                                                                  && concentratedFirst.Count > 0 &&
-                                                                  concentratedSecond.Count > 0)
+                                                                  && firstConcentricityIds.Count > 0 &&
+                                                                  secondConcentricityIds.Count > 0)
                             {
                                 Point3d oldRot = averagePoint;
-                                Point3d oldOtherCenter = firstConcIndex.rightNodeConcentricity?.RotationCenterPoint ?? Point3d.Unset;
+                                Point3d oldOtherCenter = firstConcentricity.rightNodeConcentricity?.RotationCenterPoint ?? Point3d.Unset;
 
                                 Guid otherGuid =
                                     GetOtherSelectObject(existingConcentricities, firstOb.Id);
@@ -1179,7 +1174,7 @@ namespace DorriLin.Commands
                                 double baseRadius1 =
                                     rotationCenterConcentricity.DistanceTo(secondHole.GetBoundingBox(true).Center);
                                 double baseRadius2 = oldOtherCenter.DistanceTo(
-                                    secondConcIndex.RotationCenterPoint);
+                                    secondConcentricity.RotationCenterPoint);
                                 // The link length of the middle part is the distance between the
                                 // midpoints of its two circle pairs. It needs at least two pairs,
                                 // meaning four circles, on that part; without them the loop is left
@@ -1209,7 +1204,7 @@ namespace DorriLin.Commands
                                     new Plane(secondHole.GetBoundingBox(true).Center, Vector3d.ZAxis),
                                     baseRadius1);
                                 Circle realCircle2 = new Circle(
-                                    new Plane(secondConcIndex.RotationCenterPoint, Vector3d.ZAxis),
+                                    new Plane(secondConcentricity.RotationCenterPoint, Vector3d.ZAxis),
                                     baseRadius2);
                                 Circle realCircle3 = new Circle(
                                     new Plane(targetCircle1.ClosestPoint(oldRot), Vector3d.ZAxis),
@@ -1237,8 +1232,8 @@ namespace DorriLin.Commands
                                 else if (intersectionsOther.Count() == 0)
                                 {
                                     HandleNoIntersections(
-                                        firstConcIndex,
-                                        secondConcIndex,
+                                        firstConcentricity,
+                                        secondConcentricity,
                                         secondHole,
                                         oldRot,
                                         oldOtherCenter,
@@ -1252,8 +1247,8 @@ namespace DorriLin.Commands
                                 {
                                     HandleElseRotation(
                                         RhinoDoc.ActiveDoc,
-                                        firstConcIndex,
-                                        secondConcIndex,
+                                        firstConcentricity,
+                                        secondConcentricity,
                                         oldRot,
                                         oldOtherCenter,
                                         newRotation,
@@ -1276,16 +1271,16 @@ namespace DorriLin.Commands
                     csConnections.Concentricities.Add(newC);
                 }
             }
-            else if (concentratedFirst.Count > 0 && concentratedSecond.Count == 0)
+            else if (firstConcentricityIds.Count > 0 && secondConcentricityIds.Count == 0)
             {
-                int index1 = concentratedFirst[0];
+                int index1 = firstConcentricityIds[0];
                 csConcentricity conc = csConnections.Concentricities[index1];
 
                 newC = new csConcentricity(
                     $"Concentricity {concentricityIndex}",
                     concentricityIndex.ToString(),
                     finalCenter,
-                    plantGeoBB,
+                    otherCenterPoint,
                     null,
                     null,
                     null,
@@ -1316,16 +1311,16 @@ namespace DorriLin.Commands
                 conc.OtherCenterPoint = finalCenter;
                 csConnections.Concentricities.Add(newC);
             }
-            else if (concentratedFirst.Count == 0 && concentratedSecond.Count > 0)
+            else if (firstConcentricityIds.Count == 0 && secondConcentricityIds.Count > 0)
             {
-                int index2 = concentratedSecond[0];
+                int index2 = secondConcentricityIds[0];
                 csConcentricity conc = csConnections.Concentricities[index2];
 
                 newC = new csConcentricity(
                     $"Concentricity {concentricityIndex}",
                     concentricityIndex.ToString(),
                     finalCenter,
-                    plantGeoBB,
+                    otherCenterPoint,
                     null,
                     null,
                     null,
@@ -1355,35 +1350,35 @@ namespace DorriLin.Commands
                 conc.OtherCenterPoint = finalCenter;
                 csConnections.Concentricities.Add(newC);
             }
-            else if (concentratedFirst.Count > 0 && concentratedSecond.Count > 0)
+            else if (firstConcentricityIds.Count > 0 && secondConcentricityIds.Count > 0)
             {
-                int index1 = concentratedFirst[0];
-                int index2 = concentratedSecond[0];
+                int index1 = firstConcentricityIds[0];
+                int index2 = secondConcentricityIds[0];
 
                 // When both lists start with the same joint, the parts already share it. Nothing
                 // is created in this branch, but the attribute writes and the counter step below
                 // still run.
                 if (index1 != index2)
                 {
-                    csConcentricity concIndex1 = csConnections.Concentricities[index1];
-                    csConcentricity concIndex2 = csConnections.Concentricities[index2];
+                    csConcentricity firstConcentricity = csConnections.Concentricities[index1];
+                    csConcentricity secondConcentricity = csConnections.Concentricities[index2];
 
-                    concIndex1.OtherCenterPoint = concIndex2.RotationCenterPoint;
-                    concIndex2.OtherCenterPoint = concIndex1.RotationCenterPoint;
+                    firstConcentricity.OtherCenterPoint = secondConcentricity.RotationCenterPoint;
+                    secondConcentricity.OtherCenterPoint = firstConcentricity.RotationCenterPoint;
 
                     AlignConcentricities(
-                        concIndex1.firstObjectGuid,
-                        concIndex2.firstObjectGuid,
+                        firstConcentricity.firstObjectGuid,
+                        secondConcentricity.firstObjectGuid,
                         firstHole,
                         secondHole,
-                        concIndex1,
-                        concIndex2);
+                        firstConcentricity,
+                        secondConcentricity);
 
                     newC = new csConcentricity(
                         $"Concentricity {concentricityIndex}",
                         concentricityIndex.ToString(),
                         finalCenter,
-                        plantGeoBB,
+                        otherCenterPoint,
                         null,
                         null,
                         null,
@@ -1392,65 +1387,65 @@ namespace DorriLin.Commands
                         normalPlane,
                         brepToTransform,
                         desiredFaceIndex,
-                        concIndex1.fixationId
+                        firstConcentricity.fixationId
                     );
 
-                    if (concIndex1.leftNodeConcentricity == null)
+                    if (firstConcentricity.leftNodeConcentricity == null)
                     {
-                        concIndex1.leftNodeConcentricity = newC;
-                        newC.rightNodeConcentricity = concIndex1;
-                        concIndex1.leftNodeConcentricityId = newC.id;
-                        newC.rightNodeConcentricityId = concIndex1.id;
+                        firstConcentricity.leftNodeConcentricity = newC;
+                        newC.rightNodeConcentricity = firstConcentricity;
+                        firstConcentricity.leftNodeConcentricityId = newC.id;
+                        newC.rightNodeConcentricityId = firstConcentricity.id;
                     }
-                    else if (concIndex1.rightNodeConcentricity == null)
+                    else if (firstConcentricity.rightNodeConcentricity == null)
                     {
-                        concIndex1.rightNodeConcentricity = newC;
-                        newC.leftNodeConcentricity = concIndex1;
-                        concIndex1.rightNodeConcentricityId = newC.id;
-                        newC.leftNodeConcentricityId = concIndex1.id;
+                        firstConcentricity.rightNodeConcentricity = newC;
+                        newC.leftNodeConcentricity = firstConcentricity;
+                        firstConcentricity.rightNodeConcentricityId = newC.id;
+                        newC.leftNodeConcentricityId = firstConcentricity.id;
                     }
 
 
                     // The second earlier joint takes whichever of its slots is free. The new joint
                     // then uses its own free slot, which may be the same side, unlike the mirrored
                     // pairing used elsewhere.
-                    if (concIndex2.leftNodeConcentricity == null)
+                    if (secondConcentricity.leftNodeConcentricity == null)
                     {
-                        concIndex2.leftNodeConcentricity = newC;
+                        secondConcentricity.leftNodeConcentricity = newC;
 
                         if (newC.leftNodeConcentricity == null)
                         {
-                            newC.leftNodeConcentricity = concIndex2;
-                            concIndex2.leftNodeConcentricityId = newC.id;
-                            newC.leftNodeConcentricityId = concIndex2.id;
+                            newC.leftNodeConcentricity = secondConcentricity;
+                            secondConcentricity.leftNodeConcentricityId = newC.id;
+                            newC.leftNodeConcentricityId = secondConcentricity.id;
                         }
                         else if (newC.rightNodeConcentricity == null)
                         {
-                            newC.rightNodeConcentricity = concIndex2;
-                            concIndex2.leftNodeConcentricityId = newC.id;
-                            newC.rightNodeConcentricityId = concIndex2.id;
+                            newC.rightNodeConcentricity = secondConcentricity;
+                            secondConcentricity.leftNodeConcentricityId = newC.id;
+                            newC.rightNodeConcentricityId = secondConcentricity.id;
                         }
                     }
 
-                    else if (concIndex2.rightNodeConcentricity == null)
+                    else if (secondConcentricity.rightNodeConcentricity == null)
                     {
-                        concIndex2.rightNodeConcentricity = newC;
+                        secondConcentricity.rightNodeConcentricity = newC;
 
                         if (newC.leftNodeConcentricity == null)
                         {
-                            newC.leftNodeConcentricity = concIndex2;
-                            concIndex2.rightNodeConcentricityId = newC.id;
-                            newC.leftNodeConcentricityId = concIndex2.id;
+                            newC.leftNodeConcentricity = secondConcentricity;
+                            secondConcentricity.rightNodeConcentricityId = newC.id;
+                            newC.leftNodeConcentricityId = secondConcentricity.id;
                         }
                         else if (newC.rightNodeConcentricity == null)
                         {
-                            newC.rightNodeConcentricity = concIndex2;
-                            concIndex2.rightNodeConcentricityId = newC.id;
-                            newC.rightNodeConcentricityId = concIndex2.id;
+                            newC.rightNodeConcentricity = secondConcentricity;
+                            secondConcentricity.rightNodeConcentricityId = newC.id;
+                            newC.rightNodeConcentricityId = secondConcentricity.id;
                         }
                     }
 
-                    newC.OtherCenterPoint = concIndex1.RotationCenterPoint;
+                    newC.OtherCenterPoint = firstConcentricity.RotationCenterPoint;
 
                     csConnections.Concentricities.Add(newC);
 
@@ -1466,10 +1461,10 @@ namespace DorriLin.Commands
                     updatedAttrs.SetUserString("FaceIndex", desiredFaceIndex.ToString());
                     RhinoDoc.ActiveDoc.Objects.ModifyAttributes(newOb.Id, updatedAttrs, true);
 
-                    ObjectAttributes attrFirstObject = secondObject.Attributes.Duplicate();
-                    attrFirstObject.SetUserString($"Concentricity {concentricityIndex}",
+                    ObjectAttributes attrSecondObject = secondObject.Attributes.Duplicate();
+                    attrSecondObject.SetUserString($"Concentricity {concentricityIndex}",
                         concentricityIndex.ToString());
-                    RhinoDoc.ActiveDoc.Objects.ModifyAttributes(secondObject.Id, attrFirstObject, true);
+                    RhinoDoc.ActiveDoc.Objects.ModifyAttributes(secondObject.Id, attrSecondObject, true);
 
                     newOb.CommitChanges();
                     secondObject.CommitChanges();
