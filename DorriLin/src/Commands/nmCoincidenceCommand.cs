@@ -36,18 +36,18 @@ namespace DorriLin.Commands
             {
                 return Result.Failure;
             }
-            GetObject fixationObject = new GetObject();
-            fixationObject.SetCommandPrompt("Select first object to create Coincidence");
-            fixationObject.GeometryFilter = ObjectType.Surface;
-            fixationObject.GeometryAttributeFilter = GeometryAttributeFilter.ClosedPolysrf;
-            fixationObject.Get();
-            if (fixationObject.CommandResult() != Result.Success)
+            GetObject getFirstObject = new GetObject();
+            getFirstObject.SetCommandPrompt("Select first object to create Coincidence");
+            getFirstObject.GeometryFilter = ObjectType.Surface;
+            getFirstObject.GeometryAttributeFilter = GeometryAttributeFilter.ClosedPolysrf;
+            getFirstObject.Get();
+            if (getFirstObject.CommandResult() != Result.Success)
             {
-                return fixationObject.CommandResult();
+                return getFirstObject.CommandResult();
             }
 
             //Checks if object is a block instance
-            ObjRef firstObjRef = fixationObject.Object(0);
+            ObjRef firstObjRef = getFirstObject.Object(0);
             if (firstObjRef == null)
             {
                 return Result.Failure;
@@ -69,22 +69,22 @@ namespace DorriLin.Commands
             Point3d closestPoint1 = surface1.PointAt(u1, v1);
             Plane plane1 = new Plane(closestPoint1, normal1);
 
-            GetObject fixingObject = new GetObject();
-            fixingObject.SetCommandPrompt("Select second object to create Coincidence");
-            fixingObject.GeometryFilter = ObjectType.Surface;
-            fixingObject.GeometryAttributeFilter = GeometryAttributeFilter.ClosedPolysrf;
+            GetObject getSecondObject = new GetObject();
+            getSecondObject.SetCommandPrompt("Select second object to create Coincidence");
+            getSecondObject.GeometryFilter = ObjectType.Surface;
+            getSecondObject.GeometryAttributeFilter = GeometryAttributeFilter.ClosedPolysrf;
             // Only the first pick may come from an existing selection; the second object must
             // always be picked interactively.
-            fixingObject.EnablePreSelect(false, true);
-            fixingObject.EnablePostSelect(true);
-            fixingObject.Get();
-            if (fixingObject.CommandResult() != Result.Success)
+            getSecondObject.EnablePreSelect(false, true);
+            getSecondObject.EnablePostSelect(true);
+            getSecondObject.Get();
+            if (getSecondObject.CommandResult() != Result.Success)
             {
-                return fixingObject.CommandResult();
+                return getSecondObject.CommandResult();
             }
 
             //Checks if object is a block instance
-            ObjRef secondObjRef = fixingObject.Object(0);
+            ObjRef secondObjRef = getSecondObject.Object(0);
             if (secondObjRef == null)
             {
                 return Result.Failure;
@@ -106,13 +106,8 @@ namespace DorriLin.Commands
                 return Result.Failure;
             }
 
-            ObjRef fixatedObjectRef = fixingObject.Object(0);
-            if (fixatedObjectRef == null)
-            {
-                return Result.Failure;
-            }
             RhinoApp.WriteLine("Coincidence Created");
-            Surface fixatedSurface = fixatedObjectRef.Surface();
+            Surface fixatedSurface = secondObjRef.Surface();
             Point3d surfaceCenter2 = fixatedSurface.GetBoundingBox(true).Center;
 
             fixatedSurface.ClosestPoint(surfaceCenter2, out double u2, out double v2);

@@ -102,32 +102,32 @@ namespace DorriLin.Commands
                 return Result.Failure;
             }
 
-            var transforms = new System.Collections.Generic.List<Point3d>();
+            var points = new System.Collections.Generic.List<Point3d>();
             // One circle gives its centre; two or more give the midpoint of the first two centres.
             // Example: centres (0,0,0) and (10,0,0) give (5,0,0).
             if (circles.Count == 1)
             {
                 var center = circles[0].BoundingBox.Center;
-                transforms.Add(center);
+                points.Add(center);
             }
 
             if (circles.Count > 1)
             {
                 var center = (circles[0].BoundingBox.Center + circles[1].BoundingBox.Center) / 2;
-                transforms.Add(center);
+                points.Add(center);
             }
             // With four or more circles a second point is added from circles 1 and 3. With zero
             // circles the list stays empty and the fixation is still created.
             if (circles.Count > 3)
             {
-                var dif = (circles[1].BoundingBox.Center + circles[3].BoundingBox.Center) / 2;
-                transforms.Add(dif);
+                var center = (circles[1].BoundingBox.Center + circles[3].BoundingBox.Center) / 2;
+                points.Add(center);
             }
 
             // The user string and the list entry share the same number, which ties the object to
             // its csFixation record.
             obj.Attributes.SetUserString("Fixation", Internalnumber.ToString());
-            csConnections.Fixations.Add(new csFixation("Fixation", Internalnumber.ToString(), tempGUID, transforms));
+            csConnections.Fixations.Add(new csFixation("Fixation", Internalnumber.ToString(), tempGUID, points));
             panel.AddToView();
             csConnections.FixationsNumber++;
             // Attribute changes on the object are only written back to the document by

@@ -141,11 +141,11 @@ namespace DorriLin.Commands
             if (ref2.Geometry is Curve crvTemp)
             {
                 var pnthalf = crvTemp.PointAtNormalizedLength(0.5);
-                var eixC = pnttangency - pnthalf;
-                if (eixC.Length < RhinoMath.ZeroTolerance)
-                    eixC = crvTemp.TangentAt(crvTemp.Domain.Mid);
+                var axis = pnttangency - pnthalf;
+                if (axis.Length < RhinoMath.ZeroTolerance)
+                    axis = crvTemp.TangentAt(crvTemp.Domain.Mid);
 
-                vecDir = eixC;
+                vecDir = axis;
             }
             else
             {
@@ -169,8 +169,7 @@ namespace DorriLin.Commands
             RhinoObject secondary = null;
             List<RhinoObject> mechanism = null;
 
-            var shortestsolution = -1;
-            shortestsolution = csPistonHandler.GetFixationFromShortestChain(ref1, ref2);
+            var shortestsolution = csPistonHandler.GetFixationFromShortestChain(ref1, ref2);
             // Now we get only the secondary chains
             List<RhinoObject> connected1 = csPistonHandler.GetConnectedSecondChain(ref2).ToList();
             List<RhinoObject> connected2 = csPistonHandler.GetConnectedSecondChain(ref1).ToList();
@@ -218,8 +217,8 @@ namespace DorriLin.Commands
                     Vector3d axisx = plane2.XAxis;
                     axisx.Unitize();
                     lineRotation = new Line(centerBox2 - axisx * 20000, centerBox2 + axisx * 20000);
-                    var mehanismIds = ref1.Attributes.GetUserString("NMmechanismaId");
-                    mechanism = csPistonHandler.GetObjectsByMechanismId(mehanismIds);
+                    var mechanismId = ref1.Attributes.GetUserString("NMmechanismaId");
+                    mechanism = csPistonHandler.GetObjectsByMechanismId(mechanismId);
                     connectedObjects = csPistonHandler.GetConnectedObjects(mechanism, ref1);
 
                     val = ref1.Attributes.GetUserString("RotationCenter");
@@ -234,8 +233,8 @@ namespace DorriLin.Commands
                     axisx.Unitize();
                     lineRotation = new Line(centerBox1 - axisx * 20000, centerBox1 + axisx * 20000);
 
-                    var mehanismIds = ref2.Attributes.GetUserString("NMmechanismaId");
-                    mechanism = csPistonHandler.GetObjectsByMechanismId(mehanismIds);
+                    var mechanismId = ref2.Attributes.GetUserString("NMmechanismaId");
+                    mechanism = csPistonHandler.GetObjectsByMechanismId(mechanismId);
                     connectedObjects = csPistonHandler.GetConnectedObjects(mechanism, ref2);
 
                     val = ref2.Attributes.GetUserString("RotationCenter");
@@ -312,29 +311,29 @@ namespace DorriLin.Commands
                 RhinoDoc.ActiveDoc.Objects.Transform(connectedPrimary.Id, translation, true);
                 // The objects are fetched again by Id because each transform replaces the document
                 // object and the held references no longer match.
-                var primaryspecial = Rhino.RhinoDoc.ActiveDoc.Objects.FindId(connectedPrimary.Id) as Rhino.DocObjects.RhinoObject;
-                var secondaryspecial = Rhino.RhinoDoc.ActiveDoc.Objects.FindId(secondary.Id) as Rhino.DocObjects.RhinoObject;
+                var currentConnectedPrimary = Rhino.RhinoDoc.ActiveDoc.Objects.FindId(connectedPrimary.Id);
+                var currentSecondary = Rhino.RhinoDoc.ActiveDoc.Objects.FindId(secondary.Id);
 
-                var transform2 = csPistonHandler.GetClosestRotationTransform(newGlobalCenter2, myintersection, primaryspecial.Geometry.GetBoundingBox(true).Center, rotationPlane.YAxis);
+                var transform2 = csPistonHandler.GetClosestRotationTransform(newGlobalCenter2, myintersection, currentConnectedPrimary.Geometry.GetBoundingBox(true).Center, rotationPlane.YAxis);
 
                 RhinoDoc.ActiveDoc.Objects.Transform(connectedPrimary.Id, transform2, true);
 
                 var transform3 = Transform.Translation(myintersection - valCenter);
                 RhinoDoc.ActiveDoc.Objects.Transform(primary.Id, transform3, true);
 
-                var secondaryspecial2 = Rhino.RhinoDoc.ActiveDoc.Objects.FindId(primary.Id) as Rhino.DocObjects.RhinoObject;
+                var currentPrimary = Rhino.RhinoDoc.ActiveDoc.Objects.FindId(primary.Id);
 
-                var transform4 = csPistonHandler.GetClosestRotationTransform(myintersection, secondaryspecial.Geometry.GetBoundingBox(true).Center, secondaryspecial2.Geometry.GetBoundingBox(true).Center, rotationPlane.YAxis);
+                var transform4 = csPistonHandler.GetClosestRotationTransform(myintersection, currentSecondary.Geometry.GetBoundingBox(true).Center, currentPrimary.Geometry.GetBoundingBox(true).Center, rotationPlane.YAxis);
 
-                RhinoDoc.ActiveDoc.Objects.Transform(secondaryspecial2.Id, transform4, true);
+                RhinoDoc.ActiveDoc.Objects.Transform(currentPrimary.Id, transform4, true);
 
                 // The new centres are written back so that later tangencies start from the moved
                 // positions; ModifyAttributes makes them persist.
-                secondaryspecial2.Attributes.SetUserString("RotationCenter", FormattableString.Invariant($"{myintersection.X},{myintersection.Y},{myintersection.Z}"));
-                primaryspecial.Attributes.SetUserString("RotationCenter", FormattableString.Invariant($"{newGlobalCenter2.X},{newGlobalCenter2.Y},{newGlobalCenter2.Z}"));
+                currentPrimary.Attributes.SetUserString("RotationCenter", FormattableString.Invariant($"{myintersection.X},{myintersection.Y},{myintersection.Z}"));
+                currentConnectedPrimary.Attributes.SetUserString("RotationCenter", FormattableString.Invariant($"{newGlobalCenter2.X},{newGlobalCenter2.Y},{newGlobalCenter2.Z}"));
 
-                RhinoDoc.ActiveDoc.Objects.ModifyAttributes(primaryspecial, primaryspecial.Attributes, true);
-                RhinoDoc.ActiveDoc.Objects.ModifyAttributes(secondaryspecial2, secondaryspecial2.Attributes, true);
+                RhinoDoc.ActiveDoc.Objects.ModifyAttributes(currentConnectedPrimary, currentConnectedPrimary.Attributes, true);
+                RhinoDoc.ActiveDoc.Objects.ModifyAttributes(currentPrimary, currentPrimary.Attributes, true);
 
             }
 
