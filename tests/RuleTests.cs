@@ -35,15 +35,15 @@ namespace DorriLin.Tests
         public void FixationSearchReportsThePathAndSurvivesLoops()
         {
             var (ba, cb, a, b, c) = Chain();
-            Assert.Equal("Fixation found at root -> right", csConcentricityAnalyzerHandler.recursive(cb));
+            Assert.Equal("Fixation found at root -> right", csConcentricityAnalyzerHandler.findFixationPath(cb));
             Assert.Equal("Fixation found: 0", csConcentricityAnalyzerHandler.findFixation(cb));
 
             Obj(a).Attributes.DeleteUserString("Fixation");
-            Assert.Equal("Fixation not found", csConcentricityAnalyzerHandler.recursive(cb));
+            Assert.Equal("Fixation not found", csConcentricityAnalyzerHandler.findFixationPath(cb));
             Assert.Equal("Fixation not found", csConcentricityAnalyzerHandler.findFixation(cb));
 
             csFlags.recursiveFlag = true;
-            Assert.Equal("", csConcentricityAnalyzerHandler.recursive(cb));
+            Assert.Equal("", csConcentricityAnalyzerHandler.findFixationPath(cb));
         }
 
         [Fact]

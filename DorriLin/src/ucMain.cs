@@ -112,10 +112,10 @@ namespace DorriLin
                 {
                     // The trailing number is used directly as a list position, so it only selects
                     // the right entry while the label number equals the item's index in the list.
-                    var cone = csConnections.Concentricities[index];
-                    if (cone == null) return;
-                    guid = cone.secondObjectGuid;
-                    faceIndex = cone.FaceIndex;
+                    var concentricity = csConnections.Concentricities[index];
+                    if (concentricity == null) return;
+                    guid = concentricity.secondObjectGuid;
+                    faceIndex = concentricity.FaceIndex;
                 }
                 else if (type.Equals("Fixation", StringComparison.OrdinalIgnoreCase))
                 {

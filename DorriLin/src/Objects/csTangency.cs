@@ -25,9 +25,9 @@ namespace DorriLin.Objects
         /// Only name, id, plane and fixationId are set here. The links are filled in afterwards,
         /// and FaceIndex stays at -1.
         /// </summary>
-        public csTangency(string v, int number, Plane plane, int fixationId)
+        public csTangency(string name, int number, Plane plane, int fixationId)
         {
-            name = v;
+            this.name = name;
             id = number;
             RotationAxisPlane = plane;
             this.fixationId = fixationId;

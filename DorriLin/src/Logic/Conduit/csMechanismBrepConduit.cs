@@ -212,7 +212,7 @@ namespace DorriLin.Logic.Conduit
 
                 // The "root" string is the starting argument of the recursive search, and its
                 // result also chooses which objects are collected.
-                string result = csConcentricityAnalyzerHandler.recursive(primaryConc, "root");
+                string result = csConcentricityAnalyzerHandler.findFixationPath(primaryConc, "root");
 
                 if (result == "Fixation not found")
                 {

@@ -184,7 +184,7 @@ namespace DorriLin.Logic.Handlers
         /// Like findFixation, but it reports the path to the fixed joint, such as "root -&gt; left
         /// -&gt; right". It returns an empty string whenever csFlags.recursiveFlag is set.
         /// </summary>
-        internal static string recursive(csConcentricity Concentricity, string fromDirection = "root", HashSet<Guid> visitedNodes = null)
+        internal static string findFixationPath(csConcentricity Concentricity, string fromDirection = "root", HashSet<Guid> visitedNodes = null)
         {
             if (csFlags.recursiveFlag)
                 return ""; 
@@ -214,11 +214,11 @@ namespace DorriLin.Logic.Handlers
 
             if (Concentricity.leftNodeConcentricity != null)
             {
-                results.Add(recursive(Concentricity.leftNodeConcentricity, fromDirection + " -> left", visitedNodes));
+                results.Add(findFixationPath(Concentricity.leftNodeConcentricity, fromDirection + " -> left", visitedNodes));
             }
             if (Concentricity.rightNodeConcentricity != null)
             {
-                results.Add(recursive(Concentricity.rightNodeConcentricity, fromDirection + " -> right", visitedNodes));
+                results.Add(findFixationPath(Concentricity.rightNodeConcentricity, fromDirection + " -> right", visitedNodes));
             }
 
             var fixationResults = results.Where(r => r.Contains("Fixation found")).ToList();
@@ -238,7 +238,7 @@ namespace DorriLin.Logic.Handlers
         internal static void PrepareConcentricity(RhinoObject obj, csConcentricity concentricity, out Point3d rotatePoint, out Vector3d rotateAxis, out Plane rotatePlane)
         {
             csFlags.circleFlag = hasCircle(concentricity);
-            string v = recursive(concentricity);
+            string v = findFixationPath(concentricity);
             csFlags.circleFlag = IsCircle(csConnections.visited);
             // The rotation point comes from the "RotationCenter" user string on obj. The axis is
             // the Y axis of the joint's stored plane.
@@ -279,11 +279,11 @@ namespace DorriLin.Logic.Handlers
             doc.Views.Redraw();
 
             var topClosest = first
-                .SelectMany(red => second, (red, yellow) => new
+                .SelectMany(a => second, (a, b) => new
                 {
-                    RedCircle = red,
-                    YellowCircle = yellow,
-                    Distance = red.Center.DistanceTo(yellow.Center)
+                    FirstCircle = a,
+                    SecondCircle = b,
+                    Distance = a.Center.DistanceTo(b.Center)
                 })
                 .OrderBy(p => p.Distance)
                 .Take(topPairs)
@@ -293,7 +293,7 @@ namespace DorriLin.Logic.Handlers
                 return Point3d.Unset;
 
             List<Point3d> midPoints = topClosest
-                .Select(p => (p.RedCircle.Center + p.YellowCircle.Center) / 2.0)
+                .Select(p => (p.FirstCircle.Center + p.SecondCircle.Center) / 2.0)
                 .ToList();
 
             return new Point3d(

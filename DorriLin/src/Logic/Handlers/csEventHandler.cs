@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using RhinoDoc = Rhino.RhinoDoc;
 using DorriLin.Logic.Conduit;
 
 

@@ -42,8 +42,8 @@ namespace DorriLin.Objects.Bolt
             // other fit.
             double cl = (hp.Fit == FitClass.Tight) ? 0.3 :
                         (hp.Fit == FitClass.Normal) ? 0.6 : 1.0;
-            // Radius, not diameter: for M10 with Normal fit, 0.5 * (10 + 1.2) = 5.6.
-            double dhole = 0.5 * (hp.Nominal + 2.0 * cl);
+            // For M10 with Normal fit, 0.5 * (10 + 1.2) = 5.6.
+            double rHole = 0.5 * (hp.Nominal + 2.0 * cl);
 
             // The through cutter is at least the stack plus two tolerances and never shorter than
             // twice the nominal, so a thin or zero-thickness stack still gets a full cut; for M10
@@ -51,7 +51,7 @@ namespace DorriLin.Objects.Bolt
             double hThrough = Math.Max(stackThickness + 2.0 * tol, 2.0 * hp.Nominal);
             var cutters = new List<Brep>
     {
-        BuildThrough(topPlane, dhole, hThrough, tol)
+        BuildThrough(topPlane, rHole, hThrough, tol)
     };
 
             if (hp.HoleType == HoleType.Counterbore)
