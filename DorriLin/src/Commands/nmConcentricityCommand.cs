@@ -92,7 +92,6 @@ namespace DorriLin.Commands
             ref Circle circle3,
             double radius3)
         {
-            Point3d maxValue = Point3d.Unset;
             // This needs two crossings; with fewer the loop cannot close, and nothing is moved.
             if (intersectionsOther.Count < 2)
                 return;
@@ -150,7 +149,6 @@ namespace DorriLin.Commands
 
             if (newIntersections.Count == 2)
             {
-                maxValue = Point3d.Unset;
                 pIntersection1 = newIntersections[0].PointA;
                 pIntersection2 = newIntersections[1].PointA;
                 distPI1 = pIntersection1.DistanceTo(afterTransPoint);
@@ -436,8 +434,7 @@ namespace DorriLin.Commands
         {
             if (allConcentricities.Count != 4)
                 return false;
-            var remaining = allConcentricities.ToList();
-            return remaining.All(c => c.OtherCenterPoint != null) && allConcentricities.Count > 2;
+            return allConcentricities.All(c => c.OtherCenterPoint != null) && allConcentricities.Count > 2;
         }
 
         private void RotateSecondObject(
@@ -716,8 +713,7 @@ namespace DorriLin.Commands
             // The running counter is used both as the new concentricity's id and in its display
             // name, such as "Concentricity 3". It is incremented only after the record is added,
             // so a failed run leaves it unchanged.
-            int n = csConnections.ConcentricitiesNumber;
-            int concentricityIndex = n;
+            int concentricityIndex = csConnections.ConcentricitiesNumber;
 
             RhinoPanelManager.EnsurePanelOpen();
             if (Panels.GetPanel(csFlags.PanelId) is not ucMain panelControl)

@@ -258,9 +258,7 @@ namespace DorriLin.Logic.Handlers
             {
                 return false;
             }
-            List<csConcentricity> concentricities = allConcentricities.ToList();
-            bool result = concentricities.All(c => c.OtherCenterPoint.HasValue) && allConcentricities.Count > 2;  
-            return result;
+            return allConcentricities.All(c => c.OtherCenterPoint.HasValue) && allConcentricities.Count > 2;
         }
 
         /// <summary>

@@ -189,30 +189,10 @@ namespace DorriLin.Logic.Handlers
                 var tangencyObject = RhinoDoc.ActiveDoc.Objects.Find(commonGuid);
                 var movingObject1 = rhinoObjects[0];
                 var movingObject2 = rhinoObjects[1];
-                var fixationObject = RhinoDoc.ActiveDoc.Objects.Find(fixationGuid);
 
-                Point3d fixationPos1 = movingObject1.Geometry.GetBoundingBox(true).Center;
-                Point3d fixationPos2 = movingObject2.Geometry.GetBoundingBox(true).Center;
+                var offsetRotationCenter1 = cn1.RotationCenterPoint;
+                var offsetRotationCenter2 = cn2.RotationCenterPoint;
 
-                var offsetFixation1 = Vector3d.Unset;
-                var offsetFixation2 = Vector3d.Unset;
-
-                var rotationCenter1 = Point3d.Unset;
-                var rotationCenter2 = Point3d.Unset;
-
-                offsetFixation1 = cn1.RotationAxisPlane.Origin - fixationPos1;
-                offsetFixation2 = cn2.RotationAxisPlane.Origin - fixationPos2;
-
-                rotationCenter1 = cn1.RotationAxisPlane.Origin;
-                rotationCenter2 = cn2.RotationAxisPlane.Origin;
-
-                var offsetRotationCenter1 = Point3d.Unset;
-                var offsetRotationCenter2 = Point3d.Unset;
-
-                offsetRotationCenter1 = cn1.RotationCenterPoint;
-                offsetRotationCenter2 = cn2.RotationCenterPoint;
-
-                var rotationCenters = new List<Point3d>();
                 GeometryBase geometry = tangencyObject.Geometry;
                 List<Circle> circlesData = new List<Circle>();
 
@@ -438,8 +418,6 @@ namespace DorriLin.Logic.Handlers
                 pointPlus.Transform(rotationMatrixPlus);
                 pointMinus.Transform(rotationMatrixMinus);
 
-                Point3d pointTransform = lookupPoint;
-
                 double distPlus = pointPlus.DistanceTo(CurrPos);
                 double distMinus = pointMinus.DistanceTo(CurrPos);
                 double correctAngle = 0;
@@ -472,8 +450,6 @@ namespace DorriLin.Logic.Handlers
                         closestPointOnPlaneMax = surface.ClosestPoint(pointC);
                         circleOffset = circleCenterOnPlaneMaxPoint - closestPointOnPlaneMax;
                         offsetCircleCenterOnPlaneMax = closestPointOnPlaneMax + circleOffset;
-
-                        Line connectorLine = new Line(closestPointOnPlaneMax, offsetCircleCenterOnPlaneMax);
 
                         pointC = surface.ClosestPoint(pointC);
                         pointA = surface.ClosestPoint(pointA);
@@ -947,8 +923,6 @@ namespace DorriLin.Logic.Handlers
             Point3d centerMovingObject = csPistonHandler.ParseRotationCenter(rotationCenterMovingObject);
             Point3d centerTangencyObject = csPistonHandler.ParseRotationCenter(rotationCenterTangencyObject);
             Point3d centerMovingObject2 = csPistonHandler.ParseRotationCenter(rotationCenterMovingObject2);
-
-            Line centerCrossSection = new Line(centerTangencyObject, centerMovingObject);
 
             // The swing axis is always taken from the first tangency in the shared list.
             csTangency tangency = csConnections.Tangencies[0];

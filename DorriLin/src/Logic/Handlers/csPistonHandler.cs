@@ -67,10 +67,7 @@ namespace DorriLin.Logic.Handlers
 
             // The direction that brings B's center closer to the reference line is kept. The line
             // is treated as infinite. On a tie the counter-rotation is used.
-            Transform transform = (distance1 < distance2 ? rotationTransform : counterRotationTransform);
-
-            return transform;
-
+            return distance1 < distance2 ? rotationTransform : counterRotationTransform;
         }
         internal static void ApplyHighlightAndTransform(System.Collections.Generic.List<Guid> objectIds)
         {
@@ -261,10 +258,7 @@ namespace DorriLin.Logic.Handlers
 
             // The rotation that moves the tangency center closer to intersectPoint is kept. On a
             // tie the counter-rotation is used.
-            Transform transform = (distance1 < distance2 ? rotationTransform : counterRotationTransform);
-
-            return transform;
-
+            return distance1 < distance2 ? rotationTransform : counterRotationTransform;
         }
 
         internal static List<RhinoObject> GetObjectsByMechanismId(string mechanismId)
