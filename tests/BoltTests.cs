@@ -50,7 +50,7 @@ namespace DorriLin.Tests
             Doc.Objects.GetObjectList(ObjectType.InstanceReference).Cast<InstanceObject>().Single(i => i.InstanceDefinition.Name.StartsWith(prefix));
 
         [Fact]
-        public void J8_BoltPlacementAfterTheDialogInsertsTaggedBlocksAndDrillsTheStack()
+        public void BoltPlacementAfterTheDialogInsertsTaggedBlocksAndDrillsTheStack()
         {
             var (ids, host, under, stack) = PlaceBolt(new BoltingParams { DiameterText = "M10" });
 
@@ -72,7 +72,7 @@ namespace DorriLin.Tests
         static double Width(Circle c) => c.BoundingBox.Max.X - c.BoundingBox.Min.X;
 
         [Fact]
-        public void J8_CountersunkHeadAndCountersinkAreWidestAtTheFace()
+        public void CountersunkHeadAndCountersinkAreWidestAtTheFace()
         {
             var (ids, host, _, _) = PlaceBolt(new BoltingParams { DiameterText = "M10", HeadType = BoltHeadType.Countersunk, HoleType = HoleType.Countersink });
             var bolt = (InstanceObject)Obj(ids[0]);
@@ -116,7 +116,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J9_BoltEditAfterTheDialogReplacesTheBlocksInPlaceAndUpdatesTheHostHole()
+        public void BoltEditAfterTheDialogReplacesTheBlocksInPlaceAndUpdatesTheHostHole()
         {
             var (ids, host, under, stack) = PlaceBolt(new BoltingParams { DiameterText = "M10", UpdateHole = false });
             var bolt = (InstanceObject)Obj(ids[0]);
@@ -151,7 +151,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J9_BoltEditWithoutNutAndWashersRemovesThem()
+        public void BoltEditWithoutNutAndWashersRemovesThem()
         {
             var (ids, _, _, _) = PlaceBolt(new BoltingParams { DiameterText = "M10", UpdateHole = false });
             ApplyEdit((InstanceObject)Obj(ids[0]), ("IncludeNut", false), ("WasherCount", 0));

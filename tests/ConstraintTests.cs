@@ -30,7 +30,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J3_FixationMarksListsAndRefusesASecond()
+        public void FixationMarksListsAndRefusesASecond()
         {
             Reset();
             var plate = Add(Bar(0, 0, 40, 40, 20, 20));
@@ -49,7 +49,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J4_ConcentricityMovesTheLinkOntoTheFixedHoleAndRecordsTheJoint()
+        public void ConcentricityMovesTheLinkOntoTheFixedHoleAndRecordsTheJoint()
         {
             var (plate, link) = FixedPlateAndLink();
 
@@ -104,7 +104,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J5_CoincidenceLaysTheFirstFaceOnTheSecondPlaneAndListsIt()
+        public void CoincidenceLaysTheFirstFaceOnTheSecondPlaneAndListsIt()
         {
             var (plate, link) = FixedPlateAndLink();
             Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
@@ -170,7 +170,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J6_TangencyPutsThePistonOnTheGuideLineAndListsIt()
+        public void TangencyPutsThePistonOnTheGuideLineAndListsIt()
         {
             var (frame, crank, rod, piston, guide) = PistonParts();
 
@@ -239,7 +239,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J7_DebugCommandPrintsThePickedId()
+        public void DebugCommandPrintsThePickedId()
         {
             Reset();
             var part = Add(Bar(0, 0, 10, 10));

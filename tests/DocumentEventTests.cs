@@ -16,7 +16,7 @@ namespace DorriLin.Tests
         static readonly string SaveFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MyRhinoPlugin");
 
         [Fact]
-        public void J12_SavingANewModelThenOpeningItBringsTheConstraintsBack()
+        public void SavingANewModelThenOpeningItBringsTheConstraintsBack()
         {
             var (plate, link) = ConstraintTests.FixedPlateAndLink();
             Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
@@ -52,7 +52,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J13_DeletingAJointedPartRemovesItsJointFromTheChainAndThePartner()
+        public void DeletingAJointedPartRemovesItsJointFromTheChainAndThePartner()
         {
             var (plate, link) = ConstraintTests.FixedPlateAndLink();
             Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
@@ -71,7 +71,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J13_APartDeletedAfterADragOrAConstraintClickStillLosesItsJoint()
+        public void APartDeletedAfterADragOrAConstraintClickStillLosesItsJoint()
         {
             foreach (var before in new Action<Guid>[] {
                 link => Run($"Drag {link} 0,60,0"),
@@ -89,7 +89,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J13_ADraggedFixedPartIsPutBack()
+        public void ADraggedFixedPartIsPutBack()
         {
             var (plate, link) = ConstraintTests.FixedPlateAndLink();
             Run($"nmConcentricity {Hole(link, 110, 10)} {Hole(plate, 20, 20)}");
@@ -103,7 +103,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J13_AClickOnEmptySpaceClearsTheHighlightAndAClickOnAPartKeepsIt()
+        public void AClickOnEmptySpaceClearsTheHighlightAndAClickOnAPartKeepsIt()
         {
             Reset();
             var part = Add(Bar(0, 0, 10, 10));

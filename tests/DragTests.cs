@@ -10,7 +10,7 @@ namespace DorriLin.Tests
     public class DragTests
     {
         [Fact]
-        public void J11_DragTurnsTheChainAboutItsJointAndLeavesItThere()
+        public void DragTurnsTheChainAboutItsJointAndLeavesItThere()
         {
             var (plate, link, link2) = ConstraintTests.Chain();
             var joint = new Point3d(20, 20, 5);
@@ -29,7 +29,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J11_DragOfTheCrankDrivesThePistonAlongItsRail()
+        public void DragOfTheCrankDrivesThePistonAlongItsRail()
         {
             var (frame, crank, rod, piston, guide) = ConstraintTests.PistonParts();
             Run($"nmTangency {Face(piston, Center(piston))} {Face(guide, Center(guide))}");
@@ -68,7 +68,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J11_DragOfACrankWhoseRodSlidesInACylinderOnASecondFixationLinesThemUp()
+        public void DragOfACrankWhoseRodSlidesInACylinderOnASecondFixationLinesThemUp()
         {
             var (crank, rod, cylinder) = CrankAndCylinder();
 

@@ -18,7 +18,7 @@ namespace DorriLin.Tests
             form is FormActivation ? "Cancel" : form.Controls.OfType<Button>().Any(b => b.Text == "Yes") ? "Yes" : "OK";
 
         [Fact]
-        public void J1_LoadWithoutLicenceShowsTheReasonThenActivationAndFails()
+        public void LoadWithoutLicenceShowsTheReasonThenActivationAndFails()
         {
             Harness.Reset();
             Assert.False(File.Exists(LicencePath));
@@ -33,7 +33,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J2_ActivationShowsUidAndTrialRefusesAnInvalidLicenceAndAsksBeforeCancel()
+        public void ActivationShowsUidAndTrialRefusesAnInvalidLicenceAndAsksBeforeCancel()
         {
             Harness.Reset();
             Properties.Settings.Default.activateDate = new DateTime(1995, 6, 1);
@@ -61,7 +61,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J14_LicenceLookupByTextMapsToSql()
+        public void LicenceLookupByTextMapsToSql()
         {
             IxveNo.csDbConfig.generalBaseStr = "metadata=res://*/ModelNPGeneral.csdl|res://*/ModelNPGeneral.ssdl|res://*/ModelNPGeneral.msl;" +
                 "provider=System.Data.SqlClient;provider connection string=\"data source=(local);initial catalog=general;integrated security=True\"";

@@ -23,7 +23,7 @@ namespace DorriLin.Tests
         static string YesThenOk(Form form) => form.Controls.OfType<Button>().Any(b => b.Text == "Yes") ? "Yes" : "OK";
 
         [Fact]
-        public void J10_ClickedFixationGetsPositionsSavedLoadedAndRenamed()
+        public void ClickedFixationGetsPositionsSavedLoadedAndRenamed()
         {
             var (plate, link) = Jointed();
             var plate2 = Add(Bar(0, 300, 40, 340, 20, 320));

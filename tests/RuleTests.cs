@@ -149,7 +149,7 @@ namespace DorriLin.Tests
         }
 
         [Fact]
-        public void J15_BoltPreferencesSavedThenLoadedApplyToNewParams()
+        public void BoltPreferencesSavedThenLoadedApplyToNewParams()
         {
             var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NtBolting", "prefs.txt");
             var before = File.Exists(path) ? File.ReadAllText(path) : null;
