@@ -138,6 +138,9 @@ namespace DorriLin.Tests
         /// </summary>
         internal static List<string> AnswerDialogs(Action action, Func<Form, string> answer)
         {
+            // Messages left queued by earlier windows are handled first; else the dialog's own loop
+            // can take one of them as its answer and close before the timer sees it.
+            Application.DoEvents();
             var shown = new List<string>();
             var seen = new HashSet<Form>();
             using (var timer = new Timer { Interval = 100 })
