@@ -215,7 +215,7 @@ namespace DorriLin.Commands
         /// onto circle 1, rotates the moving part about the second hole, rotates the middle link,
         /// turns the far link, and stores the new rotation center.
         /// </summary>
-        private void HandleElseRotation(
+        private void HandleIntersections(
             RhinoDoc doc,
             csConcentricity firstConcentricity,
             csConcentricity secondConcentricity,
@@ -1241,7 +1241,7 @@ namespace DorriLin.Commands
                                 }
                                 else
                                 {
-                                    HandleElseRotation(
+                                    HandleIntersections(
                                         RhinoDoc.ActiveDoc,
                                         firstConcentricity,
                                         secondConcentricity,
